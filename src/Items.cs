@@ -78,7 +78,7 @@ namespace ChurchGlass
             // A headless server paints no icon. With a null icon the cloned nails keep their own
             // icons.
             Sprite icon = GUIManager.IsHeadless() ? null
-                : IconPainter.Glass(new Color(c.R, c.G, c.B));
+                : IconPainter.Glass(new Color((float)c.R, (float)c.G, (float)c.B));
 
             ItemConfig ic = new ItemConfig
             {

@@ -229,7 +229,7 @@ namespace ChurchGlass
                 PieceTable = "Hammer",
                 Category = PaneCategory,
                 CraftingStation = (Cfg.StationPanes.Value ?? "").Trim(),
-                Icon = GUIManager.IsHeadless() ? null : IconPainter.Pane(new Color(c.R, c.G, c.B))
+                Icon = GUIManager.IsHeadless() ? null : IconPainter.Pane(new Color((float)c.R, (float)c.G, (float)c.B))
             };
             // The cost at registration uses the first format's units; ApplyPaneCosts replaces it
             // with the selection's units once a world is loaded.
