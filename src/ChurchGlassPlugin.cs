@@ -59,7 +59,7 @@ namespace ChurchGlass
         private void OnDestroy()
         {
             // Null if Awake threw before Harmony was created.
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(PluginGuid);
         }
     }
 }

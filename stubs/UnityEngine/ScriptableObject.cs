@@ -1,0 +1,27 @@
+// Stand-in of the Unity engine for the ChurchGlass mod: ScriptableObject (data objects outside the hierarchy).
+using System;
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject
+        {
+            return (T)CreateInstance(typeof(T));
+        }
+
+        public static ScriptableObject CreateInstance(Type type)
+        {
+            var so = (ScriptableObject)Activator.CreateInstance(type, true);
+            so.name = "";
+            return so;
+        }
+
+        internal override Object CloneAsset()
+        {
+            var copy = (ScriptableObject)Activator.CreateInstance(GetType(), true);
+            Cloner.CopySerialized(this, copy);
+            return copy;
+        }
+    }
+}
