@@ -40,11 +40,6 @@ public class Localization
         return table;
     }
 
-    public string GetSelectedLanguage()
-    {
-        return m_language;
-    }
-
     /// <summary>Selects a language that has texts; false (and no change) for an unknown one.</summary>
     public bool SetLanguage(string language)
     {
@@ -54,12 +49,6 @@ public class Localization
         }
         m_language = language;
         return true;
-    }
-
-    /// <summary>Adds a text to the selected language.</summary>
-    public void AddWord(string key, string text)
-    {
-        Table(m_language)[key] = text;
     }
 
     public string Localize(string text)

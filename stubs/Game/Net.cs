@@ -346,8 +346,6 @@ public class ZNetView : MonoBehaviour
     // The ZDO the next waking view takes, set while ZNetScene re-creates an object from its ZDO.
     internal static ZDO s_initZDO;
 
-    public bool m_persistent = true;
-
     private ZDO m_zdo;
     private readonly Dictionary<int, Action<long, ZPackage>> m_functions = new Dictionary<int, Action<long, ZPackage>>();
 

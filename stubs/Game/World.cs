@@ -200,18 +200,6 @@ public class ZoneSystem : MonoBehaviour
     {
         return m_globalKeys.Contains(key);
     }
-
-    public void SetGlobalKey(GlobalKeys key, bool on)
-    {
-        if (on)
-        {
-            m_globalKeys.Add(key);
-        }
-        else
-        {
-            m_globalKeys.Remove(key);
-        }
-    }
 }
 
 /// <summary>The stand-in's world is one flat meadow.</summary>

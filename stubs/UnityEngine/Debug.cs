@@ -53,7 +53,6 @@ namespace UnityEngine
 
         public static int exitCode;
 
-        public static bool isBatchMode = true;
         public static bool runInBackground;
 
         public static void Quit()

@@ -85,18 +85,6 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys every root object not marked with DontDestroyOnLoad (a scene change).</summary>
-        public static void UnloadScene()
-        {
-            foreach (GameObject go in Object.s_live.OfType<GameObject>().ToList())
-            {
-                if (!go.m_destroyed && go.transform.m_parent == null && !go.m_dontDestroyOnLoad)
-                {
-                    go.DestroyNow();
-                }
-            }
-        }
-
         internal static void ScheduleDestroy(Object obj, float delay)
         {
             if (obj.m_destroyPending && delay <= 0f)

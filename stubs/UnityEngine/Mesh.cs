@@ -188,11 +188,6 @@ namespace UnityEngine
             SetTriangles(triangles.ToArray(), submesh, calculateBounds);
         }
 
-        public int[] GetTriangles(int submesh)
-        {
-            return (int[])m_subMeshes[submesh].Clone();
-        }
-
         public Bounds bounds
         {
             get { return m_bounds; }

@@ -1,4 +1,6 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -62,6 +64,24 @@ namespace ChurchGlass.Tests
             Assert.Contains("Allfather window  ·  upright | [J] tilt", Help(s[1]));
             Assert.Matches(@"piece: sg_picture_odin at \(0, 0, -?0\)", s[1]);
             Assert.Contains("lit windows: 1", s[1]);
+        }
+
+        [Fact]
+        public void Job07_MissingPictureArtLeavesThatPictureOut()
+        {
+            // A copy of the build without Thor's art: the loader finds the plugin with its Assets.
+            var dir = Play.Dir();
+            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*", SearchOption.AllDirectories))
+            {
+                var to = Path.Combine(dir, Path.GetRelativePath(AppContext.BaseDirectory, f));
+                Directory.CreateDirectory(Path.GetDirectoryName(to));
+                File.Copy(f, to);
+            }
+            File.Delete(Path.Combine(dir, "Assets", "picture_thor.png"));
+            var output = Play.Script("give Crystal 9\nselect sg_picture_thor\nselect sg_picture_odin\n", hostDir: dir);
+            Assert.Contains("picture_thor.png or picture_thor.lead missing", output);
+            Assert.Contains("not available: sg_picture_thor", output);
+            Assert.Contains("selected sg_picture_odin", output);
         }
 
         [Fact]

@@ -33,9 +33,9 @@ namespace ChurchGlass.Tests
             var err = p.StandardError.ReadToEndAsync();
             p.StandardInput.Write(script);
             p.StandardInput.Close();
-            var output = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(300_000)) p.Kill(true);
-            return output + err.Result;
+            return output.Result + err.Result;
         }
     }
 }

@@ -19,8 +19,6 @@ namespace BepInEx.Logging
             SourceName = sourceName;
         }
 
-        public void LogInfo(object data) => Write("Info", data);
-
         public void LogWarning(object data) => Write("Warning", data);
 
         public void LogError(object data) => Write("Error", data);

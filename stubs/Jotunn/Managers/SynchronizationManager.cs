@@ -15,15 +15,5 @@ namespace Jotunn.Managers
         public static SynchronizationManager Instance { get; } = new SynchronizationManager();
 
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
-
-        /// <summary>
-        /// For the host: there is no server here, so nothing else raises the event; call it after
-        /// changing admin-only settings as a server would.
-        /// </summary>
-        public static void RaiseConfigurationSynchronized(bool initial)
-        {
-            OnConfigurationSynchronized?.Invoke(Instance,
-                new ConfigurationSynchronizationEventArgs { InitialSynchronization = initial });
-        }
     }
 }
