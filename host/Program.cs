@@ -41,20 +41,18 @@ namespace ChurchGlass.Host
         /// its plugin class to a kept object; then the game's start menu, whose prefabs raise
         /// Jotunn's vanilla-prefabs event.
         /// </summary>
-        public static BaseUnityPlugin Start()
+        public static void Start()
         {
             Thread.CurrentThread.CurrentCulture = CultureInfo.InvariantCulture;
             var dll = Path.Combine(AppContext.BaseDirectory, "ChurchGlass.dll");
             var type = Assembly.LoadFrom(dll).GetTypes()
                 .First(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null);
-            Paths.PluginLocationOverride = dll;
             var manager = new GameObject("BepInEx_Manager");
             UnityEngine.Object.DontDestroyOnLoad(manager);
-            var plugin = (BaseUnityPlugin)manager.AddComponent(type);
+            manager.AddComponent(type);
             GameHost.StartMenu();
             PrefabManager.RaiseVanillaPrefabsAvailable();
             EngineLoop.RunFrame();
-            return plugin;
         }
 
         /// <summary>Plays one script line; see the README for the commands.</summary>

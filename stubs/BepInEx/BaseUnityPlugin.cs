@@ -32,7 +32,7 @@ namespace BepInEx
                     _info = new PluginInfo
                     {
                         Metadata = meta,
-                        Location = Paths.PluginLocationOverride ?? GetType().Assembly.Location
+                        Location = GetType().Assembly.Location
                     };
                 }
                 return _info;
@@ -70,12 +70,6 @@ namespace BepInEx
             get => _configPath ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
             set => _configPath = value;
         }
-
-        /// <summary>
-        /// When set, plugins created afterwards give this as Info.Location instead of their
-        /// assembly's own Location (which is empty for an assembly loaded from bytes).
-        /// </summary>
-        public static string PluginLocationOverride { get; set; }
     }
 
     /// <summary>Marks a plugin class with its unique id, display name and version.</summary>
