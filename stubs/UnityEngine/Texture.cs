@@ -69,13 +69,7 @@ namespace UnityEngine
 
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
         {
-            m_width = Math.Max(1, width);
-            m_height = Math.Max(1, height);
-            m_format = textureFormat;
-            m_mipChain = mipChain;
-            m_pixels = new Color[m_width * m_height];
-            // A new texture's content is undefined in the engine; the stand-in starts it white.
-            Fill(Color.white);
+            Reinitialize(width, height, textureFormat, mipChain);
         }
 
         private static Texture2D s_white;
@@ -127,6 +121,7 @@ namespace UnityEngine
             m_format = format;
             m_mipChain = hasMipMap;
             m_pixels = new Color[m_width * m_height];
+            // A new texture's content is undefined in the engine; the stand-in starts it white.
             Fill(Color.white);
         }
 
