@@ -22,10 +22,10 @@ namespace ChurchGlass.Host
         public static int Main(string[] args)
         {
             Start();
-            if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("CHURCHGLASS_SELFTEST")) && args.Contains("-savedir"))
+            if (UnityEngine.Object.FindObjectsOfType<ChurchGlass.Dev.SelfTest>().Length > 0)
             {
                 // The self test enters the world from the start menu itself and quits when done;
-                // without -savedir it does not start, and the script is played as usual.
+                // when it does not start (no -savedir folder), the script is played as usual.
                 while (!Application.quitRequested) EngineLoop.RunFrame();
                 return Application.exitCode;
             }

@@ -262,15 +262,15 @@ namespace UnityEngine
         {
         }
 
-        /// <summary>Reads pixels from the active render texture; nothing is drawn, so they are the render texture's clear colour.</summary>
+        /// <summary>Reads pixels from the active render texture (black where there is none, as nothing is drawn).</summary>
         public void ReadPixels(Rect source, int destX, int destY)
         {
-            Color c = RenderTexture.active != null ? RenderTexture.active.m_fill : Color.black;
+            RenderTexture rt = RenderTexture.active;
             for (int y = 0; y < (int)source.height; y++)
             {
                 for (int x = 0; x < (int)source.width; x++)
                 {
-                    SetPixel(destX + x, destY + y, c);
+                    SetPixel(destX + x, destY + y, rt != null ? rt.Pixel((int)source.x + x, (int)source.y + y) : Color.black);
                 }
             }
         }
@@ -324,19 +324,6 @@ namespace UnityEngine
         }
     }
 
-    public static class ImageConversion
-    {
-        public static bool LoadImage(this Texture2D tex, byte[] data)
-        {
-            return tex.LoadImage(data, false);
-        }
-
-        public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
-        {
-            return tex.LoadImage(data, markNonReadable);
-        }
-    }
-
     public class UnityException : Exception
     {
         public UnityException(string message) : base(message)
@@ -350,8 +337,8 @@ namespace UnityEngine
 
         public RenderTextureFormat format;
         public int depth;
-        // Nothing is drawn: every pixel reads as this colour.
-        internal Color m_fill = Color.black;
+        // What was blitted into it, bottom row first; clear until then.
+        private Color[] m_pixels;
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {
@@ -359,6 +346,17 @@ namespace UnityEngine
             m_height = height;
             this.depth = depth;
             this.format = format;
+            m_pixels = new Color[width * height];
+        }
+
+        internal Color Pixel(int x, int y)
+        {
+            return m_pixels[Math.Min(Math.Max(y, 0), m_height - 1) * m_width + Math.Min(Math.Max(x, 0), m_width - 1)];
+        }
+
+        internal void Set(int x, int y, Color c)
+        {
+            m_pixels[y * m_width + x] = c;
         }
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
@@ -377,26 +375,21 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Copies a texture into a render texture; the stand-in keeps only its average colour.</summary>
+        /// <summary>Copies a texture into a render texture, scaled to its size by the nearest pixel.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (dest == null)
             {
                 return;
             }
-            if (source is Texture2D t)
+            for (int y = 0; y < dest.height; y++)
             {
-                Color sum = Color.clear;
-                Color[] px = t.GetPixels();
-                foreach (Color c in px)
+                for (int x = 0; x < dest.width; x++)
                 {
-                    sum += c;
+                    int sx = x * source.width / dest.width;
+                    int sy = y * source.height / dest.height;
+                    dest.Set(x, y, source is RenderTexture r ? r.Pixel(sx, sy) : ((Texture2D)source).GetPixel(sx, sy));
                 }
-                dest.m_fill = px.Length > 0 ? sum / px.Length : Color.black;
-            }
-            else if (source is RenderTexture r)
-            {
-                dest.m_fill = r.m_fill;
             }
         }
     }
