@@ -131,7 +131,7 @@ namespace ChurchGlass.Host
             }
             var plan = Cutting.Current;
             if (plan != null)
-                Console.WriteLine($"cut: {plan.Tool} pieces {plan.Pieces} panes {plan.Cuts.Count}{(plan.Failed ? " failed" : "")}");
+                Console.WriteLine($"cut: {plan.Tool} pieces {plan.Pieces} panes {plan.Cuts.Count} lines {ChurchGlass.Visual.CutPreview.CutSegments}{(plan.Failed ? " failed" : "")}");
             Console.WriteLine($"lit windows: {SunGlass.Windows.Count(w => w.Lights != null && w.Lights.Any(l => l != null && l.enabled))} of {SunGlass.Windows.Count}");
             if (GameCamera.instance != null) Console.WriteLine($"camera distance: {GameCamera.instance.GetCameraDistance():0.###}");
         }

@@ -130,8 +130,8 @@ namespace ChurchGlass.Visual
             var guide = new LineBatch(plan.Normal);
             // The bright line is every new edge the cut leaves. These are the edges of each
             // piece loop that don't lie on the pane's own outline. Each is drawn once, even
-            // where two pieces share it.
-            var drawn = new HashSet<(long, long, long, long)>();
+            // where two pieces of the same pane share it.
+            var drawn = new HashSet<(GlassPane, (long, long, long, long))>();
             foreach (var (pane, loops) in plan.Cuts)
             {
                 var tr = pane.transform;
@@ -147,7 +147,7 @@ namespace ChurchGlass.Visual
                         if (Poly.EdgeDistance(shape, (a + b) * 0.5) < 0.0001) continue;
                         // Key ignores direction, so a shared edge walked a→b in one piece and b→a
                         // in the next is drawn once.
-                        if (drawn.Add(Key(a, b)))
+                        if (drawn.Add((pane, Key(a, b))))
                             cut.Segment(tr.TransformPoint(PaneMesh.V(a, 0f)),
                                         tr.TransformPoint(PaneMesh.V(b, 0f)), CutHalf);
                     }

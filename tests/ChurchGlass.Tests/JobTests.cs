@@ -164,9 +164,9 @@ namespace ChurchGlass.Tests
                           "select sg_cutter_straight", "wheel -4", "look 0 1.6 -2 0 0.25 0", "frames 2", "show",
                           "key H", "frames 1", "show");
             Assert.Contains("0°  ·  whole window  ·  4 pieces", Help(s[0]));
-            Assert.Contains("cut: Straight pieces 4 panes 2", s[0]);
+            Assert.Contains("cut: Straight pieces 4 panes 2 lines 2", s[0]);   // a cut line on each pane
             Assert.Contains("0°  ·  this pane only  ·  2 pieces", Help(s[1]));
-            Assert.Contains("cut: Straight pieces 2 panes 1", s[1]);
+            Assert.Contains("cut: Straight pieces 2 panes 1 lines 1", s[1]);
             Assert.Equal(2, Panes(s[1]).Count);   // a preview cuts nothing
         }
 
