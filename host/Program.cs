@@ -101,6 +101,16 @@ namespace ChurchGlass.Host
                     entry.BoxedValue = entry.SettingType.IsEnum ? Enum.Parse(entry.SettingType, text)
                         : Convert.ChangeType(text, entry.SettingType, CultureInfo.InvariantCulture);
                     break;
+                case "craft":
+                    Console.WriteLine(GameHost.Craft(w[1]) is string why ? $"cannot craft {w[1]}: {why}" : "crafted " + w[1]);
+                    break;
+                case "load":
+                    // The colour is stored as the mod stores it, under its ZDO key.
+                    var zdo = GameHost.Load(w[1], new Vector3(F(2), F(3), F(4)));
+                    if (zdo == null) Console.WriteLine("unknown piece: " + w[1]);
+                    else if (w.Length > 5) zdo.Set(Keys.Color, Palette.All.First(c => c.Key == w[5]).Id);
+                    EngineLoop.RunFrame();
+                    break;
                 case "show": Show(); break;
                 default:
                     Console.WriteLine("unknown command: " + w[0]);

@@ -1,5 +1,6 @@
 // Stand-in of the game for the ChurchGlass mod: the small entry point the host calls to start the game and play it.
 using System;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -127,6 +128,47 @@ public static class GameHost
         }
         Me.GiveItem(prefab, amount);
         return true;
+    }
+
+    /// <summary>
+    /// Crafts the item's recipe once for the player: its station in range, the requirements taken
+    /// from the inventory, the recipe's amount added. Returns why not (and changes nothing), or null.
+    /// </summary>
+    public static string Craft(string item)
+    {
+        Player p = Me;
+        Recipe recipe = ObjectDB.instance.m_recipes.FirstOrDefault(r => r != null && r.m_enabled && r.m_item != null && r.m_item.name == item);
+        if (recipe == null)
+        {
+            return "no recipe";
+        }
+        if (recipe.m_craftingStation != null && CraftingStation.HaveBuildStationInRange(recipe.m_craftingStation.m_name, p.transform.position) == null)
+        {
+            return "no " + recipe.m_craftingStation.name + " near";
+        }
+        Inventory inventory = p.GetInventory();
+        if (recipe.m_resources.Any(r => r.m_resItem != null && inventory.CountItems(r.m_resItem.m_itemData.m_shared.m_name) < r.m_amount))
+        {
+            return "missing requirements";
+        }
+        foreach (Piece.Requirement req in recipe.m_resources)
+        {
+            if (req.m_resItem != null)
+            {
+                inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            }
+        }
+        p.GiveItem(recipe.m_item.gameObject, recipe.m_amount);
+        return null;
+    }
+
+    /// <summary>
+    /// A piece as a saved world holds it: a ZDO of the prefab at the position, from which the scene
+    /// builds the object in the next frame. Null for an unknown prefab.
+    /// </summary>
+    public static ZDO Load(string prefab, Vector3 position)
+    {
+        return ZNetScene.instance.GetPrefab(prefab) == null ? null : ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
     }
 
     public static void NoCost(bool on)

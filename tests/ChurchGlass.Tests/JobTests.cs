@@ -43,6 +43,26 @@ namespace ChurchGlass.Tests
         }
 
         [Fact]
+        public void Job04_RubyGlassIsMeltedAtTheForge()
+        {
+            var output = Play.Script(string.Join("\n", "give Crystal 1", "give Tin 1", "give Raspberry 4", "craft sg_glass_ruby",
+                "give Raspberry 1", "craft sg_glass_ruby", "show"));
+            Assert.Contains("cannot craft sg_glass_ruby: missing requirements", output);
+            Assert.Contains("crafted sg_glass_ruby", output);
+            Assert.Contains("glass: ruby 20", output);
+        }
+
+        [Fact]
+        public void Job06_SavedLegacyTriangleLoadsAndGivesBackItsGlass()
+        {
+            var s = Shows("load sg_pane_triangle_100 0 1 0 cobalt", "show",
+                          "select sg_pane_ruby", "look 0 1.6 -2 -0.2 0.8 0", "remove", "show");
+            Assert.Contains("piece: sg_pane_triangle_100 at (0, 1, 0) colour cobalt units 2 area 0.5 points 3", s[0]);
+            Assert.Contains("glass: cobalt 2", s[1]);
+            Assert.DoesNotContain("sg_pane_triangle_100", s[1]);
+        }
+
+        [Fact]
         public void Job05_CrystalUnlocksThePanesAndHSwitchesTheFormat()
         {
             var output = Play.Script(string.Join("\n", "select sg_pane_emerald", "give Crystal 1", "select sg_pane_emerald",

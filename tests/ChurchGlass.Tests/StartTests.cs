@@ -38,10 +38,6 @@ namespace ChurchGlass.Tests
         {
             var glass = ObjectDB.instance.m_items.Where(i => i.name.StartsWith("sg_glass_")).ToList();
             Assert.Equal(20, glass.Count);
-            var ruby = MeltOf("sg_glass_ruby");
-            Assert.Equal("forge", ruby.m_craftingStation.name);
-            Assert.Equal(20, ruby.m_amount);
-            Assert.Equal("Crystal:1,Tin:1,Raspberry:5", Cost(ruby.m_resources));
 
             var hammer = ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>().m_itemData.m_shared.m_buildPieces.m_pieces;
             foreach (var c in Palette.All)
@@ -84,22 +80,6 @@ namespace ChurchGlass.Tests
             entry.Value = "Nothing:3,Resin:2,Resin:1";
             try { Assert.Equal("Crystal:1,Tin:1,Resin:3", Cost(MeltOf(amber.ItemPrefab).m_resources)); }
             finally { entry.Value = before; }
-        }
-
-        [Fact]
-        public void LegacyTriangleLoadsFromItsSavedZdo()
-        {
-            var name = Shapes.PrefabName(ShapeKind.Triangle, PaneSize.Large);
-            var zdo = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 20), name.GetStableHashCode());
-            var go = ZNetScene.instance.CreateObject(zdo);
-            try
-            {
-                var pane = go.GetComponent<GlassPane>();
-                Assert.True(pane.Legacy);
-                Assert.Equal(Outline.Key(Shapes.Get(ShapeKind.Triangle, PaneSize.Large).Outline), Outline.Key(pane.Shape));
-                Assert.Equal(2, pane.Units);
-            }
-            finally { ZNetScene.instance.Destroy(go); }
         }
 
         [Fact]
