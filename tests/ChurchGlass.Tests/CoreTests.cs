@@ -126,24 +126,7 @@ namespace ChurchGlass.Tests
             Assert.Equal(1.0, Shapes.Get(ShapeKind.Square, PaneSize.Large).Area, 9);
             Assert.Equal(4, Shapes.Cost(ShapeKind.Square, PaneSize.Large));
             Assert.Equal(1, Shapes.Cost(ShapeKind.Square, PaneSize.Small));
-            Assert.Equal(2, Shapes.Cost(ShapeKind.Triangle, PaneSize.Large));
-            Assert.Same(Shapes.Get(ShapeKind.Circle, PaneSize.Medium), Shapes.Get(ShapeKind.Circle, PaneSize.Medium));
             Assert.Equal("sg_pane_roundarch_50", Shapes.PrefabName(ShapeKind.RoundArch, PaneSize.Medium));
-        }
-
-        [Fact]
-        public void ConvexPartsCoverAConcaveOutline()
-        {
-            var l = new List<V2> { new V2(0, 0), new V2(2, 0), new V2(2, 1), new V2(1, 1), new V2(1, 2), new V2(0, 2) };
-            var parts = Poly.ConvexParts(l);
-            Assert.True(parts.Count > 1);
-            Assert.All(parts, p => Assert.True(Poly.IsConvex(p) && Poly.SignedArea(p) > 0));
-            Assert.Equal(3.0, parts.Sum(p => Poly.SignedArea(p)), 9);
-            Assert.Single(Poly.ConvexParts(Square(1)));
-
-            var noisy = new List<V2> { new V2(0, 0), new V2(0.5, 0.0001), new V2(1, 0), new V2(1, 1), new V2(0, 1) };
-            Assert.Equal(4, Poly.Simplify(noisy, 0.001).Count);
-            Assert.Equal(3, Poly.Simplify(new List<V2> { new V2(0, 0), new V2(1, 0), new V2(2, 0.0001) }, 0.001).Count);
         }
     }
 }

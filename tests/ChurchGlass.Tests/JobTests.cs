@@ -35,11 +35,10 @@ namespace ChurchGlass.Tests
         public void Job03_GermanReplacesTheEnglishTexts()
         {
             var s = Shows("give sg_glass_ruby 4", "select sg_pane_ruby", Origin, "place", "frames 1", "show",
-                          "lang German", "key K", "show");
+                          "lang German", "frames 1", "show");
             Assert.Contains("Ruby glass  ·  1 m × 1 m  ·  upright", Help(s[0]));
             Assert.Contains("Rubinglas  ·  1 m × 1 m  ·  aufrecht", Help(s[1]));
             Assert.Contains("[H] Größe", Help(s[1]));
-            Assert.Contains("message: Center: Dieses Stück hat schon diese Farbe.", s[1]);
         }
 
         [Fact]

@@ -26,6 +26,13 @@ namespace ChurchGlass.Tests
         }
     }
 
+    /// <summary>StartTests and VisualTests share the engine stand-in's static state, so they do not run in parallel.</summary>
+    [CollectionDefinition("Engine")]
+    public class EngineCollection
+    {
+    }
+
+    [Collection("Engine")]
     public class StartTests : IClassFixture<World>
     {
         static GameObject Prefab(string name) => ZNetScene.instance.GetPrefab(name);
@@ -77,7 +84,7 @@ namespace ChurchGlass.Tests
             var amber = Palette.All.First(c => c.Key == "amber");
             var entry = Cfg.Dyes[amber.Id];
             var before = entry.Value;
-            entry.Value = "Nothing:3,Resin:2,Resin:1";
+            entry.Value = "Nothing:3,Resin:3";
             try { Assert.Equal("Crystal:1,Tin:1,Resin:3", Cost(MeltOf(amber.ItemPrefab).m_resources)); }
             finally { entry.Value = before; }
         }

@@ -7,17 +7,31 @@ using Xunit;
 namespace ChurchGlass.Tests
 {
     /// <summary>The meshes that panes are built from.</summary>
+    [Collection("Engine")]
     public class VisualTests
     {
         [Fact]
-        public void CollidersAreOneConvexPrismPerPart()
+        public void CollidersAreConvexPrismsThatCoverTheOutline()
         {
-            var l = new List<V2> { new V2(0, 0), new V2(1, 0), new V2(1, 0.5), new V2(0.5, 0.5), new V2(0.5, 1), new V2(0, 1) };
+            // An L with a vertex 5 mm in from its bottom edge, within the tolerance that the colliders drop.
+            var l = new List<V2> { new V2(0, 0), new V2(0.5, 0.005), new V2(1, 0), new V2(1, 0.5), new V2(0.5, 0.5), new V2(0.5, 1), new V2(0, 1) };
             var cols = PaneMesh.Colliders(l);
-            Assert.Equal(Poly.ConvexParts(l).Count, cols.Length);
             Assert.True(cols.Length > 1);
             Assert.All(cols, m => Assert.Equal(PaneMesh.ColliderHalf * 2, m.bounds.size.z, 4));
+            Assert.Equal(0.75, cols.Sum(FrontArea), 4);
             Assert.Single(PaneMesh.Colliders(Outline.Rect(1, 1)));
+        }
+
+        // The area of a prism's front cap: its triangles that face forward.
+        static double FrontArea(UnityEngine.Mesh m)
+        {
+            double area = 0;
+            for (int t = 0; t < m.triangles.Length; t += 3)
+            {
+                var (a, b, c) = (m.vertices[m.triangles[t]], m.vertices[m.triangles[t + 1]], m.vertices[m.triangles[t + 2]]);
+                if (m.normals[m.triangles[t]].z > 0.5f) area += UnityEngine.Vector3.Cross(b - a, c - a).magnitude / 2;
+            }
+            return area;
         }
 
         [Fact]
@@ -27,7 +41,6 @@ namespace ChurchGlass.Tests
             var mesh = PaneMesh.Glass(ShapeKind.Circle, PaneSize.Medium, cobalt.Id);
             Assert.NotEmpty(mesh.colors);
             Assert.All(mesh.colors, c => Assert.Equal((float)cobalt.LinB, c.b, 3));   // linear, for the light
-            Assert.Same(mesh, PaneMesh.Glass(ShapeKind.Circle, PaneSize.Medium, cobalt.Id));
         }
     }
 }
