@@ -1,5 +1,5 @@
 // Stand-in of the BepInEx plugin loader's API for the ChurchGlass mod: the plugin base class,
-// its attributes and the host's hooks for where plugins keep their config and dll.
+// its attributes and the folder where plugins keep their config.
 using System;
 using System.IO;
 using System.Reflection;
@@ -10,9 +10,9 @@ using UnityEngine;
 namespace BepInEx
 {
     /// <summary>
-    /// Base of a plugin: a MonoBehaviour the loader adds to a game object. Logger, Config and Info
-    /// are made on first use from the class's BepInPlugin attribute, so they work whichever way
-    /// the engine creates the component, and already inside Awake.
+    /// Base of a plugin: a MonoBehaviour the host adds to a game object. Logger, Config and Info
+    /// are made on first use from the class's BepInPlugin attribute, so they work however the
+    /// component was created, and already inside Awake.
     /// </summary>
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
@@ -20,7 +20,7 @@ namespace BepInEx
         private ManualLogSource _logger;
         private ConfigFile _config;
 
-        /// <summary>Metadata and dll path of this plugin.</summary>
+        /// <summary>The plugin's attribute and the path of its dll.</summary>
         public PluginInfo Info
         {
             get
@@ -29,11 +29,7 @@ namespace BepInEx
                 {
                     BepInPlugin meta = GetType().GetCustomAttribute<BepInPlugin>()
                         ?? throw new InvalidOperationException(GetType().FullName + " has no BepInPlugin attribute.");
-                    _info = new PluginInfo
-                    {
-                        Metadata = meta,
-                        Location = GetType().Assembly.Location
-                    };
+                    _info = new PluginInfo(meta, GetType().Assembly.Location);
                 }
                 return _info;
             }
@@ -44,26 +40,30 @@ namespace BepInEx
 
         /// <summary>The plugin's settings, kept in &lt;Paths.ConfigPath&gt;/&lt;GUID&gt;.cfg.</summary>
         public ConfigFile Config => _config
-            ?? (_config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg"), false, Info.Metadata));
+            ?? (_config = new ConfigFile(Path.Combine(Paths.ConfigPath, Info.Metadata.GUID + ".cfg")));
     }
 
-    /// <summary>What the loader knows about a loaded plugin.</summary>
     public class PluginInfo
     {
-        public BepInPlugin Metadata { get; set; }
+        internal BepInPlugin Metadata { get; }
 
         /// <summary>Full path of the plugin's dll.</summary>
-        public string Location { get; set; }
+        public string Location { get; }
+
+        internal PluginInfo(BepInPlugin metadata, string location)
+        {
+            Metadata = metadata;
+            Location = location;
+        }
     }
 
-    /// <summary>Folders the loader decides; the host may change them before it creates a plugin.</summary>
     public static class Paths
     {
         private static string _configPath;
 
         /// <summary>
-        /// Folder of the plugins' .cfg files. Unset, it is BepInEx/config under the working
-        /// directory at the time of asking, as the loader keeps it.
+        /// Folder of the plugins' .cfg files, which a test may set before a plugin is created.
+        /// Unset, it is BepInEx/config under the working directory at the time of asking.
         /// </summary>
         public static string ConfigPath
         {
@@ -72,31 +72,29 @@ namespace BepInEx
         }
     }
 
-    /// <summary>Marks a plugin class with its unique id, display name and version.</summary>
+    /// <summary>
+    /// Marks a plugin class. The id names its config file and the name its log; the version is
+    /// not used here.
+    /// </summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
     public class BepInPlugin : Attribute
     {
-        public string GUID { get; }
-        public string Name { get; }
-        public Version Version { get; }
+        internal string GUID { get; }
+        internal string Name { get; }
 
         public BepInPlugin(string GUID, string Name, string Version)
         {
             this.GUID = GUID;
             this.Name = Name;
-            this.Version = System.Version.TryParse(Version, out Version v) ? v : null;
         }
     }
 
-    /// <summary>Names a plugin that has to be loaded before this one.</summary>
+    /// <summary>Names a plugin this one needs; the host loads only the one plugin, so nothing checks it.</summary>
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        public string DependencyGUID { get; }
-
         public BepInDependency(string DependencyGUID)
         {
-            this.DependencyGUID = DependencyGUID;
         }
     }
 }

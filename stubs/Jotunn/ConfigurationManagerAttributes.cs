@@ -1,9 +1,6 @@
-// Small working replacement of the Jotunn library for the ChurchGlass mod: the tag a config entry
-// carries in its ConfigDescription to tell config tools how to treat it.
-/// <summary>
-/// Put into a ConfigDescription's tags. IsAdminOnly marks an entry only server admins may change
-/// (and which the server hands to its clients).
-/// </summary>
+// Small working replacement of the Jotunn library for the ChurchGlass mod: the tag the mod puts
+// into the descriptions of its server-wide settings.
+/// <summary>The mod sets IsAdminOnly; nothing here reads it (ConfigDescription does not keep its tags).</summary>
 public sealed class ConfigurationManagerAttributes
 {
     public bool? IsAdminOnly;

@@ -7,19 +7,16 @@ namespace Jotunn
 {
     internal static class Lookup
     {
-        /// <summary>The ItemDrop of the item prefab with this name, or null.</summary>
+        /// <summary>The ItemDrop of the prefab with this name, or null.</summary>
         public static ItemDrop Item(string name)
         {
-            if (string.IsNullOrWhiteSpace(name)) return null;
-            GameObject go = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name.Trim()) : null;
-            if (go == null) go = PrefabManager.Instance.GetPrefab(name.Trim());
+            GameObject go = PrefabManager.Instance.GetPrefab(name.Trim());
             return go != null ? go.GetComponent<ItemDrop>() : null;
         }
 
         /// <summary>The CraftingStation of the prefab with this name, or null.</summary>
         public static CraftingStation Station(string name)
         {
-            if (string.IsNullOrWhiteSpace(name)) return null;
             GameObject go = PrefabManager.Instance.GetPrefab(name.Trim());
             return go != null ? go.GetComponent<CraftingStation>() : null;
         }

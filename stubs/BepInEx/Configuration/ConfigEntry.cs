@@ -1,78 +1,63 @@
 // Stand-in of the BepInEx plugin loader's config API for the ChurchGlass mod: one setting of a
 // config file, its value and the event raised when the value changes.
 using System;
+using System.Globalization;
 
 namespace BepInEx.Configuration
 {
-    /// <summary>A setting of a ConfigFile, without its value type.</summary>
+    /// <summary>A setting of a ConfigFile, for callers that do not know its value type.</summary>
     public abstract class ConfigEntryBase
     {
-        public ConfigFile ConfigFile { get; }
-        public ConfigDefinition Definition { get; }
-        public ConfigDescription Description { get; }
+        internal string Section { get; }
+        internal string Key { get; }
         public Type SettingType { get; }
-        public object DefaultValue { get; }
 
         /// <summary>The value as an object; setting it behaves like setting Value.</summary>
         public abstract object BoxedValue { get; set; }
 
-        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType,
-                                  object defaultValue, ConfigDescription description)
+        internal ConfigEntryBase(string section, string key, Type settingType)
         {
-            ConfigFile = configFile;
-            Definition = definition;
+            Section = section;
+            Key = key;
             SettingType = settingType;
-            DefaultValue = defaultValue;
-            Description = description ?? new ConfigDescription("");
         }
 
-        /// <summary>The value brought into the acceptable range, if the description has one.</summary>
-        protected object ClampValue(object value) =>
-            Description.AcceptableValues != null ? Description.AcceptableValues.Clamp(value) : value;
-
-        /// <summary>The file's lines for this entry: description, type, default, range, key = value.</summary>
-        internal string[] FileLines()
-        {
-            var lines = new System.Collections.Generic.List<string>();
-            if (Description.Description.Length > 0)
-                foreach (string line in Description.Description.Replace("\r", "").Split('\n')) lines.Add("## " + line);
-            lines.Add("# Setting type: " + SettingType.Name);
-            lines.Add("# Default value: " + ValueText.ToText(DefaultValue, SettingType));
-            if (Description.AcceptableValues != null) lines.Add(Description.AcceptableValues.ToDescriptionString());
-            lines.Add(Definition.Key + " = " + ValueText.ToText(BoxedValue, SettingType));
-            return lines.ToArray();
-        }
+        /// <summary>The value as the file holds it (invariant culture; enums by name).</summary>
+        internal string FileText => Convert.ToString(BoxedValue, CultureInfo.InvariantCulture);
     }
 
     /// <summary>A setting of type T.</summary>
     public sealed class ConfigEntry<T> : ConfigEntryBase
     {
+        private readonly ConfigFile _file;
+        private readonly AcceptableValueBase _accepted;
         private T _value;
 
-        /// <summary>Raised after Value changed to a different value (not while the file is read).</summary>
+        /// <summary>Raised after Value changed to a different value (not when the file is read).</summary>
         public event EventHandler SettingChanged;
 
-        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
-            : base(configFile, definition, typeof(T), defaultValue, description)
+        internal ConfigEntry(ConfigFile file, string section, string key, T defaultValue, AcceptableValueBase accepted)
+            : base(section, key, typeof(T))
         {
-            _value = (T)ClampValue(defaultValue);
+            _file = file;
+            _accepted = accepted;
+            _value = Clamp(defaultValue);
         }
 
         /// <summary>
-        /// The current value. Setting it clamps it into the acceptable values; a change saves the
-        /// file (when SaveOnConfigSet) and raises this entry's and the file's SettingChanged.
+        /// The current value. A new value is clamped into the accepted ones; if it differs from
+        /// the old one, the file is written and SettingChanged raised.
         /// </summary>
         public T Value
         {
             get => _value;
             set
             {
-                T v = (T)ClampValue(value);
+                T v = Clamp(value);
                 if (Equals(v, _value)) return;
                 _value = v;
-                ConfigFile.OnEntryChanged(this);
+                _file.Save();
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                ConfigFile.RaiseSettingChanged(this);
             }
         }
 
@@ -82,21 +67,17 @@ namespace BepInEx.Configuration
             set => Value = (T)value;
         }
 
-        /// <summary>Takes the value read from the file, with no event and no save.</summary>
+        /// <summary>
+        /// Takes the value from the file's text, with no event and no save. Throws
+        /// FormatException, OverflowException or ArgumentException when the text is no value of T.
+        /// </summary>
         internal void Load(string text)
         {
-            _value = (T)ClampValue(ValueText.FromText(text, typeof(T)));
+            object v = typeof(T).IsEnum ? Enum.Parse(typeof(T), text, true)
+                : Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
+            _value = Clamp((T)v);
         }
-    }
 
-    /// <summary>Names the entry whose value changed.</summary>
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting)
-        {
-            ChangedSetting = changedSetting;
-        }
+        private T Clamp(T value) => _accepted != null ? (T)_accepted.Clamp(value) : value;
     }
 }

@@ -1,36 +1,21 @@
-// Stand-in of the BepInEx plugin loader's logging for the ChurchGlass mod: a named log source
-// that writes its lines to standard output.
+// Stand-in of the BepInEx plugin loader's logging for the ChurchGlass mod: a named log that
+// writes its lines to standard output.
 using System;
 
 namespace BepInEx.Logging
 {
-    /// <summary>
-    /// A named log. Each message becomes one line "[Level  :Source] message" on standard output;
-    /// nothing is passed on to the engine's log.
-    /// </summary>
+    /// <summary>Writes each message as one line "&lt;name&gt; warning: message" (or error).</summary>
     public class ManualLogSource
     {
-        private static readonly object Gate = new object();
-
-        public string SourceName { get; }
+        private readonly string _name;
 
         public ManualLogSource(string sourceName)
         {
-            SourceName = sourceName;
+            _name = sourceName;
         }
 
-        public void LogWarning(object data) => Write("Warning", data);
+        public void LogWarning(object data) => Console.WriteLine(_name + " warning: " + data);
 
-        public void LogError(object data) => Write("Error", data);
-
-        private void Write(string level, object data)
-        {
-            // One lock for all sources keeps lines from different threads whole.
-            lock (Gate)
-            {
-                Console.Out.WriteLine("[" + level.PadRight(7) + ":" + SourceName + "] " + data);
-                Console.Out.Flush();
-            }
-        }
+        public void LogError(object data) => Console.WriteLine(_name + " error: " + data);
     }
 }

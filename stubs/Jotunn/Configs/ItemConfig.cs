@@ -10,6 +10,7 @@ namespace Jotunn.Configs
     {
         /// <summary>The item's name token, e.g. "$sg_glass_ruby".</summary>
         public string Name;
+        /// <summary>Not used: nothing here shows an item's description.</summary>
         public string Description;
         public float? Weight;
         public int? StackSize;
@@ -21,14 +22,9 @@ namespace Jotunn.Configs
         /// <summary>How many items one craft yields.</summary>
         public int Amount = 1;
 
-        private readonly List<RequirementConfig> _requirements = new List<RequirementConfig>();
-
         /// <summary>The recipe's ingredients; an item with none gets no recipe.</summary>
-        public RequirementConfig[] Requirements => _requirements.ToArray();
+        internal List<RequirementConfig> Requirements { get; } = new List<RequirementConfig>();
 
-        public void AddRequirement(RequirementConfig requirement)
-        {
-            if (requirement != null) _requirements.Add(requirement);
-        }
+        public void AddRequirement(RequirementConfig requirement) => Requirements.Add(requirement);
     }
 }

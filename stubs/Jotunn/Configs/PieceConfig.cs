@@ -14,19 +14,14 @@ namespace Jotunn.Configs
 
         /// <summary>The piece table the piece is added to, named after its tool, e.g. "Hammer".</summary>
         public string PieceTable;
-        /// <summary>A vanilla category name or a new one, which gets its own tab.</summary>
+        /// <summary>A build category of the mod's own, which gets its own tab.</summary>
         public string Category;
         /// <summary>Prefab name of the station that has to be near.</summary>
         public string CraftingStation;
 
-        private readonly List<RequirementConfig> _requirements = new List<RequirementConfig>();
-
         /// <summary>The build cost; a piece with none keeps the cost of its base.</summary>
-        public RequirementConfig[] Requirements => _requirements.ToArray();
+        internal List<RequirementConfig> Requirements { get; } = new List<RequirementConfig>();
 
-        public void AddRequirement(RequirementConfig requirement)
-        {
-            if (requirement != null) _requirements.Add(requirement);
-        }
+        public void AddRequirement(RequirementConfig requirement) => Requirements.Add(requirement);
     }
 }

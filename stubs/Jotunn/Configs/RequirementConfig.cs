@@ -4,37 +4,35 @@ namespace Jotunn.Configs
 {
     public class RequirementConfig
     {
-        /// <summary>Prefab name of the item, e.g. "Crystal".</summary>
-        public string Item;
-        public int Amount;
-        /// <summary>Extra amount per quality level when the item is upgraded.</summary>
-        public int AmountPerLevel;
-        /// <summary>Whether the item comes back when the piece is taken down.</summary>
-        public bool Recover;
+        private readonly string _item;
+        private readonly int _amount;
+        private readonly bool _recover;
 
+        /// <summary>
+        /// item is a prefab name, e.g. "Crystal"; recover: whether the item comes back when the
+        /// piece is taken down. amountPerLevel is not kept: nothing here upgrades items.
+        /// </summary>
         public RequirementConfig(string item, int amount, int amountPerLevel, bool recover)
         {
-            Item = item;
-            Amount = amount;
-            AmountPerLevel = amountPerLevel;
-            Recover = recover;
+            _item = item;
+            _amount = amount;
+            _recover = recover;
         }
 
         /// <summary>The game's requirement, or null (with a warning) when no item has this name.</summary>
-        public Piece.Requirement GetRequirement()
+        internal Piece.Requirement GetRequirement()
         {
-            ItemDrop drop = Lookup.Item(Item);
+            ItemDrop drop = Lookup.Item(_item);
             if (drop == null)
             {
-                Main.Log.LogWarning("Requirement: no item named '" + Item + "'.");
+                Main.Log.LogWarning("Requirement: no item named '" + _item + "'.");
                 return null;
             }
             return new Piece.Requirement
             {
                 m_resItem = drop,
-                m_amount = Amount,
-                m_amountPerLevel = AmountPerLevel,
-                m_recover = Recover
+                m_amount = _amount,
+                m_recover = _recover
             };
         }
     }

@@ -1,5 +1,5 @@
 // Small working replacement of the Jotunn library for the ChurchGlass mod: a new item cloned
-// from a vanilla one, with its recipe.
+// from a game item, with its recipe.
 using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Managers;
@@ -16,43 +16,33 @@ namespace Jotunn.Entities
         public CustomRecipe Recipe { get; }
 
         /// <summary>
-        /// Clones the prefab named basePrefabName as an inactive prefab called name and applies
-        /// the config to it. Ingredients and station are looked up by name now; unknown ones are
-        /// left out with a warning.
+        /// Clones the item prefab named basePrefabName as an inactive prefab called name and
+        /// applies the config to it. Ingredients and station are looked up by name now; unknown
+        /// ones are left out with a warning.
         /// </summary>
         public CustomItem(string name, string basePrefabName, ItemConfig itemConfig)
         {
             GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(name, basePrefabName);
             if (prefab == null) return;
-            ItemDrop drop = prefab.GetComponent<ItemDrop>();
-            if (drop == null)
-            {
-                Main.Log.LogError("CustomItem " + name + ": " + basePrefabName + " is no item.");
-                Object.DestroyImmediate(prefab);
-                return;
-            }
             ItemPrefab = prefab;
-            ItemDrop = drop;
+            ItemDrop = prefab.GetComponent<ItemDrop>();
             // A dropped item is re-created from this prefab.
-            drop.m_itemData.m_dropPrefab = prefab;
-            if (itemConfig == null) return;
+            ItemDrop.m_itemData.m_dropPrefab = prefab;
 
-            ItemDrop.ItemData.SharedData shared = drop.m_itemData.m_shared;
+            ItemDrop.ItemData.SharedData shared = ItemDrop.m_itemData.m_shared;
             if (!string.IsNullOrEmpty(itemConfig.Name)) shared.m_name = itemConfig.Name;
-            if (!string.IsNullOrEmpty(itemConfig.Description)) shared.m_description = itemConfig.Description;
             if (itemConfig.Weight.HasValue) shared.m_weight = itemConfig.Weight.Value;
             if (itemConfig.StackSize.HasValue) shared.m_maxStackSize = itemConfig.StackSize.Value;
             if (itemConfig.Icon != null) shared.m_icons = new[] { itemConfig.Icon };
 
-            RequirementConfig[] reqs = itemConfig.Requirements;
-            if (reqs.Length == 0) return;
+            if (itemConfig.Requirements.Count == 0) return;
             Recipe recipe = ScriptableObject.CreateInstance<Recipe>();
             recipe.name = "Recipe_" + name;
-            recipe.m_item = drop;
+            recipe.m_item = ItemDrop;
             recipe.m_amount = itemConfig.Amount;
             recipe.m_enabled = true;
             recipe.m_craftingStation = Station(itemConfig.CraftingStation, name);
-            recipe.m_resources = reqs.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
+            recipe.m_resources = itemConfig.Requirements.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
             Recipe = new CustomRecipe(recipe);
         }
 

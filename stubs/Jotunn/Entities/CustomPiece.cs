@@ -1,5 +1,5 @@
 // Small working replacement of the Jotunn library for the ChurchGlass mod: a new building piece
-// cloned from a vanilla one.
+// cloned from a game piece.
 using System.Linq;
 using Jotunn.Configs;
 using Jotunn.Managers;
@@ -11,29 +11,20 @@ namespace Jotunn.Entities
     {
         /// <summary>The clone; null when the base prefab does not exist.</summary>
         public GameObject PiecePrefab { get; }
-        public Piece Piece { get; }
         /// <summary>Name of the piece table AddPiece puts it on, e.g. "Hammer".</summary>
-        public string PieceTable { get; }
+        internal string PieceTable { get; }
 
         /// <summary>
-        /// Clones the prefab named baseName as an inactive prefab called name and applies the
-        /// config to it. Ingredients and station are looked up by name now; unknown ones are left
-        /// out with a warning.
+        /// Clones the piece prefab named baseName as an inactive prefab called name and applies
+        /// the config to it. Ingredients and station are looked up by name now; unknown ones are
+        /// left out with a warning.
         /// </summary>
         public CustomPiece(string name, string baseName, PieceConfig pieceConfig)
         {
             GameObject prefab = PrefabManager.Instance.CreateClonedPrefab(name, baseName);
             if (prefab == null) return;
-            Piece piece = prefab.GetComponent<Piece>();
-            if (piece == null)
-            {
-                Main.Log.LogError("CustomPiece " + name + ": " + baseName + " is no piece.");
-                Object.DestroyImmediate(prefab);
-                return;
-            }
             PiecePrefab = prefab;
-            Piece = piece;
-            if (pieceConfig == null) return;
+            Piece piece = prefab.GetComponent<Piece>();
 
             PieceTable = pieceConfig.PieceTable;
             if (!string.IsNullOrEmpty(pieceConfig.Name)) piece.m_name = pieceConfig.Name;
@@ -43,9 +34,8 @@ namespace Jotunn.Entities
                 piece.m_category = PieceManager.Instance.AddPieceCategory(pieceConfig.Category.Trim());
             if (!string.IsNullOrWhiteSpace(pieceConfig.CraftingStation))
                 piece.m_craftingStation = CustomItem.Station(pieceConfig.CraftingStation, name);
-            RequirementConfig[] reqs = pieceConfig.Requirements;
-            if (reqs.Length > 0)
-                piece.m_resources = reqs.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
+            if (pieceConfig.Requirements.Count > 0)
+                piece.m_resources = pieceConfig.Requirements.Select(r => r.GetRequirement()).Where(r => r != null).ToArray();
         }
     }
 }

@@ -8,16 +8,10 @@ namespace Jotunn.Entities
     {
         public GameObject Prefab { get; }
 
-        /// <summary>
-        /// Whether references to vanilla objects still have to be resolved; clones made here
-        /// already hold the real objects, so nothing is done with it.
-        /// </summary>
-        public bool FixReference { get; }
-
+        /// <summary>fixReference is not used: the mod's clones already hold the game's own objects.</summary>
         public CustomPrefab(GameObject prefab, bool fixReference)
         {
             Prefab = prefab;
-            FixReference = fixReference;
         }
     }
 }

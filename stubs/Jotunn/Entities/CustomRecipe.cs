@@ -6,7 +6,7 @@ namespace Jotunn.Entities
     {
         public Recipe Recipe { get; }
 
-        public CustomRecipe(Recipe recipe)
+        internal CustomRecipe(Recipe recipe)
         {
             Recipe = recipe;
         }

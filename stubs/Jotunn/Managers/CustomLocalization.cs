@@ -7,22 +7,18 @@ namespace Jotunn.Managers
     public class CustomLocalization
     {
         /// <summary>Language name ("English", "German") to token (without "$") to text.</summary>
-        public Dictionary<string, Dictionary<string, string>> Translations { get; } =
+        internal Dictionary<string, Dictionary<string, string>> Translations { get; } =
             new Dictionary<string, Dictionary<string, string>>();
 
-        /// <summary>
-        /// Adds or replaces texts of one language (tokens with or without "$") and hands them to
-        /// the game's Localization.
-        /// </summary>
+        /// <summary>Adds or replaces texts of one language and hands them to the game's Localization.</summary>
         public void AddTranslation(ref string language, Dictionary<string, string> tokenValue)
         {
-            if (string.IsNullOrWhiteSpace(language) || tokenValue == null) return;
             if (!Translations.TryGetValue(language, out Dictionary<string, string> words))
             {
                 words = new Dictionary<string, string>();
                 Translations[language] = words;
             }
-            foreach (KeyValuePair<string, string> kv in tokenValue) words[kv.Key.TrimStart('$')] = kv.Value;
+            foreach (KeyValuePair<string, string> kv in tokenValue) words[kv.Key] = kv.Value;
             LocalizationManager.Instance.Apply();
         }
     }

@@ -1,5 +1,5 @@
-// Small working replacement of the Jotunn library for the ChurchGlass mod: the screen-space
-// canvas mods put their GUI on, and making text elements. Nothing is drawn.
+// Small working replacement of the Jotunn library for the ChurchGlass mod: the object the mod
+// hangs its GUI under, and making text elements. Nothing is drawn.
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -10,50 +10,35 @@ namespace Jotunn.Managers
         public static GUIManager Instance { get; } = new GUIManager();
 
         private static GameObject _front;
-        private Font _averiaSerifBold;
+        private Font _font;
 
-        /// <summary>
-        /// Set by the host to play a dedicated server, which has no GUI. It is not taken from the
-        /// engine's batch mode: the host runs without graphics but plays a client whose GUI
-        /// (help line, icons) is built and read.
-        /// </summary>
-        public static bool Headless { get; set; }
+        /// <summary>False: the host always plays a client, whose GUI is built and read.</summary>
+        public static bool IsHeadless() => false;
 
-        public static bool IsHeadless() => Headless;
-
-        /// <summary>
-        /// The front screen-space canvas (full screen, drawn over the game's own GUI); null on a
-        /// headless instance. Made when first asked for and kept across scenes.
-        /// </summary>
+        /// <summary>A GameObject with a RectTransform, made when first asked for and kept across scenes.</summary>
         public static GameObject CustomGUIFront
         {
             get
             {
-                if (Headless) return null;
                 if (_front == null)
                 {
-                    _front = new GameObject("CustomGUIFront", typeof(RectTransform), typeof(Canvas));
-                    Canvas canvas = _front.GetComponent<Canvas>();
-                    canvas.renderMode = RenderMode.ScreenSpaceOverlay;
-                    canvas.sortingOrder = 2;
-                    RectTransform rt = (RectTransform)_front.transform;
-                    rt.anchorMin = rt.anchorMax = rt.pivot = Vector2.zero;
-                    rt.sizeDelta = new Vector2(Screen.width, Screen.height);
+                    _front = new GameObject("CustomGUIFront", typeof(RectTransform));
                     Object.DontDestroyOnLoad(_front);
                 }
                 return _front;
             }
         }
 
-        /// <summary>The game's bold serif font.</summary>
-        public Font AveriaSerifBold => _averiaSerifBold ?? (_averiaSerifBold = new Font("AveriaSerifLibre-Bold"));
+        /// <summary>A font for the mod to pass to CreateText.</summary>
+        public Font AveriaSerifBold => _font ?? (_font = new Font("Bold serif"));
 
-        /// <summary>The orange of the game's headings.</summary>
-        public Color ValheimOrange { get; } = new Color(1f, 0.631f, 0.235f, 1f);
+        /// <summary>An orange for headings.</summary>
+        public Color ValheimOrange { get; } = new Color(1f, 0.6f, 0.2f, 1f);
 
         /// <summary>
-        /// A GameObject named "Text" under parent with a RectTransform (anchors, anchored position,
-        /// width × height) and a Text; with an Outline and a ContentSizeFitter when asked for.
+        /// A GameObject named "Text" under parent, with a RectTransform (anchors, anchored position,
+        /// width × height) and a Text holding text and color. Font, size, outline and fitting only
+        /// change how text is drawn, so they are not kept.
         /// </summary>
         public GameObject CreateText(string text, Transform parent, Vector2 anchorMin, Vector2 anchorMax,
             Vector2 position, Font font, int fontSize, Color color, bool outline, Color outlineColor,
@@ -69,17 +54,7 @@ namespace Jotunn.Managers
 
             Text t = go.GetComponent<Text>();
             t.text = text;
-            t.font = font;
-            t.fontSize = fontSize;
             t.color = color;
-
-            if (outline) go.AddComponent<Outline>().effectColor = outlineColor;
-            if (addContentSizeFitter)
-            {
-                ContentSizeFitter fitter = go.AddComponent<ContentSizeFitter>();
-                fitter.horizontalFit = ContentSizeFitter.FitMode.PreferredSize;
-                fitter.verticalFit = ContentSizeFitter.FitMode.PreferredSize;
-            }
             return go;
         }
     }

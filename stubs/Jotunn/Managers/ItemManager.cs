@@ -14,18 +14,11 @@ namespace Jotunn.Managers
         /// <summary>
         /// Adds the item prefab to ObjectDB (and ZNetScene, so dropped items can be re-created)
         /// and its recipe to ObjectDB.m_recipes; done again for each new ObjectDB by
-        /// PrefabManager.RaiseVanillaPrefabsAvailable. False for an item without a prefab or one
-        /// whose name is taken.
+        /// PrefabManager.RaiseVanillaPrefabsAvailable.
         /// </summary>
         public bool AddItem(CustomItem customItem)
         {
-            if (customItem?.ItemPrefab == null)
-            {
-                Main.Log.LogWarning("AddItem: the item has no prefab.");
-                return false;
-            }
-            if (_items.Contains(customItem)) return true;
-            if (!PrefabManager.Instance.Add(customItem.ItemPrefab)) return false;
+            PrefabManager.Instance.Add(customItem.ItemPrefab);
             _items.Add(customItem);
             AddToObjectDB(customItem);
             return true;
@@ -39,7 +32,7 @@ namespace Jotunn.Managers
         private static void AddToObjectDB(CustomItem item)
         {
             ObjectDB db = ObjectDB.instance;
-            if (db == null || item.ItemPrefab == null) return;
+            if (db == null) return;
             if (!db.m_items.Contains(item.ItemPrefab)) db.m_items.Add(item.ItemPrefab);
             Recipe recipe = item.Recipe?.Recipe;
             if (recipe != null && !db.m_recipes.Contains(recipe)) db.m_recipes.Add(recipe);

@@ -18,52 +18,28 @@ namespace Jotunn.Managers
         /// <summary>
         /// Adds the piece prefab to ZNetScene and to the piece table its config names (e.g.
         /// "Hammer"); done again for new game objects by PrefabManager.RaiseVanillaPrefabsAvailable.
-        /// False for a piece without a prefab or one whose name is taken.
         /// </summary>
         public bool AddPiece(CustomPiece customPiece)
         {
-            if (customPiece?.PiecePrefab == null)
-            {
-                Main.Log.LogWarning("AddPiece: the piece has no prefab.");
-                return false;
-            }
-            if (_pieces.Contains(customPiece)) return true;
-            if (!PrefabManager.Instance.Add(customPiece.PiecePrefab)) return false;
+            PrefabManager.Instance.Add(customPiece.PiecePrefab);
             _pieces.Add(customPiece);
-            AddToTable(customPiece, true);
+            AddToTable(customPiece);
             return true;
         }
 
         /// <summary>
-        /// The category with this name: a vanilla one by its enum name, else a new value after
-        /// the game's own ones, the same for each call with the same name.
+        /// The build category with this name: a new value after the game's own ones, the same for
+        /// each call with the same name.
         /// </summary>
-        public Piece.PieceCategory AddPieceCategory(string name)
+        internal Piece.PieceCategory AddPieceCategory(string name)
         {
-            if (Enum.GetNames(typeof(Piece.PieceCategory)).Contains(name))
-                return (Piece.PieceCategory)Enum.Parse(typeof(Piece.PieceCategory), name);
-            if (_categories.TryGetValue(name, out Piece.PieceCategory known)) return known;
-            int last = Enum.GetNames(typeof(Piece.PieceCategory)).Where(n => n != "All")
-                .Select(n => Convert.ToInt32(Enum.Parse(typeof(Piece.PieceCategory), n)))
-                .DefaultIfEmpty(-1).Max();
-            var category = (Piece.PieceCategory)(last + 1 + _categories.Count);
-            _categories[name] = category;
-            return category;
-        }
-
-        /// <summary>
-        /// The piece table named so: the build pieces of the ObjectDB item with that name (the
-        /// "Hammer" table is the hammer's), or a table whose own object has the name; null if none.
-        /// </summary>
-        public PieceTable GetPieceTable(string name)
-        {
-            if (string.IsNullOrWhiteSpace(name) || ObjectDB.instance == null) return null;
-            foreach (GameObject item in ObjectDB.instance.m_items)
+            if (!_categories.TryGetValue(name, out Piece.PieceCategory category))
             {
-                PieceTable table = item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
-                if (table != null && (item.name == name || table.name == name)) return table;
+                int last = Enum.GetValues(typeof(Piece.PieceCategory)).Cast<int>().Max();
+                category = (Piece.PieceCategory)(last + 1 + _categories.Count);
+                _categories[name] = category;
             }
-            return null;
+            return category;
         }
 
         internal void RegisterAll()
@@ -71,20 +47,28 @@ namespace Jotunn.Managers
             foreach (CustomPiece piece in _pieces)
             {
                 PrefabManager.AddToScene(piece.PiecePrefab);
-                AddToTable(piece, false);
+                AddToTable(piece);
             }
         }
 
-        private void AddToTable(CustomPiece piece, bool warn)
+        private static void AddToTable(CustomPiece piece)
         {
             if (string.IsNullOrWhiteSpace(piece.PieceTable) || ObjectDB.instance == null) return;
             PieceTable table = GetPieceTable(piece.PieceTable.Trim());
             if (table == null)
             {
-                if (warn) Main.Log.LogWarning(piece.PiecePrefab.name + ": no piece table named '" + piece.PieceTable + "'.");
+                Main.Log.LogWarning(piece.PiecePrefab.name + ": no piece table named '" + piece.PieceTable + "'.");
                 return;
             }
             if (!table.m_pieces.Contains(piece.PiecePrefab)) table.m_pieces.Add(piece.PiecePrefab);
+        }
+
+        // The build pieces of the ObjectDB item with this name (the "Hammer" table is the
+        // hammer's); null if there is none.
+        private static PieceTable GetPieceTable(string name)
+        {
+            GameObject item = ObjectDB.instance.GetItemPrefab(name);
+            return item != null ? item.GetComponent<ItemDrop>()?.m_itemData?.m_shared?.m_buildPieces : null;
         }
     }
 }

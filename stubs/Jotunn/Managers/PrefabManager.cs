@@ -12,9 +12,8 @@ namespace Jotunn.Managers
         public static PrefabManager Instance { get; } = new PrefabManager();
 
         /// <summary>
-        /// Raised each time the game's prefabs (ZNetScene, ObjectDB) have been set up. Handlers
-        /// may unsubscribe themselves while it runs; one that throws is logged and the others
-        /// still run.
+        /// Raised by RaiseVanillaPrefabsAvailable. Handlers may unsubscribe themselves while it
+        /// runs.
         /// </summary>
         public static event Action OnVanillaPrefabsAvailable;
 
@@ -23,23 +22,14 @@ namespace Jotunn.Managers
         private GameObject _container;
 
         /// <summary>
-        /// For the host (what the game's start does for the real library): call once the game's
-        /// ZNetScene and ObjectDB hold their prefabs, and again whenever the game makes new ones.
-        /// Raises OnVanillaPrefabsAvailable, then puts every registered custom prefab, item,
-        /// recipe, piece and text into the current ZNetScene, ObjectDB, piece tables and
-        /// Localization (again, for ones the game has made anew).
+        /// The host calls it once the game's ZNetScene and ObjectDB hold their prefabs, and again
+        /// whenever the game makes them anew. Raises OnVanillaPrefabsAvailable, then puts every
+        /// added prefab, item, recipe, piece and text into the current ZNetScene, ObjectDB, piece
+        /// tables and Localization.
         /// </summary>
         public static void RaiseVanillaPrefabsAvailable()
         {
-            Action handlers = OnVanillaPrefabsAvailable;
-            if (handlers != null)
-            {
-                foreach (Action handler in handlers.GetInvocationList())
-                {
-                    try { handler(); }
-                    catch (Exception e) { Main.Log.LogError("OnVanillaPrefabsAvailable handler failed: " + e); }
-                }
-            }
+            OnVanillaPrefabsAvailable?.Invoke();
             Instance.RegisterAll();
             ItemManager.Instance.RegisterAll();
             PieceManager.Instance.RegisterAll();
@@ -59,17 +49,7 @@ namespace Jotunn.Managers
                 Main.Log.LogWarning("Cannot clone '" + baseName + "' as '" + name + "': no such prefab.");
                 return null;
             }
-            return CreateClonedPrefab(name, basePrefab);
-        }
-
-        public GameObject CreateClonedPrefab(string name, GameObject prefab)
-        {
-            if (string.IsNullOrWhiteSpace(name) || prefab == null)
-            {
-                Main.Log.LogWarning("CreateClonedPrefab needs a name and a prefab.");
-                return null;
-            }
-            GameObject clone = UnityEngine.Object.Instantiate(prefab, Container.transform, false);
+            GameObject clone = UnityEngine.Object.Instantiate(basePrefab, Container.transform, false);
             clone.name = name;
             return clone;
         }
@@ -80,7 +60,6 @@ namespace Jotunn.Managers
         /// </summary>
         public GameObject GetPrefab(string name)
         {
-            if (string.IsNullOrEmpty(name)) return null;
             if (_prefabs.TryGetValue(name, out GameObject own) && own != null) return own;
             GameObject go = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(name) : null;
             if (go == null && ObjectDB.instance != null) go = ObjectDB.instance.GetItemPrefab(name);
@@ -90,24 +69,14 @@ namespace Jotunn.Managers
         /// <summary>Makes the prefab known by its name to GetPrefab and to the game's ZNetScene.</summary>
         public bool AddPrefab(CustomPrefab customPrefab)
         {
-            if (customPrefab?.Prefab == null)
-            {
-                Main.Log.LogWarning("AddPrefab: no prefab.");
-                return false;
-            }
-            return Add(customPrefab.Prefab);
+            Add(customPrefab.Prefab);
+            return true;
         }
 
-        internal bool Add(GameObject prefab)
+        internal void Add(GameObject prefab)
         {
-            if (_prefabs.TryGetValue(prefab.name, out GameObject known) && known != null && known != prefab)
-            {
-                Main.Log.LogWarning("A prefab named '" + prefab.name + "' is already added; " + prefab.name + " is left out.");
-                return false;
-            }
             _prefabs[prefab.name] = prefab;
             AddToScene(prefab);
-            return true;
         }
 
         /// <summary>Puts every added prefab into the current ZNetScene.</summary>

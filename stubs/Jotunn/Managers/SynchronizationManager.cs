@@ -1,19 +1,16 @@
-// Small working replacement of the Jotunn library for the ChurchGlass mod: the event raised when
-// a server has handed its admin-only settings to this client.
+// Small working replacement of the Jotunn library for the ChurchGlass mod: the event for
+// settings a server hands to this client.
 using System;
 
 namespace Jotunn.Managers
 {
     public class ConfigurationSynchronizationEventArgs : EventArgs
     {
-        /// <summary>True for the settings received on joining, false for later changes.</summary>
-        public bool InitialSynchronization { get; set; }
     }
 
     public class SynchronizationManager
     {
-        public static SynchronizationManager Instance { get; } = new SynchronizationManager();
-
+        /// <summary>The mod subscribes to it; the host plays no server, so nothing raises it.</summary>
         public static event EventHandler<ConfigurationSynchronizationEventArgs> OnConfigurationSynchronized;
     }
 }

@@ -9,10 +9,6 @@ namespace Jotunn.Utils
         /// Decodes PNG (or other image) bytes into the texture, which takes the picture's size;
         /// false when the bytes are no readable image.
         /// </summary>
-        public static bool LoadImage(Texture2D tex, byte[] data)
-        {
-            if (tex == null || data == null || data.Length == 0) return false;
-            return tex.LoadImage(data);
-        }
+        public static bool LoadImage(Texture2D tex, byte[] data) => tex.LoadImage(data);
     }
 }
