@@ -37,56 +37,51 @@ public static class GameContent
         ObjectDB db = managers.AddComponent<ObjectDB>();
         ZNetScene scene = managers.AddComponent<ZNetScene>();
 
-        // Items: prefab name, name token, stack size, weight, model material.
-        var items = new (string name, string token, int stack, float weight, string mat)[]
+        // Items: prefab name and model material.
+        var items = new (string name, string mat)[]
         {
-            ("BronzeNails", "$item_bronzenails", 100, 0.01f, "bronzenails"),
-            ("IronNails", "$item_ironnails", 100, 0.01f, "ironnails"),
-            ("Crystal", "$item_crystal", 50, 1f, "crystal_window"),
-            ("Tin", "$item_tin", 50, 1f, "metalwall"),
-            ("Stone", "$item_stone", 50, 1f, "stone_mat"),
-            ("Wood", "$item_wood", 50, 1f, "wood"),
-            ("Coal", "$item_coal", 50, 1f, "stone_mat"),
-            ("BoneFragments", "$item_bonefragments", 50, 0.5f, "stone_mat"),
-            ("Raspberry", "$item_raspberries", 50, 0.1f, "berries"),
-            ("Bloodbag", "$item_bloodbag", 50, 0.1f, "berries"),
-            ("Dandelion", "$item_dandelion", 50, 0.1f, "plants"),
-            ("Resin", "$item_resin", 50, 0.3f, "plants"),
-            ("Honey", "$item_honey", 50, 0.2f, "plants"),
-            ("Guck", "$item_guck", 50, 0.5f, "plants"),
-            ("Blueberries", "$item_blueberries", 50, 0.1f, "berries"),
-            ("Thistle", "$item_thistle", 50, 0.1f, "plants"),
+            ("BronzeNails", "metalwall"),
+            ("IronNails", "ironnails"),
+            ("Crystal", "crystal_window"),
+            ("Tin", "metalwall"),
+            ("Stone", "stone_mat"),
+            ("Wood", "wood"),
+            ("Coal", "stone_mat"),
+            ("BoneFragments", "stone_mat"),
+            ("Raspberry", "plants"),
+            ("Bloodbag", "plants"),
+            ("Dandelion", "plants"),
+            ("Resin", "plants"),
+            ("Honey", "plants"),
+            ("Guck", "plants"),
+            ("Blueberries", "plants"),
+            ("Thistle", "plants"),
         };
         foreach (var i in items)
         {
-            GameObject item = Item(i.name, i.token, i.stack, i.weight, i.mat);
+            GameObject item = Item(i.name, i.mat);
             db.m_items.Add(item);
             scene.m_prefabs.Add(item);
         }
 
         // Stations first: the pieces name them.
-        CraftingStation workbench = Station("piece_workbench", "$piece_workbench", new Vector3(2f, 1f, 1f), null, ("Wood", 10));
-        CraftingStation stonecutter = Station("piece_stonecutter", "$piece_stonecutter", new Vector3(1.5f, 1f, 1f), workbench,
-            ("Wood", 10), ("Stone", 4));
-        CraftingStation forge = Station("forge", "$piece_forge", new Vector3(2f, 1.5f, 1.5f), workbench, ("Stone", 4), ("Coal", 4));
+        CraftingStation workbench = Station("piece_workbench", new Vector3(2f, 1f, 1f), null, ("Wood", 10));
+        CraftingStation stonecutter = Station("piece_stonecutter", new Vector3(1.5f, 1f, 1f), workbench, ("Wood", 10), ("Stone", 4));
+        CraftingStation forge = Station("forge", new Vector3(2f, 1.5f, 1.5f), workbench, ("Stone", 4), ("Coal", 4));
 
         var pieces = new List<GameObject>
         {
-            Wall("woodwall", "$piece_woodwall", new Vector3(2f, 2f, 0.2f), "wood", Piece.PieceCategory.BuildingWorkbench,
-                workbench, ("Wood", 2)),
-            Wall("wood_window", "$piece_woodwindow", new Vector3(1f, 1f, 0.2f), "wood", Piece.PieceCategory.BuildingWorkbench,
-                workbench, ("Wood", 2)),
-            Wall("stone_wall_1x1", "$piece_stonewall1x1", new Vector3(1f, 1f, 1f), "stone_mat", Piece.PieceCategory.BuildingStonecutter,
-                stonecutter, ("Stone", 6)),
-            Wall("crystal_wall_1x1", "$piece_crystalwall1x1", new Vector3(1f, 1f, 0.1f), "crystal_window", Piece.PieceCategory.BuildingStonecutter,
+            Wall("woodwall", new Vector3(2f, 2f, 0.2f), "wood", Piece.PieceCategory.BuildingWorkbench, workbench, ("Wood", 2)),
+            Wall("wood_window", new Vector3(1f, 1f, 0.2f), "wood", Piece.PieceCategory.BuildingWorkbench, workbench, ("Wood", 2)),
+            Wall("stone_wall_1x1", new Vector3(1f, 1f, 1f), "stone_mat", Piece.PieceCategory.BuildingStonecutter, stonecutter,
+                ("Stone", 6)),
+            Wall("crystal_wall_1x1", new Vector3(1f, 1f, 0.1f), "crystal_window", Piece.PieceCategory.BuildingStonecutter,
                 stonecutter, ("Crystal", 2)),
-            Wall("iron_grate", "$piece_irongrate", new Vector3(1f, 1f, 0.1f), "metalwall", Piece.PieceCategory.Misc,
-                forge, ("IronNails", 4)),
+            Wall("iron_grate", new Vector3(1f, 1f, 0.1f), "metalwall", Piece.PieceCategory.Misc, forge, ("IronNails", 4)),
             workbench.gameObject,
             stonecutter.gameObject,
             forge.gameObject,
         };
-        pieces[3].GetComponent<WearNTear>().m_health = 10f;
         foreach (GameObject p in pieces)
         {
             scene.m_prefabs.Add(p);
@@ -97,21 +92,14 @@ public static class GameContent
         tableGo.transform.SetParent(PrefabRoot.transform, false);
         PieceTable table = tableGo.AddComponent<PieceTable>();
         table.m_pieces.AddRange(pieces);
-        GameObject hammer = Item("Hammer", "$item_hammer", 1, 2f, "wood");
+        GameObject hammer = Item("Hammer", "wood");
         ItemDrop.ItemData.SharedData hs = hammer.GetComponent<ItemDrop>().m_itemData.m_shared;
-        hs.m_itemType = ItemDrop.ItemData.ItemType.Tool;
+        hs.m_maxStackSize = 1;
         hs.m_buildPieces = table;
-        hs.m_useDurability = true;
-        hs.m_attack.m_attackAnimation = "swing_hammer";
-        hs.m_attack.m_attackStamina = 5f;
         db.m_items.Add(hammer);
         scene.m_prefabs.Add(hammer);
 
         scene.m_prefabs.Add(PlayerPrefab());
-        foreach (GameObject p in scene.m_prefabs)
-        {
-            scene.m_namedPrefabs[p.name.GetStableHashCode()] = p;
-        }
     }
 
     /// <summary>Starts a world: its managers, flat meadow ground, sun, camera, HUD, and the stations beside the spawn.</summary>
@@ -119,11 +107,7 @@ public static class GameContent
     {
         Build();
         new ZDOMan();
-        new WorldGenerator(world);
-        if (ZNet.s_world == null)
-        {
-            ZNet.s_world = world;
-        }
+        new WorldGenerator();
 
         var ground = new GameObject("Terrain") { layer = LayerMask.NameToLayer("terrain") };
         BoxCollider box = ground.AddComponent<BoxCollider>();
@@ -136,7 +120,6 @@ public static class GameContent
         sun.transform.SetParent(env.transform, false);
         Light light = sun.AddComponent<Light>();
         light.type = LightType.Directional;
-        light.shadows = LightShadows.Soft;
         env.AddComponent<ZoneSystem>();
         // The light is set before EnvMan wakes, so it is lit for the start time at once.
         env.SetActive(false);
@@ -164,19 +147,22 @@ public static class GameContent
 
     // ---- layers, shaders, materials ---------------------------------------
 
+    /// <summary>Names the layers the mod and the stand-in look up, each on the next unnamed layer.</summary>
     private static void SetUpLayers()
     {
-        LayerMask.SetLayerName(9, "character");
-        LayerMask.SetLayerName(10, "piece");
-        LayerMask.SetLayerName(11, "terrain");
-        LayerMask.SetLayerName(12, "item");
-        LayerMask.SetLayerName(13, "ghost");
-        LayerMask.SetLayerName(15, "static_solid");
-        LayerMask.SetLayerName(16, "piece_nonsolid");
-        LayerMask.SetLayerName(20, "Default_small");
-        LayerMask.SetLayerName(28, "vehicle");
-        // Players walk through non-solid pieces.
-        Physics.IgnoreLayerCollision(9, 16, true);
+        int layer = 0;
+        foreach (string name in new[] { "character", "piece", "piece_nonsolid", "terrain", "item", "ghost", "static_solid", "Default_small", "vehicle" })
+        {
+            if (LayerMask.NameToLayer(name) >= 0)
+            {
+                continue;
+            }
+            while (LayerMask.LayerToName(layer) != "")
+            {
+                layer++;
+            }
+            LayerMask.SetLayerName(layer, name);
+        }
     }
 
     private static void SetUpShaders()
@@ -200,9 +186,7 @@ public static class GameContent
         Mat("metalwall", "Custom/Piece", new Color(0.35f, 0.35f, 0.38f)).SetFloat("_Metallic", 0.8f);
         Mat("stone_mat", "Custom/Piece", new Color(0.6f, 0.6f, 0.58f));
         Mat("wood", "Custom/Piece", new Color(0.55f, 0.38f, 0.22f));
-        Mat("bronzenails", "Standard", new Color(0.72f, 0.5f, 0.25f)).SetFloat("_Metallic", 0.9f);
         Mat("ironnails", "Standard", new Color(0.45f, 0.45f, 0.47f)).SetFloat("_Metallic", 0.9f);
-        Mat("berries", "Standard", new Color(0.7f, 0.1f, 0.2f));
         Mat("plants", "Standard", new Color(0.4f, 0.6f, 0.2f));
     }
 
@@ -234,58 +218,51 @@ public static class GameContent
         return go;
     }
 
-    /// <summary>A box model child with the named material, its centre at center and of the given size.</summary>
-    private static GameObject Model(GameObject parent, string name, Vector3 center, Vector3 size, string mat)
+    /// <summary>A box child "model" with the named material, its centre at center and of the given size.</summary>
+    private static void Model(GameObject parent, Vector3 center, Vector3 size, string mat)
     {
-        var m = new GameObject(name) { layer = parent.layer };
+        var m = new GameObject("model") { layer = parent.layer };
         m.transform.SetParent(parent.transform, false);
         m.transform.localPosition = center;
         m.transform.localScale = size;
         m.AddComponent<MeshFilter>().sharedMesh = Cube();
         m.AddComponent<MeshRenderer>().sharedMaterial = s_materials[mat];
-        return m;
     }
 
-    private static GameObject Item(string name, string token, int stack, float weight, string mat)
+    /// <summary>An item in stacks of 50, named "$item_" and its prefab name in lower case (the mod knows crystal as "$item_crystal").</summary>
+    private static GameObject Item(string name, string mat)
     {
         GameObject go = Prefab(name, "item");
         go.AddComponent<ZNetView>();
-        ItemDrop drop = go.AddComponent<ItemDrop>();
-        ItemDrop.ItemData.SharedData s = drop.m_itemData.m_shared;
-        s.m_name = token;
-        s.m_description = token + "_description";
-        s.m_maxStackSize = stack;
-        s.m_weight = weight;
-        s.m_icons = new[] { Sprite.Create(new Texture2D(2, 2) { name = name + "_icon" }, new Rect(0f, 0f, 2f, 2f), new Vector2(0.5f, 0.5f)) };
+        ItemDrop.ItemData.SharedData s = go.AddComponent<ItemDrop>().m_itemData.m_shared;
+        s.m_name = "$item_" + name.ToLowerInvariant();
+        s.m_maxStackSize = 50;
         go.AddComponent<Rigidbody>();
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = new Vector3(0.2f, 0.1f, 0.2f);
         box.center = new Vector3(0f, 0.05f, 0f);
-        Model(go, "model", box.center, box.size, mat);
+        Model(go, box.center, box.size, mat);
         return go;
     }
 
-    /// <summary>A wall-like piece centred on its pivot, with snap points on the corners (and edge middles when larger than 1 m).</summary>
-    private static GameObject Wall(string name, string token, Vector3 size, string mat, Piece.PieceCategory category,
+    /// <summary>
+    /// A wall-like piece named "$" and its prefab name, centred on its pivot, with snap points on
+    /// the corners (and edge middles when larger than 1 m).
+    /// </summary>
+    private static GameObject Wall(string name, Vector3 size, string mat, Piece.PieceCategory category,
         CraftingStation station, params (string item, int amount)[] cost)
     {
         GameObject go = Prefab(name, "piece");
         go.AddComponent<ZNetView>();
         Piece piece = go.AddComponent<Piece>();
-        piece.m_name = token;
-        piece.m_description = token + "_description";
+        piece.m_name = "$" + name;
         piece.m_category = category;
         piece.m_craftingStation = station;
         piece.m_resources = Requirements(cost);
-        WearNTear wear = go.AddComponent<WearNTear>();
-        wear.m_materialType = mat == "stone_mat" ? WearNTear.MaterialType.Stone
-            : mat == "wood" ? WearNTear.MaterialType.Wood : WearNTear.MaterialType.Iron;
+        go.AddComponent<WearNTear>();
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
-        GameObject model = Model(go, "new", Vector3.zero, size, mat);
-        wear.m_new = model;
-        wear.m_worn = model;
-        wear.m_broken = model;
+        Model(go, Vector3.zero, size, mat);
 
         Vector3 h = size * 0.5f;
         bool deep = size.z >= 0.5f;
@@ -295,46 +272,45 @@ public static class GameContent
             {
                 foreach (float z in deep ? new[] { -h.z, h.z } : new[] { 0f })
                 {
-                    SnapPoint(go, "$hud_snappoint_corner", new Vector3(x, y, z));
+                    SnapPoint(go, new Vector3(x, y, z));
                 }
             }
         }
         if (size.x > 1f)
         {
-            SnapPoint(go, "$hud_snappoint_edge", new Vector3(0f, -h.y, 0f));
-            SnapPoint(go, "$hud_snappoint_edge", new Vector3(0f, h.y, 0f));
-            SnapPoint(go, "$hud_snappoint_edge", new Vector3(-h.x, 0f, 0f));
-            SnapPoint(go, "$hud_snappoint_edge", new Vector3(h.x, 0f, 0f));
+            SnapPoint(go, new Vector3(0f, -h.y, 0f));
+            SnapPoint(go, new Vector3(0f, h.y, 0f));
+            SnapPoint(go, new Vector3(-h.x, 0f, 0f));
+            SnapPoint(go, new Vector3(h.x, 0f, 0f));
         }
         return go;
     }
 
-    private static void SnapPoint(GameObject piece, string name, Vector3 at)
+    private static void SnapPoint(GameObject piece, Vector3 at)
     {
-        var sp = new GameObject(name) { tag = "snappoint" };
+        var sp = new GameObject("snappoint") { tag = "snappoint" };
         sp.transform.SetParent(piece.transform, false);
         sp.transform.localPosition = at;
         sp.SetActive(false);
     }
 
-    /// <summary>A crafting station standing on its pivot.</summary>
-    private static CraftingStation Station(string name, string token, Vector3 size, CraftingStation needs,
-        params (string item, int amount)[] cost)
+    /// <summary>A crafting station standing on its pivot; piece and station are named "$" and its prefab name.</summary>
+    private static CraftingStation Station(string name, Vector3 size, CraftingStation needs, params (string item, int amount)[] cost)
     {
         GameObject go = Prefab(name, "piece");
         go.AddComponent<ZNetView>();
         Piece piece = go.AddComponent<Piece>();
-        piece.m_name = token;
+        piece.m_name = "$" + name;
         piece.m_category = Piece.PieceCategory.Crafting;
         piece.m_craftingStation = needs;
         piece.m_resources = Requirements(cost);
-        go.AddComponent<WearNTear>().m_materialType = WearNTear.MaterialType.Wood;
+        go.AddComponent<WearNTear>();
         CraftingStation station = go.AddComponent<CraftingStation>();
-        station.m_name = token;
+        station.m_name = piece.m_name;
         BoxCollider box = go.AddComponent<BoxCollider>();
         box.size = size;
         box.center = new Vector3(0f, size.y * 0.5f, 0f);
-        Model(go, "new", box.center, size, name == "forge" ? "stone_mat" : "wood");
+        Model(go, box.center, size, name == "forge" ? "stone_mat" : "wood");
         return station;
     }
 

@@ -13,7 +13,6 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance;
 
     public float m_distance = 4f;
-    public float m_minDistance;
     public float m_maxDistance = 6f;
     /// <summary>Room kept between the camera and an obstacle it is pulled in front of.</summary>
     public float m_blockMargin = 0.2f;
@@ -52,7 +51,7 @@ public class GameCamera : MonoBehaviour
         }
         Transform eye = player.m_eye;
         Vector3 back = -eye.forward;
-        float distance = Mathf.Clamp(m_distance, m_minDistance, m_maxDistance);
+        float distance = Mathf.Clamp(m_distance, 0f, m_maxDistance);
         if (distance > 0f && Physics.Raycast(eye.position, back, out RaycastHit hit, distance + m_blockMargin, m_blockCameraMask.value))
         {
             distance = Mathf.Clamp(hit.distance - m_blockMargin, 0f, distance);

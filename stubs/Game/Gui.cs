@@ -10,7 +10,8 @@ public class Hud : MonoBehaviour
 
     /// <summary>The player hid the HUD.</summary>
     public bool m_userHidden;
-    public GameObject[] m_requirementItems = new GameObject[5];
+    /// <summary>Slots showing a piece's requirements; none are drawn here.</summary>
+    public GameObject[] m_requirementItems;
     [NonSerialized]
     public BuildMenu m_buildUi = new BuildMenu();
 
@@ -54,8 +55,8 @@ public class MessageHud : MonoBehaviour
 {
     public enum MessageType
     {
-        TopLeft = 1,
-        Center = 2
+        TopLeft,
+        Center
     }
 
     public static MessageHud instance;
@@ -76,14 +77,9 @@ public class MessageHud : MonoBehaviour
         }
     }
 
-    public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
+    public void ShowMessage(MessageType type, string text)
     {
-        string shown = Localization.instance.Localize(text);
-        if (amount > 1)
-        {
-            shown += " x" + amount;
-        }
-        m_shown.Add(type + ": " + shown);
+        m_shown.Add(type + ": " + Localization.instance.Localize(text));
     }
 
     /// <summary>The messages shown since the last call, as "Type: text".</summary>

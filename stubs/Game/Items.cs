@@ -10,48 +10,45 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
+        /// <summary>The kind of item; the mod's are materials.</summary>
         public enum ItemType
         {
-            None = 0,
-            Material = 1,
-            Tool = 19
+            Material
         }
 
         [Serializable]
         public class SharedData
         {
+            /// <summary>What the inventory counts the item by.</summary>
             public string m_name = "";
-            public string m_description = "";
-            public ItemType m_itemType = ItemType.Material;
-            public Sprite[] m_icons = new Sprite[0];
+            /// <summary>Set by the Jotunn stand-in from the mod's item config; nothing here shows it.</summary>
+            public string m_description;
             public int m_maxStackSize = 1;
-            public int m_maxQuality = 1;
-            public float m_weight = 1f;
-            public int m_value;
-            public bool m_teleportable = true;
-            public bool m_useDurability;
-            public float m_useDurabilityDrain = 1f;
             /// <summary>The pieces a tool builds (the hammer's table), or null.</summary>
             public PieceTable m_buildPieces;
+            public Sprite[] m_icons;
+
+            // Set or read by the mod (some through the Jotunn stand-in); nothing here weighs, trades, wears or swings an item.
+            public ItemType m_itemType;
+            public int m_maxQuality;
+            public float m_weight;
+            public int m_value;
+            public bool m_teleportable;
+            public bool m_useDurability;
+            public float m_useDurabilityDrain;
             public Attack m_attack = new Attack();
         }
 
         public int m_stack = 1;
-        public float m_durability = 100f;
-        public int m_quality = 1;
-        public int m_variant;
         public SharedData m_shared = new SharedData();
         public GameObject m_dropPrefab;
+        /// <summary>Worn down by the mod's cutting; nothing here reads it.</summary>
+        public float m_durability;
 
-        [NonSerialized]
-        public bool m_equipped;
-
-        /// <summary>A copy with its own stack and state; the shared data stays shared.</summary>
+        /// <summary>A copy with its own stack; the shared data stays shared.</summary>
         public ItemData Clone()
         {
-            var copy = (ItemData)MemberwiseClone();
-            copy.m_equipped = false;
-            return copy;
+            return (ItemData)MemberwiseClone();
         }
     }
 
@@ -103,28 +100,26 @@ public class ItemDrop : MonoBehaviour
     }
 }
 
+/// <summary>How a tool swings: the animation the mod triggers.</summary>
 [Serializable]
 public class Attack
 {
-    public string m_attackAnimation = "";
-    public float m_attackStamina;
+    public string m_attackAnimation;
 }
 
 /// <summary>A grid of stacks (width × height slots); stacks of one item fill up to its stack size.</summary>
 public class Inventory
 {
-    public string m_name;
-    public int m_width;
-    public int m_height;
+    private readonly int m_width;
+    private readonly int m_height;
 
     /// <summary>Raised after any change.</summary>
     public Action m_onChanged;
 
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public Inventory(string name, int w, int h)
+    public Inventory(int w, int h)
     {
-        m_name = name;
         m_width = w;
         m_height = h;
     }
@@ -134,39 +129,25 @@ public class Inventory
         return m_inventory;
     }
 
-    public int GetEmptySlots()
+    private int GetEmptySlots()
     {
         return m_width * m_height - m_inventory.Count;
     }
 
-    public bool HaveEmptySlot()
-    {
-        return GetEmptySlots() > 0;
-    }
-
-    /// <summary>Room for the stack: free space in stacks of the same item plus empty slots.</summary>
-    public bool CanAddItem(GameObject prefab, int stack = -1)
+    /// <summary>Room for stack more of the prefab's item: free space in its stacks plus empty slots.</summary>
+    public bool CanAddItem(GameObject prefab, int stack)
     {
         ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        return drop != null && CanAddItem(drop.m_itemData, stack);
+        return drop != null && FreeRoom(drop.m_itemData.m_shared) >= stack;
     }
 
-    public bool CanAddItem(ItemDrop.ItemData item, int stack = -1)
-    {
-        if (stack <= 0)
-        {
-            stack = item.m_stack;
-        }
-        return FreeRoom(item.m_shared, item.m_quality) >= stack;
-    }
-
-    private int FreeRoom(ItemDrop.ItemData.SharedData shared, int quality)
+    private int FreeRoom(ItemDrop.ItemData.SharedData shared)
     {
         int max = Math.Max(1, shared.m_maxStackSize);
         int room = GetEmptySlots() * max;
         foreach (ItemDrop.ItemData i in m_inventory)
         {
-            if (i.m_shared.m_name == shared.m_name && i.m_quality == quality)
+            if (i.m_shared.m_name == shared.m_name)
             {
                 room += Math.Max(0, max - i.m_stack);
             }
@@ -188,31 +169,27 @@ public class Inventory
         return AddItem(item);
     }
 
-    /// <summary>Adds a stack of the named item; the item added, or null when it is unknown or there is no room.</summary>
+    /// <summary>
+    /// Adds a stack of the named item; the item added, or null when it is unknown or there is no
+    /// room. Quality, variant, crafter and the flags play no part here.
+    /// </summary>
     public ItemDrop.ItemData AddItem(string name, int stack, int quality, int variant, long crafterID, string crafterName,
         bool pickedUp, bool worldLevelBased)
     {
         GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(name) : null;
-        ItemDrop drop = prefab != null ? prefab.GetComponent<ItemDrop>() : null;
-        if (drop == null)
+        if (prefab == null || !CanAddItem(prefab, stack))
         {
             return null;
         }
-        ItemDrop.ItemData item = drop.m_itemData.Clone();
+        ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_dropPrefab = prefab;
         item.m_stack = stack;
-        item.m_quality = quality;
-        item.m_variant = variant;
-        if (!CanAddItem(item, stack))
-        {
-            return null;
-        }
         AddItem(item);
         return item;
     }
 
     /// <summary>Tops up stacks of the same item first, then fills empty slots; true when all of it went in.</summary>
-    public bool AddItem(ItemDrop.ItemData item)
+    private bool AddItem(ItemDrop.ItemData item)
     {
         int left = item.m_stack;
         int max = Math.Max(1, item.m_shared.m_maxStackSize);
@@ -222,7 +199,7 @@ public class Inventory
             {
                 break;
             }
-            if (i.m_shared.m_name == item.m_shared.m_name && i.m_quality == item.m_quality && i.m_stack < max)
+            if (i.m_shared.m_name == item.m_shared.m_name && i.m_stack < max)
             {
                 int n = Math.Min(left, max - i.m_stack);
                 i.m_stack += n;
@@ -230,7 +207,7 @@ public class Inventory
             }
         }
         bool first = true;
-        while (left > 0 && HaveEmptySlot())
+        while (left > 0 && GetEmptySlots() > 0)
         {
             ItemDrop.ItemData stack = first ? item : item.Clone();
             first = false;
@@ -242,24 +219,16 @@ public class Inventory
         return left <= 0;
     }
 
+    /// <summary>How many of the named item there are; every quality and world level counts.</summary>
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
-        int n = 0;
-        foreach (ItemDrop.ItemData i in m_inventory)
-        {
-            if (i.m_shared.m_name == name && (quality < 0 || i.m_quality == quality))
-            {
-                n += i.m_stack;
-            }
-        }
-        return n;
+        return m_inventory.Where(i => i.m_shared.m_name == name).Sum(i => i.m_stack);
     }
 
-    /// <summary>Takes up to amount of the named item, from the smallest stacks first.</summary>
+    /// <summary>Takes up to amount of the named item, from the smallest stacks first; quality and world level play no part.</summary>
     public void RemoveItem(string name, int amount, int itemQuality = -1, bool worldLevelBased = true)
     {
-        foreach (ItemDrop.ItemData i in m_inventory.Where(x => x.m_shared.m_name == name
-            && (itemQuality < 0 || x.m_quality == itemQuality)).OrderBy(x => x.m_stack).ToList())
+        foreach (ItemDrop.ItemData i in m_inventory.Where(x => x.m_shared.m_name == name).OrderBy(x => x.m_stack).ToList())
         {
             if (amount <= 0)
             {

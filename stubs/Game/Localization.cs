@@ -16,28 +16,14 @@ public class Localization
         get { return s_instance ?? (s_instance = new Localization()); }
     }
 
-    /// <summary>Language name → (key without "$" → text). The game's own texts are in it; mods add theirs.</summary>
+    /// <summary>Language name → (key without "$" → text). English holds the stand-in's own texts; mods add theirs.</summary>
     public readonly Dictionary<string, Dictionary<string, string>> m_translations = new Dictionary<string, Dictionary<string, string>>();
 
     private string m_language = "English";
 
     private Localization()
     {
-        foreach (var t in GameTexts)
-        {
-            Table("English")[t.key] = t.en;
-            Table("German")[t.key] = t.de;
-        }
-    }
-
-    private Dictionary<string, string> Table(string language)
-    {
-        if (!m_translations.TryGetValue(language, out Dictionary<string, string> table))
-        {
-            table = new Dictionary<string, string>();
-            m_translations[language] = table;
-        }
-        return table;
+        m_translations["English"] = new Dictionary<string, string>(GameTexts);
     }
 
     /// <summary>Selects a language that has texts; false (and no change) for an unknown one.</summary>
@@ -99,45 +85,21 @@ public class Localization
         return false;
     }
 
-    // The game's own texts that its stand-in and the mod show.
-    private static readonly (string key, string en, string de)[] GameTexts =
+    // English texts of the tokens the stand-in and the mod show: key names in the mod's help
+    // line and the messages of building, taking down, repairing and a full inventory.
+    private static readonly Dictionary<string, string> GameTexts = new Dictionary<string, string>
     {
-        ("KEY_AltPlace", "Shift", "Umschalt"),
-        ("KEY_TabLeft", "Q", "Q"),
-        ("KEY_TabRight", "E", "E"),
-        ("msg_missingrequirement", "Missing requirements", "Fehlende Voraussetzungen"),
-        ("msg_missingstation", "Requires a crafting station nearby", "Benötigt eine Werkbank in der Nähe"),
-        ("msg_nobuildzone", "You can't build here", "Hier kannst du nicht bauen"),
-        ("msg_privatezone", "This area is protected", "Dieses Gebiet ist geschützt"),
-        ("msg_cantremovenow", "You can't remove this now", "Das kannst du jetzt nicht entfernen"),
-        ("msg_invalidplacement", "Invalid placement", "Ungültige Platzierung"),
-        ("msg_repaired", "repaired", "repariert"),
-        ("msg_doesnotneedrepair", "does not need repair", "muss nicht repariert werden"),
-        ("inventory_full", "Inventory full", "Inventar voll"),
-        ("item_hammer", "Hammer", "Hammer"),
-        ("item_bronzenails", "Bronze nails", "Bronzenägel"),
-        ("item_ironnails", "Iron nails", "Eisennägel"),
-        ("item_crystal", "Crystal", "Kristall"),
-        ("item_tin", "Tin", "Zinn"),
-        ("item_stone", "Stone", "Stein"),
-        ("item_wood", "Wood", "Holz"),
-        ("item_coal", "Coal", "Kohle"),
-        ("item_bonefragments", "Bone fragments", "Knochenfragmente"),
-        ("item_raspberries", "Raspberries", "Himbeeren"),
-        ("item_bloodbag", "Bloodbag", "Blutbeutel"),
-        ("item_dandelion", "Dandelion", "Löwenzahn"),
-        ("item_resin", "Resin", "Harz"),
-        ("item_honey", "Honey", "Honig"),
-        ("item_guck", "Guck", "Glibber"),
-        ("item_blueberries", "Blueberries", "Blaubeeren"),
-        ("item_thistle", "Thistle", "Distel"),
-        ("piece_crystalwall1x1", "Crystal wall", "Kristallwand"),
-        ("piece_irongrate", "Iron grate", "Eisengitter"),
-        ("piece_stonewall1x1", "Stone wall", "Steinwand"),
-        ("piece_woodwall", "Wood wall", "Holzwand"),
-        ("piece_woodwindow", "Wood window", "Holzfenster"),
-        ("piece_forge", "Forge", "Schmiede"),
-        ("piece_stonecutter", "Stonecutter", "Steinmetzbank"),
-        ("piece_workbench", "Workbench", "Werkbank"),
+        { "KEY_AltPlace", "Shift" },
+        { "KEY_TabLeft", "Q" },
+        { "KEY_TabRight", "E" },
+        { "msg_missingrequirement", "Missing requirements" },
+        { "msg_missingstation", "Requires a crafting station nearby" },
+        { "msg_nobuildzone", "You can't build here" },
+        { "msg_privatezone", "This area is protected" },
+        { "msg_cantremovenow", "You can't remove this now" },
+        { "msg_invalidplacement", "Invalid placement" },
+        { "msg_repaired", "repaired" },
+        { "msg_doesnotneedrepair", "does not need repair" },
+        { "inventory_full", "Inventory full" },
     };
 }

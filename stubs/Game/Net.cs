@@ -50,14 +50,9 @@ public struct ZDOID : IEquatable<ZDOID>
     {
         return UserID.GetHashCode() ^ (int)ID;
     }
-
-    public override string ToString()
-    {
-        return UserID + ":" + ID;
-    }
 }
 
-/// <summary>Hashed keys of values the game keeps in a ZDO.</summary>
+/// <summary>Hashed keys of the values kept in a piece's or item's ZDO.</summary>
 public static class ZDOVars
 {
     public static readonly int s_creator = "creator".GetStableHashCode();
@@ -137,7 +132,7 @@ public class ZDO
         return !m_destroyed;
     }
 
-    // saveZdo: the game marks the value for sending; here there is nothing to send, so it is stored either way.
+    /// <summary>Stores the value; saveZdo plays no part, every value is kept.</summary>
     public void Set(int hash, int value, bool saveZdo = true)
     {
         m_ints[hash] = value;
@@ -289,12 +284,6 @@ public class ZPackage
         m_stream.Position = pos;
     }
 
-    public int Size()
-    {
-        m_writer.Flush();
-        return (int)m_stream.Length;
-    }
-
     internal void WriteParameter(object p)
     {
         switch (p)
@@ -340,7 +329,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>RPC target meaning every peer, this one included.</summary>
     public const long Everybody = 0L;
 
-    /// <summary>While set, waking views take no ZDO (the game sets it to build the placement ghost).</summary>
+    /// <summary>While set, waking views take no ZDO (set while the placement ghost is made).</summary>
     public static bool m_forceDisableInit;
 
     // The ZDO the next waking view takes, set while ZNetScene re-creates an object from its ZDO.
@@ -379,7 +368,7 @@ public class ZNetView : MonoBehaviour
         m_zdo = null;
     }
 
-    /// <summary>The prefab name: the object's name without the "(Clone)" the engine adds.</summary>
+    /// <summary>The prefab name: the object's name without the "(Clone)" a copy gets.</summary>
     public string GetPrefabName()
     {
         string n = gameObject.name;
@@ -470,6 +459,7 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
 
     public List<GameObject> m_prefabs = new List<GameObject>();
+    /// <summary>Prefabs by name hash; a prefab only in m_prefabs is found there and added.</summary>
     [NonSerialized]
     public Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     [NonSerialized]
@@ -478,13 +468,6 @@ public class ZNetScene : MonoBehaviour
     private void Awake()
     {
         instance = this;
-        foreach (GameObject prefab in m_prefabs)
-        {
-            if (prefab != null)
-            {
-                m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab;
-            }
-        }
     }
 
     private void OnDestroy()
@@ -578,37 +561,25 @@ public class ZNetScene : MonoBehaviour
     }
 }
 
-/// <summary>The server settings of the world being started. This peer is server and only client.</summary>
+/// <summary>The world to be started. This peer is the only one: it serves its world and joins no other.</summary>
 public class ZNet
 {
-    public static bool s_isServer = true;
-    public static bool s_openServer;
-    public static bool s_publicServer;
-    public static string s_serverName = "";
-    public static string s_serverPassword = "";
+    /// <summary>The world the start menu starts unless it has chosen one itself.</summary>
     public static World s_world;
-    public static string s_serverHost = "";
-    public static int s_serverHostPort;
 
+    /// <summary>Keeps the world to start; the other settings play no part with a single peer.</summary>
     public static void SetServer(bool server, bool openServer, bool publicServer, string serverName, string password, World world)
     {
-        s_isServer = server;
-        s_openServer = openServer;
-        s_publicServer = publicServer;
-        s_serverName = serverName;
-        s_serverPassword = password;
         s_world = world;
     }
 
-    /// <summary>Forgets the host to join; a server joins none.</summary>
+    /// <summary>There is no other host to join, so there is nothing to forget.</summary>
     public static void ResetServerHost()
     {
-        s_serverHost = "";
-        s_serverHostPort = 0;
     }
 }
 
-/// <summary>Marks ZDOs of pieces built or changed for free.</summary>
+/// <summary>Marks ZDOs of pieces built or changed for free (taking them down gives nothing back).</summary>
 public static class CheatUtils
 {
     public static void SetCheated(ZDO zdo, bool cheated)

@@ -7,31 +7,30 @@ using UnityEngine;
 /// <summary>A buildable piece: its build menu entry, cost, station and snap points.</summary>
 public class Piece : MonoBehaviour
 {
-    /// <summary>Build menu tabs; added tabs take the values after Furniture.</summary>
+    /// <summary>Build menu tabs of the stand-in's pieces; tabs added by name take the values after these.</summary>
     public enum PieceCategory
     {
-        Misc = 0,
-        Crafting = 1,
-        BuildingWorkbench = 2,
-        BuildingStonecutter = 3,
-        Furniture = 4
+        Misc,
+        Crafting,
+        BuildingWorkbench,
+        BuildingStonecutter
     }
 
     [Serializable]
     public class Requirement
     {
         public ItemDrop m_resItem;
-        public int m_amount = 1;
-        public int m_amountPerLevel = 1;
+        public int m_amount;
         /// <summary>Given back when the piece is taken down.</summary>
-        public bool m_recover = true;
+        public bool m_recover;
+        /// <summary>Set by the Jotunn stand-in from the mod's requirement config; nothing here upgrades.</summary>
+        public int m_amountPerLevel;
     }
 
     /// <summary>Placed pieces of the world (not prefabs, not the placement ghost).</summary>
     public static readonly List<Piece> s_allPieces = new List<Piece>();
 
     public string m_name = "";
-    public string m_description = "";
     public Sprite m_icon;
     public PieceCategory m_category;
     public CraftingStation m_craftingStation;
@@ -39,20 +38,24 @@ public class Piece : MonoBehaviour
     public EffectList m_placeEffect = new EffectList();
     /// <summary>Placing it with the tool repairs (or, for the mod's cutters, cuts) instead of building.</summary>
     public bool m_repairPiece;
-    public bool m_canRotate = true;
+    public bool m_canBeRemoved = true;
+
+    // Text and placement rules the mod sets or reads; nothing here shows the text or heeds the rules.
+    public string m_description;
+    public bool m_canRotate;
     public bool m_allowRotatedOverlap;
     public bool m_groundOnly;
     public bool m_groundPiece;
-    public bool m_allowedInDungeons = true;
+    public bool m_allowedInDungeons;
     public bool m_noClipping;
-    public bool m_canBeRemoved = true;
     public bool m_waterPiece;
     public bool m_noInWater;
 
     [NonSerialized]
     public long m_creator;
+    /// <summary>Set by the mod; nothing here reads it.</summary>
     [NonSerialized]
-    public int m_creatorPlatformUserIDIndex = -1;
+    public int m_creatorPlatformUserIDIndex;
 
     private ZNetView m_nview;
 
@@ -64,9 +67,7 @@ public class Piece : MonoBehaviour
             return;
         }
         s_allPieces.Add(this);
-        ZDO zdo = m_nview.GetZDO();
-        m_creator = zdo.GetLong(ZDOVars.s_creator, 0L);
-        m_creatorPlatformUserIDIndex = zdo.GetInt(ZDOVars.s_creatorIndex, -1);
+        m_creator = m_nview.GetZDO().GetLong(ZDOVars.s_creator, 0L);
     }
 
     private void OnDestroy()
@@ -226,24 +227,25 @@ public class PieceTable : MonoBehaviour
 /// <summary>Health and looks of a placed piece; taking it down drops its resources.</summary>
 public class WearNTear : MonoBehaviour
 {
+    /// <summary>What a piece is made of; the mod makes its pieces of stone.</summary>
     public enum MaterialType
     {
-        Wood = 0,
-        Stone = 1,
-        Iron = 2,
-        HardWood = 3
+        Stone
     }
 
+    // Looks, weathering, support and damage: the mod sets or reads them; nothing wears, falls or takes damage here.
     public GameObject m_new;
     public GameObject m_worn;
     public GameObject m_broken;
     public GameObject[] m_fragmentRoots;
-    public float m_health = 100f;
-    public bool m_noRoofWear = true;
-    public bool m_noSupportWear = true;
-    public bool m_supports = true;
+    public bool m_noRoofWear;
+    public bool m_noSupportWear;
+    public bool m_supports;
     public MaterialType m_materialType;
     public HitData.DamageModifiers m_damages;
+
+    /// <summary>Full health.</summary>
+    public float m_health = 100f;
 
     private ZNetView m_nview;
     private Piece m_piece;
@@ -280,7 +282,7 @@ public class WearNTear : MonoBehaviour
     }
 
     /// <summary>Takes the piece down; its recoverable resources drop beside it unless blockDrop.</summary>
-    public bool Remove(bool blockDrop = false)
+    public bool Remove(bool blockDrop)
     {
         if (m_nview == null || !m_nview.IsValid())
         {
@@ -295,17 +297,12 @@ public class WearNTear : MonoBehaviour
     }
 }
 
+/// <summary>How a piece takes each kind of damage. Nothing deals damage here, so every piece takes it normally.</summary>
 public class HitData
 {
     public enum DamageModifier
     {
-        Normal = 0,
-        Resistant = 1,
-        Weak = 2,
-        Immune = 3,
-        Ignore = 4,
-        VeryResistant = 5,
-        VeryWeak = 6
+        Normal
     }
 
     [Serializable]
@@ -347,32 +344,10 @@ public class CraftingStation : MonoBehaviour
     }
 }
 
-/// <summary>Effects (sound, particles) made when something happens: instances of their prefabs.</summary>
-[Serializable]
+/// <summary>Effects (sound, particles) made when something happens. Nothing is heard or drawn here, so none are made.</summary>
 public class EffectList
 {
-    [Serializable]
-    public class EffectData
+    public void Create(Vector3 basePos, Quaternion baseRot, Transform baseParent, float scale, int variant, ZDOID owner)
     {
-        public GameObject m_prefab;
-        public bool m_enabled = true;
-    }
-
-    public EffectData[] m_effectPrefabs = new EffectData[0];
-
-    public GameObject[] Create(Vector3 basePos, Quaternion baseRot, Transform baseParent = null, float scale = 1f,
-        int variant = -1, ZDOID owner = default(ZDOID))
-    {
-        var made = new List<GameObject>();
-        foreach (EffectData e in m_effectPrefabs)
-        {
-            if (e.m_enabled && e.m_prefab != null)
-            {
-                GameObject go = UnityEngine.Object.Instantiate(e.m_prefab, basePos, baseRot, baseParent);
-                go.transform.localScale *= scale;
-                made.Add(go);
-            }
-        }
-        return made.ToArray();
     }
 }

@@ -31,11 +31,13 @@ public class Character : MonoBehaviour
         m_lookYaw = Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
     }
 
+    /// <summary>Nothing harms a character here.</summary>
     public bool IsDead()
     {
         return false;
     }
 
+    /// <summary>Nothing moves a character from place to place here.</summary>
     public bool IsTeleporting()
     {
         return false;
@@ -82,7 +84,7 @@ public class Character : MonoBehaviour
 public class Humanoid : Character
 {
     [NonSerialized]
-    public Inventory m_inventory = new Inventory("Inventory", 8, 4);
+    public Inventory m_inventory = new Inventory(8, 4);
     [NonSerialized]
     public ItemDrop.ItemData m_rightItem;
 
@@ -102,7 +104,7 @@ public class Humanoid : Character
     }
 
     /// <summary>Takes an item of the inventory into the right hand.</summary>
-    public virtual bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public virtual bool EquipItem(ItemDrop.ItemData item)
     {
         if (item == null || !m_inventory.GetAllItems().Contains(item))
         {
@@ -110,21 +112,18 @@ public class Humanoid : Character
         }
         if (m_rightItem != null)
         {
-            UnequipItem(m_rightItem, triggerEquipEffects);
+            UnequipItem(m_rightItem);
         }
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
-    public virtual void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public virtual void UnequipItem(ItemDrop.ItemData item)
     {
-        if (item == null || item != m_rightItem)
+        if (item != null && item == m_rightItem)
         {
-            return;
+            m_rightItem = null;
         }
-        item.m_equipped = false;
-        m_rightItem = null;
     }
 }
 
@@ -139,23 +138,19 @@ public class Player : Humanoid
     public enum RequirementMode
     {
         CanBuild,
-        IsKnown,
-        CanAlmostBuild
+        IsKnown
     }
 
     public enum PlacementStatus
     {
         Valid,
-        Invalid,
-        NoBuildZone,
-        PrivateZone
+        Invalid
     }
 
     public static Player m_localPlayer;
 
     public float m_maxPlaceDistance = 8f;
     public float m_placeRotationDegrees = 22.5f;
-    public float m_maxStamina = 100f;
     /// <summary>How far from the aim point another piece's snap point may be to snap onto it.</summary>
     public float m_snapRange = 1f;
 
@@ -172,30 +167,21 @@ public class Player : Humanoid
     public string m_placementGhostLast;
     [NonSerialized]
     public PlacementStatus m_placementStatus = PlacementStatus.Invalid;
-    [NonSerialized]
-    public bool m_placementGhostValid;
     /// <summary>Rotation of the ghost in steps of m_placeRotationDegrees.</summary>
     [NonSerialized]
     public int m_placeRotation;
     /// <summary>The ghost's snap point to snap with, or -1 for the nearest.</summary>
     [NonSerialized]
     public int m_manualSnapPoint = -1;
-    /// <summary>Build for free (the game's no-cost cheat).</summary>
+    /// <summary>Build for free: no station, no materials, nothing taken.</summary>
     [NonSerialized]
     public bool m_noPlacementCost;
     [NonSerialized]
     public HashSet<string> m_knownMaterial = new HashSet<string>();
     [NonSerialized]
-    public HashSet<string> m_knownRecipes = new HashSet<string>();
-    [NonSerialized]
     public Dictionary<string, int> m_knownStations = new Dictionary<string, int>();
     [NonSerialized]
-    public float m_stamina = 100f;
-    [NonSerialized]
     public long m_playerID;
-
-    private bool m_godMode;
-    private bool m_ghostMode;
 
     protected override void Awake()
     {
@@ -203,7 +189,6 @@ public class Player : Humanoid
         int mask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "piece_nonsolid", "terrain", "vehicle");
         m_placeRayMask = mask;
         m_removeRayMask = mask;
-        m_stamina = m_maxStamina;
     }
 
     private void OnDestroy()
@@ -229,7 +214,7 @@ public class Player : Humanoid
         UpdatePlacement();
     }
 
-    // ---- modes and stats --------------------------------------------------
+    // ---- modes and messages -----------------------------------------------
 
     public bool InPlaceMode()
     {
@@ -246,43 +231,40 @@ public class Player : Humanoid
         return m_noPlacementCost;
     }
 
+    /// <summary>Nothing harms or sees the player here, so this changes nothing.</summary>
     public void SetGodMode(bool godMode)
     {
-        m_godMode = godMode;
     }
 
-    /// <summary>The game's flying, unseen mode for cheats; only kept as a flag here.</summary>
+    /// <summary>Nothing harms or sees the player here, so this changes nothing.</summary>
     public void SetGhostMode(bool ghostMode)
     {
-        m_ghostMode = ghostMode;
     }
 
+    /// <summary>The player here does not tire: using stamina changes nothing.</summary>
     public void UseStamina(float v)
     {
-        if (!m_godMode)
-        {
-            m_stamina = Mathf.Max(0f, m_stamina - v);
-        }
     }
 
+    /// <summary>Building costs no stamina here.</summary>
     public float GetBuildStamina()
     {
-        return m_rightItem != null ? m_rightItem.m_shared.m_attack.m_attackStamina : 0f;
+        return 0f;
     }
 
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0, Sprite icon = null)
+    public void Message(MessageHud.MessageType type, string msg)
     {
         if (MessageHud.instance != null)
         {
-            MessageHud.instance.ShowMessage(type, msg, amount, icon);
+            MessageHud.instance.ShowMessage(type, msg);
         }
     }
 
     // ---- equipment and knowledge -----------------------------------------
 
-    public override bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public override bool EquipItem(ItemDrop.ItemData item)
     {
-        if (!base.EquipItem(item, triggerEquipEffects))
+        if (!base.EquipItem(item))
         {
             return false;
         }
@@ -295,10 +277,10 @@ public class Player : Humanoid
         return true;
     }
 
-    public override void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
+    public override void UnequipItem(ItemDrop.ItemData item)
     {
         bool wasRight = item != null && item == m_rightItem;
-        base.UnequipItem(item, triggerEquipEffects);
+        base.UnequipItem(item);
         if (wasRight)
         {
             m_buildPieces = null;
@@ -322,7 +304,6 @@ public class Player : Humanoid
     {
         if (item != null && m_knownMaterial.Add(item.m_shared.m_name))
         {
-            UpdateKnownRecipesList();
             UpdateAvailablePiecesList();
         }
     }
@@ -332,7 +313,6 @@ public class Player : Humanoid
         if (station != null && !m_knownStations.ContainsKey(station.m_name))
         {
             m_knownStations[station.m_name] = 1;
-            UpdateKnownRecipesList();
             UpdateAvailablePiecesList();
         }
     }
@@ -345,30 +325,6 @@ public class Player : Humanoid
             if (s != null && Vector3.Distance(s.transform.position, transform.position) <= s.m_rangeBuild)
             {
                 AddKnownStation(s);
-            }
-        }
-    }
-
-    /// <summary>A recipe is known once its station and all its materials are.</summary>
-    public void UpdateKnownRecipesList()
-    {
-        if (ObjectDB.instance == null)
-        {
-            return;
-        }
-        foreach (Recipe r in ObjectDB.instance.m_recipes)
-        {
-            if (r == null || !r.m_enabled || r.m_item == null)
-            {
-                continue;
-            }
-            if (r.m_craftingStation != null && !m_knownStations.ContainsKey(r.m_craftingStation.m_name))
-            {
-                continue;
-            }
-            if (r.m_resources.All(q => q.m_resItem == null || m_knownMaterial.Contains(q.m_resItem.m_itemData.m_shared.m_name)))
-            {
-                m_knownRecipes.Add(r.m_item.m_itemData.m_shared.m_name);
             }
         }
     }
@@ -394,7 +350,7 @@ public class Player : Humanoid
         }
         if (piece.m_craftingStation != null)
         {
-            if (mode == RequirementMode.IsKnown || mode == RequirementMode.CanAlmostBuild)
+            if (mode == RequirementMode.IsKnown)
             {
                 if (!m_knownStations.ContainsKey(piece.m_craftingStation.m_name))
                 {
@@ -406,7 +362,7 @@ public class Player : Humanoid
                 return false;
             }
         }
-        if (m_noPlacementCost || (mode == RequirementMode.CanBuild && FreeBuildKey()))
+        if (m_noPlacementCost)
         {
             return true;
         }
@@ -417,31 +373,12 @@ public class Player : Humanoid
                 continue;
             }
             string name = req.m_resItem.m_itemData.m_shared.m_name;
-            if (mode == RequirementMode.IsKnown)
-            {
-                if (!m_knownMaterial.Contains(name))
-                {
-                    return false;
-                }
-            }
-            else if (mode == RequirementMode.CanAlmostBuild)
-            {
-                if (m_inventory.CountItems(name) == 0)
-                {
-                    return false;
-                }
-            }
-            else if (m_inventory.CountItems(name) < req.m_amount)
+            if (mode == RequirementMode.IsKnown ? !m_knownMaterial.Contains(name) : m_inventory.CountItems(name) < req.m_amount)
             {
                 return false;
             }
         }
         return true;
-    }
-
-    private static bool FreeBuildKey()
-    {
-        return ZoneSystem.instance != null && ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildCost);
     }
 
     /// <summary>Puts items into the inventory as far as there is room; the rest is dropped in front.</summary>
@@ -542,7 +479,7 @@ public class Player : Humanoid
             StepSnapPoint(-1);
         }
 
-        UpdatePlacementGhost(false);
+        UpdatePlacementGhost();
 
         if (ZInput.GetButtonDown("Attack"))
         {
@@ -582,8 +519,7 @@ public class Player : Humanoid
         }
         if (m_placementGhost == null || m_placementStatus != PlacementStatus.Valid)
         {
-            Message(MessageHud.MessageType.Center, m_placementStatus == PlacementStatus.NoBuildZone ? "$msg_nobuildzone"
-                : m_placementStatus == PlacementStatus.PrivateZone ? "$msg_privatezone" : "$msg_invalidplacement");
+            Message(MessageHud.MessageType.Center, "$msg_invalidplacement");
             return;
         }
         if (!HaveRequirements(selected, RequirementMode.CanBuild))
@@ -640,10 +576,10 @@ public class Player : Humanoid
 
     /// <summary>
     /// Poses the ghost where the place ray hits, turned by the placement rotation, and snaps it;
-    /// hides it when the ray hits nothing in reach.
+    /// hides it when the ray hits nothing in reach. The ghost is valid wherever it is shown.
     /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdatePlacementGhost(bool flashGuardStone)
+    public void UpdatePlacementGhost()
     {
         if (m_placementGhost == null)
         {
@@ -652,38 +588,21 @@ public class Player : Humanoid
         }
         // The ghost's yaw: the first Quaternion.Euler(float, float, float) of this method.
         Quaternion rotation = Quaternion.Euler(0f, m_placeRotationDegrees * m_placeRotation, 0f);
-        Piece ghost = m_placementGhost.GetComponent<Piece>();
-        bool water = ghost != null && (ghost.m_waterPiece || ghost.m_noInWater);
-        if (!PieceRayTest(out Vector3 point, out Vector3 normal, out Piece hitPiece, out Heightmap heightmap, out Collider waterSurface, water))
+        if (!PieceRayTest(out Vector3 point, out _, out _, out _, out _, false))
         {
             m_placementStatus = PlacementStatus.Invalid;
             m_placementGhost.SetActive(false);
-            SetPlacementGhostValid(false);
             return;
         }
         m_placementGhost.SetActive(true);
         m_placementGhost.transform.rotation = rotation;
         m_placementGhost.transform.position = point;
+        Piece ghost = m_placementGhost.GetComponent<Piece>();
         if (ghost != null && !ZInput.GetButton("AltPlace"))
         {
             SnapGhost(ghost, point);
         }
-
-        Vector3 at = m_placementGhost.transform.position;
         m_placementStatus = PlacementStatus.Valid;
-        if (ghost != null && ghost.m_groundOnly && heightmap == null)
-        {
-            m_placementStatus = PlacementStatus.Invalid;
-        }
-        else if (Location.IsInsideNoBuildLocation(at))
-        {
-            m_placementStatus = PlacementStatus.NoBuildZone;
-        }
-        else if (!PrivateArea.CheckAccess(at, 0f, flashGuardStone))
-        {
-            m_placementStatus = PlacementStatus.PrivateZone;
-        }
-        SetPlacementGhostValid(m_placementStatus == PlacementStatus.Valid);
     }
 
     /// <summary>
@@ -735,13 +654,15 @@ public class Player : Humanoid
         m_placementGhost.transform.position += target.position - mine.position;
     }
 
-    /// <summary>The game tints the ghost green or red; nothing is drawn here, so only the flag is kept.</summary>
+    /// <summary>Would show whether the ghost may be placed; nothing is drawn, so this changes nothing.</summary>
     public void SetPlacementGhostValid(bool valid)
     {
-        m_placementGhostValid = valid;
     }
 
-    /// <summary>The place ray: from the camera along its view, hitting within reach of the eye.</summary>
+    /// <summary>
+    /// The place ray: from the camera along its view, hitting within reach of the eye; the piece
+    /// and the ground it hits. There is no water, so water and waterSurface play no part.
+    /// </summary>
     public bool PieceRayTest(out Vector3 point, out Vector3 normal, out Piece piece, out Heightmap heightmap,
         out Collider waterSurface, bool water)
     {
@@ -779,7 +700,10 @@ public class Player : Humanoid
         return RayFromCamera(m_removeRayMask, out RaycastHit hit) ? hit.collider.GetComponentInParent<Piece>() : null;
     }
 
-    /// <summary>Builds the piece at the pose and pays its requirements, unless building is free.</summary>
+    /// <summary>
+    /// Builds the piece at the pose and pays its requirements, unless building is free. Nothing is
+    /// swung or shown here, whatever doAttack and placeEffects ask.
+    /// </summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool PlacePiece(Piece piece, Vector3 pos, Quaternion rot, bool doAttack, bool placeEffects)
     {
@@ -792,10 +716,10 @@ public class Player : Humanoid
         ZNetView nview = go.GetComponent<ZNetView>();
         if (m_noPlacementCost)
         {
-            // Built with the cheat: taking it down gives nothing back.
+            // Built for free: taking it down gives nothing back.
             CheatUtils.SetCheated(nview != null ? nview.GetZDO() : null, true);
         }
-        else if (!FreeBuildKey())
+        else
         {
             foreach (Piece.Requirement req in piece.m_resources)
             {
@@ -810,33 +734,7 @@ public class Player : Humanoid
         {
             wear.OnPlaced();
         }
-        if (placeEffects)
-        {
-            piece.m_placeEffect.Create(pos, rot, go.transform, 1f, -1, GetZDOID());
-        }
-        if (doAttack)
-        {
-            Swing(m_rightItem);
-        }
         return true;
-    }
-
-    private void Swing(ItemDrop.ItemData tool)
-    {
-        FaceLookDirection();
-        if (tool == null)
-        {
-            return;
-        }
-        if (m_zanim != null)
-        {
-            m_zanim.SetTrigger(tool.m_shared.m_attack.m_attackAnimation);
-        }
-        UseStamina(GetBuildStamina());
-        if (tool.m_shared.m_useDurability)
-        {
-            tool.m_durability -= tool.m_shared.m_useDurabilityDrain * Game.m_durabilityRate;
-        }
     }
 
     /// <summary>Repairs the aimed piece with the tool.</summary>
@@ -855,7 +753,6 @@ public class Player : Humanoid
         }
         if (wear.Repair())
         {
-            Swing(toolItem);
             Message(MessageHud.MessageType.TopLeft, hovered.m_name + " $msg_repaired");
         }
         else
@@ -883,27 +780,8 @@ public class Player : Humanoid
     public bool RemovePiece()
     {
         Piece piece = GetHoveringPiece();
-        if (piece == null || !piece.m_canBeRemoved)
+        if (piece == null || !piece.CanBeRemoved() || !CheckCanRemovePiece(piece))
         {
-            return false;
-        }
-        if (Location.IsInsideNoBuildLocation(piece.transform.position))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_nobuildzone");
-            return false;
-        }
-        if (!PrivateArea.CheckAccess(piece.transform.position, 0f, true))
-        {
-            Message(MessageHud.MessageType.Center, "$msg_privatezone");
-            return false;
-        }
-        if (!CheckCanRemovePiece(piece))
-        {
-            return false;
-        }
-        if (!piece.CanBeRemoved())
-        {
-            Message(MessageHud.MessageType.Center, "$msg_cantremovenow");
             return false;
         }
         ZNetView nview = piece.GetComponent<ZNetView>();
@@ -922,7 +800,6 @@ public class Player : Humanoid
             }
         }
         ZNetScene.instance.Destroy(piece.gameObject);
-        Swing(m_rightItem);
         return true;
     }
 
@@ -948,14 +825,10 @@ public class Player : Humanoid
     }
 }
 
-/// <summary>Animation triggers of a character; no animator here, the last triggers are kept.</summary>
+/// <summary>Animation triggers of a character; nothing is animated here, so a trigger changes nothing.</summary>
 public class ZSyncAnimation : MonoBehaviour
 {
-    [NonSerialized]
-    public string m_lastTrigger = "";
-
     public void SetTrigger(string name)
     {
-        m_lastTrigger = name;
     }
 }

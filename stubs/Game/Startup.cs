@@ -6,18 +6,16 @@ using UnityEngine;
 
 public static class FileHelpers
 {
+    /// <summary>Where a save comes from; the mod names Legacy. Every save goes to the same folder here.</summary>
     public enum FileSource
     {
-        Auto,
-        Local,
-        Legacy,
-        Cloud
+        Legacy
     }
 
-    /// <summary>The save sub-folder of a kind ("characters", "worlds"): legacy files sit in the old folder, others in "_local".</summary>
-    internal static string Folder(FileSource source, string kind)
+    /// <summary>The save sub-folder of a kind ("characters", "worlds").</summary>
+    internal static string Folder(string kind)
     {
-        string dir = Path.Combine(Utils.GetSaveDataPath(), source == FileSource.Legacy ? kind : kind + "_local");
+        string dir = Path.Combine(Utils.GetSaveDataPath(), kind);
         Directory.CreateDirectory(dir);
         return dir;
     }
@@ -51,19 +49,18 @@ public static class Utils
     }
 }
 
-/// <summary>A character: its name, id and whether it spawns for the first time. Saved as "key=value" lines.</summary>
+/// <summary>A character: its name and the id that goes with it. Saved as a "name=..." line.</summary>
 public class PlayerProfile
 {
-    public string m_filename;
-    public FileHelpers.FileSource m_fileSource;
-    public bool m_firstSpawn = true;
+    /// <summary>Set by the mod; nothing here treats a first spawn differently.</summary>
+    public bool m_firstSpawn;
 
+    private readonly string m_filename;
     private string m_playerName = "Stranger";
 
-    public PlayerProfile(string filename = null, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Auto)
+    public PlayerProfile(string filename, FileHelpers.FileSource fileSource)
     {
-        m_filename = string.IsNullOrEmpty(filename) ? "player" : filename;
-        m_fileSource = fileSource;
+        m_filename = filename;
     }
 
     public void SetName(string name)
@@ -79,12 +76,12 @@ public class PlayerProfile
 
     private string FilePath()
     {
-        return Path.Combine(FileHelpers.Folder(m_fileSource, "characters"), m_filename + ".fch");
+        return Path.Combine(FileHelpers.Folder("characters"), m_filename + ".txt");
     }
 
     public bool Save()
     {
-        File.WriteAllLines(FilePath(), new[] { "name=" + m_playerName, "firstSpawn=" + m_firstSpawn });
+        File.WriteAllLines(FilePath(), new[] { "name=" + m_playerName });
         return true;
     }
 
@@ -108,21 +105,18 @@ public class PlayerProfile
             {
                 m_playerName = value;
             }
-            else if (key == "firstSpawn")
-            {
-                m_firstSpawn = value == "True";
-            }
         }
         return true;
     }
 }
 
-/// <summary>A world's name and seed; its metadata is saved as "key=value" lines.</summary>
+/// <summary>A world's name and seed; saved as "key=value" lines.</summary>
 public class World
 {
     public string m_name;
     public string m_seedName;
-    public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
+    /// <summary>Set by the mod; every save goes to the same folder here.</summary>
+    public FileHelpers.FileSource m_fileSource;
 
     public World(string name, string seed)
     {
@@ -132,7 +126,7 @@ public class World
 
     public void SaveWorldFWLData(DateTime now)
     {
-        string path = Path.Combine(FileHelpers.Folder(m_fileSource, "worlds"), m_name + ".fwl");
+        string path = Path.Combine(FileHelpers.Folder("worlds"), m_name + ".txt");
         File.WriteAllLines(path, new[] { "name=" + m_name, "seed=" + m_seedName, "saved=" + now.ToString("o") });
     }
 }
@@ -144,6 +138,7 @@ public class FejdStartup : MonoBehaviour
 
     [NonSerialized]
     public World m_world;
+    /// <summary>Set by the mod; the transition does not wait for it.</summary>
     [NonSerialized]
     public bool m_startingWorld;
 
@@ -164,7 +159,6 @@ public class FejdStartup : MonoBehaviour
     public void TransitionToMainScene()
     {
         World world = m_world ?? ZNet.s_world ?? new World("ChurchGlass", "churchglass");
-        m_startingWorld = true;
         GameContent.BuildWorld(world);
         Destroy(gameObject);
     }
@@ -173,58 +167,39 @@ public class FejdStartup : MonoBehaviour
 /// <summary>The running world's game: loads the profile and spawns the local player (with a hammer in hand) when it starts.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
-    /// <summary>How fast tools wear.</summary>
-    public static float m_durabilityRate = 1f;
+    /// <summary>How fast tools wear; read by the mod, nothing here wears.</summary>
+    public static float m_durabilityRate;
 
     private static string s_profileFilename;
-    private static FileHelpers.FileSource s_profileSource = FileHelpers.FileSource.Auto;
+    private static FileHelpers.FileSource s_profileSource;
 
-    [NonSerialized]
-    public PlayerProfile m_playerProfile;
-
+    /// <summary>The saved profile the next world's player is loaded from.</summary>
     public static void SetProfile(string filename, FileHelpers.FileSource fileSource)
     {
         s_profileFilename = filename;
         s_profileSource = fileSource;
     }
 
-    private void Awake()
-    {
-        instance = this;
-    }
-
-    private void OnDestroy()
-    {
-        if (instance == this)
-        {
-            instance = null;
-        }
-    }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Start()
     {
-        m_playerProfile = new PlayerProfile(s_profileFilename, s_profileSource);
+        var profile = new PlayerProfile(s_profileFilename, s_profileSource);
         if (s_profileFilename != null)
         {
-            m_playerProfile.Load();
+            profile.Load();
         }
-        SpawnPlayer(GameContent.SpawnPoint);
-        m_playerProfile.m_firstSpawn = false;
+        SpawnPlayer(profile);
     }
 
-    public Player SpawnPlayer(Vector3 spawnPoint)
+    private static void SpawnPlayer(PlayerProfile profile)
     {
-        GameObject go = Instantiate(ZNetScene.instance.GetPrefab("Player"), spawnPoint, Quaternion.identity);
+        GameObject go = Instantiate(ZNetScene.instance.GetPrefab("Player"), GameContent.SpawnPoint, Quaternion.identity);
         Player player = go.GetComponent<Player>();
-        player.m_playerID = m_playerProfile.GetPlayerID();
+        player.m_playerID = profile.GetPlayerID();
         Player.m_localPlayer = player;
         GameObject hammer = ObjectDB.instance.GetItemPrefab("Hammer");
         player.GetInventory().AddItem(hammer, 1);
         ItemDrop.ItemData inHand = player.GetInventory().GetAllItems().Find(i => i.m_dropPrefab == hammer);
         player.EquipItem(inHand);
-        return player;
     }
 }

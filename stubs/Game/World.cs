@@ -1,7 +1,6 @@
-// Stand-in of the game's world for the ChurchGlass mod: day and sun (EnvMan), Cover, ZoneSystem, one flat meadow, build zones.
+// Stand-in of the game's world for the ChurchGlass mod: day and sun (EnvMan), Cover, ZoneSystem, one flat meadow with nothing else on it.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -17,7 +16,8 @@ public class EnvMan : MonoBehaviour
     /// <summary>When set the time stands at m_debugTime.</summary>
     public bool m_debugTimeOfDay;
     public float m_debugTime = 0.5f;
-    public string m_debugEnv = "";
+    /// <summary>Set by the mod; the weather is always clear here.</summary>
+    public string m_debugEnv;
     public float m_dayLengthSec = 1200f;
     public float m_sunPathTilt = 40f;
 
@@ -159,19 +159,18 @@ public static class Cover
     }
 }
 
+/// <summary>Settings of a whole world.</summary>
 public enum GlobalKeys
 {
     NoBuildCost
 }
 
-/// <summary>Zones of the world: ground height (by ray onto the terrain) and the world's global keys.</summary>
+/// <summary>Zones of the world: ground height (by ray onto the terrain); the world's settings are all off.</summary>
 public class ZoneSystem : MonoBehaviour
 {
     public static ZoneSystem instance;
 
     public float m_waterLevel = -5f;
-
-    private readonly HashSet<GlobalKeys> m_globalKeys = new HashSet<GlobalKeys>();
 
     private void Awake()
     {
@@ -196,9 +195,10 @@ public class ZoneSystem : MonoBehaviour
         return m_waterLevel;
     }
 
+    /// <summary>No world setting is ever switched on here.</summary>
     public bool GetGlobalKey(GlobalKeys key)
     {
-        return m_globalKeys.Contains(key);
+        return false;
     }
 }
 
@@ -207,7 +207,7 @@ public class WorldGenerator
 {
     public static WorldGenerator instance;
 
-    public WorldGenerator(World world)
+    public WorldGenerator()
     {
         instance = this;
     }
@@ -221,81 +221,36 @@ public class WorldGenerator
 /// <summary>The terrain's component (on the ground object).</summary>
 public class Heightmap : MonoBehaviour
 {
-    [Flags]
     public enum Biome
     {
-        None = 0,
-        Meadows = 1
+        Meadows
     }
 }
 
-/// <summary>A place of the world where building may be forbidden within its radius.</summary>
-public class Location : MonoBehaviour
+/// <summary>Places of the world where building is forbidden; the stand-in's meadow has none.</summary>
+public static class Location
 {
-    private static readonly List<Location> s_allLocations = new List<Location>();
-
-    public bool m_noBuild = true;
-    public float m_exteriorRadius = 20f;
-
-    private void Awake()
-    {
-        s_allLocations.Add(this);
-    }
-
-    private void OnDestroy()
-    {
-        s_allLocations.Remove(this);
-    }
-
     public static bool IsInsideNoBuildLocation(Vector3 point)
     {
-        return s_allLocations.Any(l => l != null && l.m_noBuild && Utils.DistanceXZ(l.transform.position, point) < l.m_exteriorRadius);
+        return false;
     }
 }
 
-/// <summary>A ward: within its radius only its builder may build and take down.</summary>
-public class PrivateArea : MonoBehaviour
+/// <summary>Wards that keep others from building and taking down; the stand-in's meadow has none.</summary>
+public static class PrivateArea
 {
-    private static readonly List<PrivateArea> s_allAreas = new List<PrivateArea>();
-
-    public float m_radius = 32f;
-
-    private void Awake()
+    public static bool CheckAccess(Vector3 point, float radius, bool flash)
     {
-        s_allAreas.Add(this);
-    }
-
-    private void OnDestroy()
-    {
-        s_allAreas.Remove(this);
-    }
-
-    /// <summary>False when a ward of someone else covers the point (flash would light it up).</summary>
-    public static bool CheckAccess(Vector3 point, float radius = 0f, bool flash = true)
-    {
-        long me = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
-        foreach (PrivateArea a in s_allAreas)
-        {
-            if (a == null || Vector3.Distance(a.transform.position, point) > a.m_radius + radius)
-            {
-                continue;
-            }
-            Piece piece = a.GetComponent<Piece>();
-            if (piece == null || piece.GetCreator() != me)
-            {
-                return false;
-            }
-        }
         return true;
     }
 }
 
-/// <summary>Grass and small plants; the flat meadow of the stand-in grows none.</summary>
+/// <summary>Grass and small plants; the flat meadow of the stand-in grows none, so there is no instance.</summary>
 public class ClutterSystem : MonoBehaviour
 {
     public static ClutterSystem instance;
 
-    public float m_amountScale = 1f;
+    public float m_amountScale;
 
     public void ClearAll()
     {

@@ -4,9 +4,10 @@ using System.Runtime.CompilerServices;
 using UnityEngine;
 
 /// <summary>
-/// Input as the game reads it. There is no device: the host presses keys for one frame, holds
-/// keys and buttons, and turns the wheel. A press made between frames (or during one) counts for
-/// the next frame the loop runs. Buttons are named and bound to keys (Attack = left mouse, ...).
+/// Input as the stand-in and the mod read it. There is no device: the host presses keys for one
+/// frame, holds keys and buttons, and turns the wheel. A press made between frames (or during one)
+/// counts for the next frame the loop runs. Buttons are named and bound to keys (Attack = left
+/// mouse, ...).
 /// </summary>
 public static class ZInput
 {
@@ -89,7 +90,7 @@ public static class ZInput
         s_wheelNotches = notches;
     }
 
-    // ---- read by the game and the mod ---------------------------------------
+    // ---- read by the stand-in and the mod ------------------------------------
 
     public static bool GetKey(KeyCode key, bool logWarning = true)
     {
