@@ -9,11 +9,11 @@ using System.Runtime.Serialization;
 namespace UnityEngine
 {
     /// <summary>
-    /// Clones as the engine's serialization would: every component's public and [SerializeField]
-    /// fields (not [NonSerialized], not readonly, no delegates), arrays and List&lt;T&gt; copied with
-    /// their elements, [Serializable] classes copied deeply, other classes left at the new component's
-    /// own value; references into the cloned hierarchy point at the clone, other objects (meshes,
-    /// materials, prefabs) are shared. Fields of the engine's own components are all copied.
+    /// Copies a hierarchy. Of each component it copies the public fields (not [NonSerialized], not
+    /// readonly, no delegates): arrays and List&lt;T&gt; with their elements, [Serializable] classes
+    /// deeply, other classes not at all (the new component keeps its own value). References into the
+    /// cloned hierarchy point at the clone; other objects (meshes, materials, prefabs) are shared.
+    /// The stand-in's own components have all their fields copied.
     /// </summary>
     internal static class Cloner
     {
@@ -149,7 +149,7 @@ namespace UnityEngine
                     {
                         continue;
                     }
-                    if (!engine && (f.IsInitOnly || !(f.IsPublic || f.IsDefined(typeof(SerializeField), true))))
+                    if (!engine && (f.IsInitOnly || !f.IsPublic))
                     {
                         continue;
                     }
@@ -174,7 +174,7 @@ namespace UnityEngine
             }
         }
 
-        // False when the engine would not serialize the value (the clone keeps its own).
+        // False for a value that is not copied (the clone keeps its own).
         private static bool Convert(object value, bool engineField, Dictionary<object, object> map, int depth, out object result)
         {
             result = value;

@@ -4,8 +4,7 @@ using System.Globalization;
 
 namespace UnityEngine
 {
-    [Serializable]
-    public struct Color : IEquatable<Color>
+    public struct Color
     {
         public float r;
         public float g;
@@ -45,18 +44,7 @@ namespace UnityEngine
                     case 1: return g;
                     case 2: return b;
                     case 3: return a;
-                    default: throw new IndexOutOfRangeException("Invalid Color index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: r = value; break;
-                    case 1: g = value; break;
-                    case 2: b = value; break;
-                    case 3: a = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid Color index!");
+                    default: throw new ArgumentOutOfRangeException(nameof(index));
                 }
             }
         }
@@ -69,36 +57,21 @@ namespace UnityEngine
 
         public static Color operator +(Color a, Color b) { return new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a); }
         public static Color operator -(Color a, Color b) { return new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a); }
-        public static Color operator *(Color a, Color b) { return new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a); }
         public static Color operator *(Color a, float b) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
-        public static Color operator *(float b, Color a) { return new Color(a.r * b, a.g * b, a.b * b, a.a * b); }
         public static Color operator /(Color a, float b) { return new Color(a.r / b, a.g / b, a.b / b, a.a / b); }
-
-        public static bool operator ==(Color a, Color b)
-        {
-            Color d = a - b;
-            return d.r * d.r + d.g * d.g + d.b * d.b + d.a * d.a < 9.99999944E-11f;
-        }
-
-        public static bool operator !=(Color a, Color b) { return !(a == b); }
 
         public static implicit operator Color(Color32 c)
         {
             return new Color(c.r / 255f, c.g / 255f, c.b / 255f, c.a / 255f);
         }
 
-        public bool Equals(Color other) { return r == other.r && g == other.g && b == other.b && a == other.a; }
-        public override bool Equals(object other) { return other is Color c && Equals(c); }
-        public override int GetHashCode() { return r.GetHashCode() ^ (g.GetHashCode() << 2) ^ (b.GetHashCode() >> 2) ^ (a.GetHashCode() >> 1); }
-
         public override string ToString()
         {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
+            return string.Format(CultureInfo.InvariantCulture, "({0:F3}, {1:F3}, {2:F3}, {3:F3})", r, g, b, a);
         }
     }
 
-    [Serializable]
-    public struct Color32 : IEquatable<Color32>
+    public struct Color32
     {
         public byte r;
         public byte g;
@@ -113,7 +86,7 @@ namespace UnityEngine
             this.a = a;
         }
 
-        // The engine rounds the clamped channel to the nearest byte.
+        // Each channel is clamped to 0..1 and rounded to the nearest byte.
         public static implicit operator Color32(Color c)
         {
             return new Color32(ToByte(c.r), ToByte(c.g), ToByte(c.b), ToByte(c.a));
@@ -122,15 +95,6 @@ namespace UnityEngine
         private static byte ToByte(float f)
         {
             return (byte)Math.Round(Mathf.Clamp01(f) * 255f);
-        }
-
-        public bool Equals(Color32 other) { return r == other.r && g == other.g && b == other.b && a == other.a; }
-        public override bool Equals(object other) { return other is Color32 c && Equals(c); }
-        public override int GetHashCode() { return r | (g << 8) | (b << 16) | (a << 24); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "RGBA({0}, {1}, {2}, {3})", r, g, b, a);
         }
     }
 }

@@ -51,19 +51,9 @@ namespace UnityEngine
             return m_gameObject.GetComponents<T>();
         }
 
-        public T[] GetComponentsInChildren<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        }
-
         public T GetComponentInParent<T>()
         {
             return m_gameObject.GetComponentInParent<T>();
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive)
-        {
-            return m_gameObject.GetComponentInParent<T>(includeInactive);
         }
 
         internal override void DestroyNow()
@@ -72,15 +62,10 @@ namespace UnityEngine
             {
                 return;
             }
-            if (this is Transform)
-            {
-                Debug.LogError("Destroying the Transform is not allowed; destroy the GameObject instead.");
-                return;
-            }
             Lifecycle.DestroyComponent(this);
         }
 
-        // Engine components drop their registrations here.
+        // Stand-in components (colliders) drop their registrations here.
         internal virtual void OnDestroyed()
         {
         }
@@ -130,13 +115,9 @@ namespace UnityEngine
         /// <summary>Runs the routine at once up to its first yield, then from the frame loop.</summary>
         public Coroutine StartCoroutine(IEnumerator routine)
         {
-            if (routine == null)
-            {
-                throw new NullReferenceException("routine is null");
-            }
             if (m_destroyed || !m_gameObject.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the game object '" + name + "' is inactive!");
+                Debug.LogError("StartCoroutine: '" + name + "' is not active, so the routine does not run.");
                 return null;
             }
             return Coroutines.Start(this, routine);

@@ -4,27 +4,13 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class YieldInstruction
+    public sealed class WaitForEndOfFrame
     {
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
+    public class WaitForSecondsRealtime
     {
-        internal readonly float m_Seconds;
-
-        public WaitForSeconds(float seconds)
-        {
-            m_Seconds = seconds;
-        }
-    }
-
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public class WaitForSecondsRealtime : YieldInstruction
-    {
-        public float waitTime;
+        internal readonly float waitTime;
 
         public WaitForSecondsRealtime(float time)
         {
@@ -32,16 +18,15 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal MonoBehaviour m_owner;
         internal IEnumerator m_routine;
         internal bool m_done;
         // Who waits for this one to end.
         internal Coroutine m_waiter;
-        // What this one waits for: next frame number, a time, end of frame, or another coroutine.
+        // What this one waits for: next frame number, a real time, end of frame, or another coroutine.
         internal int m_resumeFrame;
-        internal float m_resumeTime = float.NegativeInfinity;
         internal float m_resumeRealtime = float.NegativeInfinity;
         internal int m_endOfFrame = -1;
         internal bool m_waitingForChild;
@@ -86,17 +71,12 @@ namespace UnityEngine
                 return;
             }
             c.m_resumeFrame = 0;
-            c.m_resumeTime = float.NegativeInfinity;
             c.m_resumeRealtime = float.NegativeInfinity;
             c.m_endOfFrame = -1;
             c.m_waitingForChild = false;
             object y = c.m_routine.Current;
             switch (y)
             {
-                case WaitForSeconds w:
-                    c.m_resumeFrame = NextFrame();
-                    c.m_resumeTime = Time.time + w.m_Seconds;
-                    break;
                 case WaitForSecondsRealtime w:
                     c.m_resumeFrame = NextFrame();
                     c.m_resumeRealtime = Time.realtimeSinceStartup + w.waitTime;
@@ -140,7 +120,7 @@ namespace UnityEngine
             c.m_waiter = null;
             if (waiter != null && !waiter.m_done && waiter.m_waitingForChild)
             {
-                // The waiting routine goes on at once, as in the engine.
+                // The waiting routine goes on at once.
                 Step(waiter);
             }
         }
@@ -163,7 +143,7 @@ namespace UnityEngine
                     Stop(c);
                     continue;
                 }
-                if (Time.frameCount >= c.m_resumeFrame && Time.time >= c.m_resumeTime && Time.realtimeSinceStartup >= c.m_resumeRealtime)
+                if (Time.frameCount >= c.m_resumeFrame && Time.realtimeSinceStartup >= c.m_resumeRealtime)
                 {
                     Step(c);
                 }

@@ -1,42 +1,33 @@
-// Stand-in of the Unity engine for the ChurchGlass mod: Debug logging and Application.
+// Stand-in of the Unity engine for the ChurchGlass mod: error logging (for the stand-in's own errors) and Application.
 using System;
 
 namespace UnityEngine
 {
     public enum LogType
     {
-        Error = 0,
-        Assert = 1,
-        Warning = 2,
-        Log = 3,
-        Exception = 4
+        Error,
+        Exception
     }
 
-    public static class Debug
+    /// <summary>Writes the stand-in's errors (failing lifecycle methods and coroutines) to standard error and to logMessageReceived.</summary>
+    internal static class Debug
     {
-        /// <summary>Whether log messages are also written to standard error (the host may turn this off).</summary>
-        public static bool WriteToConsole = true;
-
-        public static void LogError(object message)
+        internal static void LogError(string message)
         {
-            Emit(message?.ToString() ?? "Null", "", LogType.Error);
+            Emit(message, "", LogType.Error);
         }
 
-        public static void LogException(Exception exception)
+        internal static void LogException(Exception exception)
         {
             Emit(exception.GetType().Name + ": " + exception.Message, exception.StackTrace ?? "", LogType.Exception);
         }
 
         private static void Emit(string message, string stackTrace, LogType type)
         {
-            if (WriteToConsole)
+            Console.Error.WriteLine(type + ": " + message);
+            if (stackTrace.Length > 0)
             {
-                string prefix = type == LogType.Log ? "" : type + ": ";
-                Console.Error.WriteLine(prefix + message);
-                if (type == LogType.Exception && stackTrace.Length > 0)
-                {
-                    Console.Error.WriteLine(stackTrace);
-                }
+                Console.Error.WriteLine(stackTrace);
             }
             Application.RaiseLog(message, stackTrace, type);
         }
@@ -51,19 +42,14 @@ namespace UnityEngine
         /// <summary>Set by Quit; the host stops running frames when it sees it.</summary>
         public static bool quitRequested;
 
+        /// <summary>The host's exit code once the mod has quit (the mod sets none, so it stays 0).</summary>
         public static int exitCode;
 
         public static bool runInBackground;
 
         public static void Quit()
         {
-            Quit(0);
-        }
-
-        public static void Quit(int exitCode)
-        {
             quitRequested = true;
-            Application.exitCode = exitCode;
         }
 
         internal static void RaiseLog(string condition, string stackTrace, LogType type)

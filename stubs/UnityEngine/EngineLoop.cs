@@ -16,20 +16,14 @@ namespace UnityEngine
     public static class EngineLoop
     {
         /// <summary>Simulated seconds per frame.</summary>
-        public static float FrameStep = 1f / 60f;
+        private const float FrameStep = 1f / 60f;
 
         /// <summary>True while RunFrame runs.</summary>
-        public static bool InFrame { get; private set; }
+        internal static bool InFrame { get; private set; }
 
         internal static bool s_inEndOfFrame;
 
-        private struct PendingDestroy
-        {
-            public Object target;
-            public float dueTime;
-        }
-
-        private static readonly List<PendingDestroy> s_pendingDestroy = new List<PendingDestroy>();
+        private static readonly List<Object> s_pendingDestroy = new List<Object>();
 
         public static void RunFrames(int count)
         {
@@ -85,35 +79,28 @@ namespace UnityEngine
             }
         }
 
-        internal static void ScheduleDestroy(Object obj, float delay)
+        internal static void ScheduleDestroy(Object obj)
         {
-            if (obj.m_destroyPending && delay <= 0f)
+            if (obj.m_destroyPending)
             {
                 return;
             }
-            if (delay <= 0f)
-            {
-                obj.m_destroyPending = true;
-            }
-            s_pendingDestroy.Add(new PendingDestroy { target = obj, dueTime = Time.time + delay });
+            obj.m_destroyPending = true;
+            s_pendingDestroy.Add(obj);
         }
 
         private static void FlushDestroys()
         {
             // Destruction may ask for more destruction (OnDestroy calling Destroy): repeat until done.
-            for (int round = 0; round < 100; round++)
+            for (int round = 0; round < 100 && s_pendingDestroy.Count > 0; round++)
             {
-                List<PendingDestroy> due = s_pendingDestroy.Where(p => p.dueTime <= Time.time).ToList();
-                if (due.Count == 0)
+                List<Object> due = new List<Object>(s_pendingDestroy);
+                s_pendingDestroy.Clear();
+                foreach (Object o in due)
                 {
-                    return;
-                }
-                s_pendingDestroy.RemoveAll(p => p.dueTime <= Time.time);
-                foreach (PendingDestroy p in due)
-                {
-                    if (!p.target.m_destroyed)
+                    if (!o.m_destroyed)
                     {
-                        p.target.DestroyNow();
+                        o.DestroyNow();
                     }
                 }
             }

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum PrimitiveType
     {
-        Cube = 3
+        Cube
     }
 
     public sealed class GameObject : Object
@@ -17,11 +17,7 @@ namespace UnityEngine
         private Transform m_transform;
 
         public int layer;
-        public string tag = "Untagged";
-
-        public GameObject() : this("New Game Object")
-        {
-        }
+        public string tag = "";
 
         public GameObject(string name) : this(name, new Type[0])
         {
@@ -84,11 +80,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string tag)
-        {
-            return this.tag == tag;
-        }
-
         /// <summary>Sets the own active state; the first activation runs Awake, then OnEnable/OnDisable.</summary>
         public void SetActive(bool value)
         {
@@ -121,10 +112,6 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
-            if (m_destroyed)
-            {
-                throw new MissingReferenceException("The object of type 'GameObject' has been destroyed but you are still trying to access it.");
-            }
             if (componentType == typeof(RectTransform) || NeedsRectTransform(componentType))
             {
                 UseRectTransform();
@@ -137,10 +124,6 @@ namespace UnityEngine
             {
                 return m_transform;
             }
-            if (componentType.IsAbstract || !typeof(Component).IsAssignableFrom(componentType))
-            {
-                throw new ArgumentException("Cannot add a component of type " + componentType);
-            }
             var c = (Component)Activator.CreateInstance(componentType, true);
             AttachRaw(c);
             if (activeInHierarchy)
@@ -150,7 +133,7 @@ namespace UnityEngine
             return c;
         }
 
-        // A UI component turns the Transform into a RectTransform, as the engine does.
+        // UI components need a RectTransform: it takes the plain Transform's place.
         private void UseRectTransform()
         {
             if (m_transform is RectTransform)
@@ -211,18 +194,13 @@ namespace UnityEngine
             }
         }
 
-        public T GetComponentInParent<T>()
-        {
-            return GetComponentInParent<T>(false);
-        }
-
-        /// <summary>First component of the type on this object or its ancestors.</summary>
-        public T GetComponentInParent<T>(bool includeInactive)
+        /// <summary>First component of the type on this object or its active ancestors.</summary>
+        internal T GetComponentInParent<T>()
         {
             for (Transform t = m_transform; t != null; t = t.m_parent)
             {
                 GameObject go = t.gameObject;
-                if (!includeInactive && !go.activeInHierarchy)
+                if (!go.activeInHierarchy)
                 {
                     continue;
                 }
@@ -264,13 +242,6 @@ namespace UnityEngine
                     yield return g;
                 }
             }
-        }
-    }
-
-    public class MissingReferenceException : Exception
-    {
-        public MissingReferenceException(string message) : base(message)
-        {
         }
     }
 }

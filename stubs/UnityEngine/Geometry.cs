@@ -1,11 +1,7 @@
 // Stand-in of the Unity engine for the ChurchGlass mod: Rect, Bounds, Plane, Ray and Pose.
-using System;
-using System.Globalization;
-
 namespace UnityEngine
 {
-    [Serializable]
-    public struct Rect : IEquatable<Rect>
+    public struct Rect
     {
         public float x;
         public float y;
@@ -19,47 +15,32 @@ namespace UnityEngine
             this.width = width;
             this.height = height;
         }
-
-        public bool Equals(Rect other) { return x == other.x && y == other.y && width == other.width && height == other.height; }
-        public override bool Equals(object other) { return other is Rect r && Equals(r); }
-        public override int GetHashCode() { return x.GetHashCode() ^ (width.GetHashCode() << 2) ^ (y.GetHashCode() >> 2) ^ (height.GetHashCode() >> 1); }
-        public static bool operator ==(Rect a, Rect b) { return a.Equals(b); }
-        public static bool operator !=(Rect a, Rect b) { return !a.Equals(b); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "(x:{0:F2}, y:{1:F2}, width:{2:F2}, height:{3:F2})", x, y, width, height);
-        }
     }
 
-    [Serializable]
-    public struct Bounds : IEquatable<Bounds>
+    public struct Bounds
     {
         private Vector3 m_Center;
         private Vector3 m_Extents;
 
-        public Bounds(Vector3 center, Vector3 size)
+        internal Bounds(Vector3 center, Vector3 size)
         {
             m_Center = center;
             m_Extents = size * 0.5f;
         }
 
-        public Vector3 center
+        internal Vector3 center
         {
             get { return m_Center; }
-            set { m_Center = value; }
         }
 
         public Vector3 size
         {
             get { return m_Extents * 2f; }
-            set { m_Extents = value * 0.5f; }
         }
 
-        public Vector3 extents
+        internal Vector3 extents
         {
             get { return m_Extents; }
-            set { m_Extents = value; }
         }
 
         public Vector3 min
@@ -72,38 +53,32 @@ namespace UnityEngine
             get { return m_Center + m_Extents; }
         }
 
-        public void SetMinMax(Vector3 min, Vector3 max)
+        internal void SetMinMax(Vector3 min, Vector3 max)
         {
             m_Extents = (max - min) * 0.5f;
             m_Center = min + m_Extents;
         }
 
-        public void Encapsulate(Vector3 point)
+        internal void Encapsulate(Vector3 point)
         {
             SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));
         }
 
-        public void Expand(float amount)
+        internal void Expand(float amount)
         {
             m_Extents += new Vector3(amount, amount, amount) * 0.5f;
         }
 
-        public bool Contains(Vector3 point)
+        internal bool Contains(Vector3 point)
         {
             Vector3 lo = min;
             Vector3 hi = max;
             return point.x >= lo.x && point.x <= hi.x && point.y >= lo.y && point.y <= hi.y && point.z >= lo.z && point.z <= hi.z;
         }
 
-        public bool Equals(Bounds other) { return m_Center.Equals(other.m_Center) && m_Extents.Equals(other.m_Extents); }
-        public override bool Equals(object other) { return other is Bounds b && Equals(b); }
-        public override int GetHashCode() { return m_Center.GetHashCode() ^ (m_Extents.GetHashCode() << 2); }
-        public static bool operator ==(Bounds a, Bounds b) { return a.center == b.center && a.extents == b.extents; }
-        public static bool operator !=(Bounds a, Bounds b) { return !(a == b); }
-
         public override string ToString()
         {
-            return "Center: " + m_Center + ", Extents: " + m_Extents;
+            return "center " + m_Center + " size " + size;
         }
     }
 
@@ -119,22 +94,12 @@ namespace UnityEngine
             m_Distance = -Vector3.Dot(m_Normal, inPoint);
         }
 
-        public Vector3 normal
-        {
-            get { return m_Normal; }
-        }
-
-        public float distance
-        {
-            get { return m_Distance; }
-        }
-
-        /// <summary>Distance along the ray to the plane; false if parallel or behind (enter is then negative or 0).</summary>
+        /// <summary>Distance along the ray to the plane; false when the ray runs along the plane or away from it.</summary>
         public bool Raycast(Ray ray, out float enter)
         {
             float a = Vector3.Dot(ray.direction, m_Normal);
             float num = -Vector3.Dot(ray.origin, m_Normal) - m_Distance;
-            if (Mathf.Approximately(a, 0f))
+            if (a == 0f)
             {
                 enter = 0f;
                 return false;
@@ -155,12 +120,12 @@ namespace UnityEngine
             m_Direction = direction.normalized;
         }
 
-        public Vector3 origin
+        internal Vector3 origin
         {
             get { return m_Origin; }
         }
 
-        public Vector3 direction
+        internal Vector3 direction
         {
             get { return m_Direction; }
         }
@@ -169,14 +134,8 @@ namespace UnityEngine
         {
             return m_Origin + m_Direction * distance;
         }
-
-        public override string ToString()
-        {
-            return "Origin: " + m_Origin + ", Dir: " + m_Direction;
-        }
     }
 
-    [Serializable]
     public struct Pose
     {
         public Vector3 position;

@@ -9,7 +9,6 @@ namespace UnityEngine
     public struct CombineInstance
     {
         public Mesh mesh;
-        public int subMeshIndex;
         public Matrix4x4 transform;
     }
 
@@ -26,39 +25,18 @@ namespace UnityEngine
 
         public IndexFormat indexFormat = IndexFormat.UInt16;
 
-        public Mesh()
-        {
-        }
-
-        /// <summary>Setting fewer vertices than before drops the triangles, as the engine does.</summary>
         public Vector3[] vertices
         {
-            get { return (Vector3[])m_vertices.Clone(); }
             set
             {
-                Vector3[] v = value ?? new Vector3[0];
-                if (v.Length < m_vertices.Length)
-                {
-                    for (int i = 0; i < m_subMeshes.Count; i++)
-                    {
-                        m_subMeshes[i] = new int[0];
-                    }
-                }
-                m_vertices = (Vector3[])v.Clone();
+                m_vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone();
                 m_version++;
                 RecalculateBounds();
             }
         }
 
-        public Vector3[] normals
-        {
-            get { return (Vector3[])m_normals.Clone(); }
-            set { m_normals = CheckLength(value); }
-        }
-
         public Vector2[] uv
         {
-            get { return (Vector2[])m_uv.Clone(); }
             set { m_uv = CheckLength(value); }
         }
 
@@ -68,6 +46,7 @@ namespace UnityEngine
             set { m_colors = CheckLength(value); }
         }
 
+        // A vertex channel holds one entry per vertex, or none at all.
         private T[] CheckLength<T>(T[] value)
         {
             if (value == null || value.Length == 0)
@@ -76,8 +55,7 @@ namespace UnityEngine
             }
             if (value.Length != m_vertices.Length)
             {
-                Debug.LogError("Mesh.vertices is too small. The supplied vertex array has less vertices than are referenced by the triangles array.");
-                return new T[0];
+                throw new ArgumentException("Mesh stand-in: " + value.Length + " entries given for " + m_vertices.Length + " vertices.");
             }
             return (T[])value.Clone();
         }
@@ -89,7 +67,7 @@ namespace UnityEngine
 
         public void SetNormals(List<Vector3> inNormals)
         {
-            normals = inNormals.ToArray();
+            m_normals = CheckLength(inNormals.ToArray());
         }
 
         public void SetColors(List<Color> inColors)
@@ -106,9 +84,9 @@ namespace UnityEngine
             }
         }
 
+        /// <summary>Keeps the first sub-meshes' triangles; new sub-meshes start empty.</summary>
         public int subMeshCount
         {
-            get { return m_subMeshes.Count; }
             set
             {
                 int n = Math.Max(0, value);
@@ -124,10 +102,9 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Triangles of all sub-meshes; setting makes a single sub-mesh.</summary>
+        /// <summary>Makes a single sub-mesh with these triangles.</summary>
         public int[] triangles
         {
-            get { return AllTriangles(); }
             set
             {
                 m_subMeshes.Clear();
@@ -145,53 +122,31 @@ namespace UnityEngine
             return m_subMeshes.SelectMany(s => s).ToArray();
         }
 
+        // Whole triangles of existing vertices only.
         private int[] CheckIndices(IEnumerable<int> indices)
         {
             int[] a = indices.ToArray();
             if (a.Length % 3 != 0)
             {
-                throw new ArgumentException("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3.");
+                throw new ArgumentException("Mesh stand-in: " + a.Length + " triangle indices, not a multiple of 3.");
             }
             if (a.Any(i => i < 0 || i >= m_vertices.Length))
             {
-                throw new ArgumentException("Failed setting triangles. Some indices are referencing out of bounds vertices.");
+                throw new ArgumentException("Mesh stand-in: a triangle index is not one of the " + m_vertices.Length + " vertices.");
             }
             return a;
         }
 
-        public void SetTriangles(int[] triangles, int submesh)
-        {
-            SetTriangles(triangles, submesh, true);
-        }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds)
-        {
-            if (submesh < 0 || submesh >= m_subMeshes.Count)
-            {
-                throw new IndexOutOfRangeException("Failed setting triangles. Submesh index is out of bounds.");
-            }
-            m_subMeshes[submesh] = CheckIndices(triangles ?? new int[0]);
-            m_version++;
-            if (calculateBounds)
-            {
-                RecalculateBounds();
-            }
-        }
-
         public void SetTriangles(List<int> triangles, int submesh)
         {
-            SetTriangles(triangles.ToArray(), submesh, true);
-        }
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds)
-        {
-            SetTriangles(triangles.ToArray(), submesh, calculateBounds);
+            m_subMeshes[submesh] = CheckIndices(triangles);
+            m_version++;
+            RecalculateBounds();
         }
 
         public Bounds bounds
         {
             get { return m_bounds; }
-            set { m_bounds = value; }
         }
 
         public void RecalculateBounds()
@@ -233,11 +188,6 @@ namespace UnityEngine
 
         public void Clear()
         {
-            Clear(true);
-        }
-
-        public void Clear(bool keepVertexLayout)
-        {
             m_vertices = new Vector3[0];
             m_normals = new Vector3[0];
             m_uv = new Vector2[0];
@@ -247,49 +197,28 @@ namespace UnityEngine
             m_version++;
         }
 
+        /// <summary>
+        /// Replaces this mesh by the given meshes, each moved by its matrix, as one sub-mesh. Normals turn with the
+        /// matrix; a channel (normals, uv, colours) is kept only if every mesh has it.
+        /// </summary>
         public void CombineMeshes(CombineInstance[] combine)
-        {
-            CombineMeshes(combine, true, true);
-        }
-
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes)
-        {
-            CombineMeshes(combine, mergeSubMeshes, true);
-        }
-
-        /// <summary>Joins the given sub-meshes, each moved by its matrix; one sub-mesh or one per instance.</summary>
-        public void CombineMeshes(CombineInstance[] combine, bool mergeSubMeshes, bool useMatrices)
         {
             var verts = new List<Vector3>();
             var norms = new List<Vector3>();
             var uvs = new List<Vector2>();
             var cols = new List<Color>();
-            var subs = new List<int[]>();
-            bool hasNormals = combine.All(c => c.mesh == null || c.mesh.m_normals.Length > 0);
-            bool hasUv = combine.All(c => c.mesh == null || c.mesh.m_uv.Length > 0);
-            bool hasColors = combine.Any(c => c.mesh != null && c.mesh.m_colors.Length > 0);
+            var tris = new List<int>();
+            bool hasNormals = combine.All(c => c.mesh.m_normals.Length > 0);
+            bool hasUv = combine.All(c => c.mesh.m_uv.Length > 0);
+            bool hasColors = combine.All(c => c.mesh.m_colors.Length > 0);
             foreach (CombineInstance ci in combine)
             {
                 Mesh m = ci.mesh;
-                if (m == null)
-                {
-                    continue;
-                }
                 int offset = verts.Count;
-                Matrix4x4 mat = useMatrices ? ci.transform : Matrix4x4.identity;
-                foreach (Vector3 v in m.m_vertices)
-                {
-                    verts.Add(mat.MultiplyPoint3x4(v));
-                }
+                verts.AddRange(m.m_vertices.Select(v => ci.transform.MultiplyPoint3x4(v)));
                 if (hasNormals)
                 {
-                    Matrix4x4 nm = mat.inverse;
-                    foreach (Vector3 n in m.m_normals)
-                    {
-                        // Normals go with the inverse transpose.
-                        norms.Add(new Vector3(nm.m00 * n.x + nm.m10 * n.y + nm.m20 * n.z, nm.m01 * n.x + nm.m11 * n.y + nm.m21 * n.z,
-                            nm.m02 * n.x + nm.m12 * n.y + nm.m22 * n.z).normalized);
-                    }
+                    norms.AddRange(m.m_normals.Select(n => ci.transform.MultiplyVector(n).normalized));
                 }
                 if (hasUv)
                 {
@@ -297,20 +226,16 @@ namespace UnityEngine
                 }
                 if (hasColors)
                 {
-                    cols.AddRange(m.m_colors.Length > 0 ? m.m_colors : Enumerable.Repeat(Color.white, m.m_vertices.Length));
+                    cols.AddRange(m.m_colors);
                 }
-                subs.Add(m.m_subMeshes[Math.Min(ci.subMeshIndex, m.m_subMeshes.Count - 1)].Select(i => i + offset).ToArray());
+                tris.AddRange(m.m_subMeshes.SelectMany(s => s).Select(i => i + offset));
             }
             Clear();
             m_vertices = verts.ToArray();
             m_normals = norms.ToArray();
             m_uv = uvs.ToArray();
             m_colors = cols.ToArray();
-            m_subMeshes = mergeSubMeshes ? new List<int[]> { subs.SelectMany(s => s).ToArray() } : subs;
-            if (m_subMeshes.Count == 0)
-            {
-                m_subMeshes.Add(new int[0]);
-            }
+            m_subMeshes = new List<int[]> { tris.ToArray() };
             RecalculateBounds();
         }
 
@@ -341,7 +266,7 @@ namespace UnityEngine
             }
             var v = new List<Vector3>();
             var t = new List<int>();
-            foreach (Vector3 n in new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
+            foreach (Vector3 n in new[] { Vector3.right, -Vector3.right, Vector3.up, Vector3.down, Vector3.forward, Vector3.back })
             {
                 Vector3 u = Math.Abs(n.y) > 0.5f ? Vector3.right : Vector3.up;
                 Vector3 w = Vector3.Cross(n, u);

@@ -5,21 +5,16 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    [Flags]
+    /// <summary>The mod marks its assets to be kept; nothing is ever unloaded here, so the flag is only carried.</summary>
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontUnloadUnusedAsset
     }
 
+    // Equality stays by reference; == and != also count destroyed objects as null.
+#pragma warning disable CS0660, CS0661
     public class Object
+#pragma warning restore CS0660, CS0661
     {
         private static int s_nextId = 1;
 
@@ -32,7 +27,6 @@ namespace UnityEngine
         internal bool m_destroyPending;
         // Set while OnDisable/OnDestroy of a dying hierarchy run, so that it is not destroyed twice.
         internal bool m_destroying;
-        internal bool m_dontDestroyOnLoad;
 
         public HideFlags hideFlags;
 
@@ -53,32 +47,12 @@ namespace UnityEngine
             return m_instanceId;
         }
 
-        public override string ToString()
-        {
-            return name + " (" + GetType().FullName + ")";
-        }
-
-        public override int GetHashCode()
-        {
-            return m_instanceId;
-        }
-
-        public override bool Equals(object other)
-        {
-            var o = other as Object;
-            if (o == null && other != null)
-            {
-                return false;
-            }
-            return this == o;
-        }
-
         private static bool IsNull(Object o)
         {
             return ReferenceEquals(o, null) || o.m_destroyed;
         }
 
-        // A destroyed object compares equal to null, as in the engine.
+        // A destroyed object compares equal to null.
         public static bool operator ==(Object a, Object b)
         {
             bool an = IsNull(a);
@@ -123,27 +97,17 @@ namespace UnityEngine
             s_live.Add(this);
         }
 
+        /// <summary>Marks the object for destruction at the end of the frame.</summary>
         public static void Destroy(Object obj)
-        {
-            Destroy(obj, 0f);
-        }
-
-        /// <summary>Marks the object for destruction at the end of the frame (or after t seconds).</summary>
-        public static void Destroy(Object obj, float t)
         {
             if (IsNull(obj))
             {
                 return;
             }
-            EngineLoop.ScheduleDestroy(obj, t);
+            EngineLoop.ScheduleDestroy(obj);
         }
 
         public static void DestroyImmediate(Object obj)
-        {
-            DestroyImmediate(obj, false);
-        }
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets)
         {
             if (IsNull(obj))
             {
@@ -152,32 +116,15 @@ namespace UnityEngine
             obj.DestroyNow();
         }
 
+        /// <summary>No scene is ever unloaded, so every object already stays.</summary>
         public static void DontDestroyOnLoad(Object target)
         {
-            if (IsNull(target))
-            {
-                return;
-            }
-            GameObject go = target as GameObject ?? (target as Component)?.gameObject;
-            if (go != null)
-            {
-                go.transform.root.gameObject.m_dontDestroyOnLoad = true;
-            }
-            else
-            {
-                target.m_dontDestroyOnLoad = true;
-            }
         }
 
         /// <summary>A copy of an object: a whole hierarchy (named "(Clone)", Awake if active) or an asset.</summary>
         public static T Instantiate<T>(T original) where T : Object
         {
             return (T)Cloner.Clone(original, null, true, null, null);
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, false, null, null);
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
@@ -195,7 +142,7 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, parent, true, position, rotation);
         }
 
-        /// <summary>Live objects of the type; components only on active objects (as the engine does).</summary>
+        /// <summary>Live objects of the type, oldest first; components and game objects only while active (and enabled).</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             return s_live.OfType<T>()
@@ -229,12 +176,6 @@ namespace UnityEngine
 
     public enum FindObjectsSortMode
     {
-        None = 0,
-        InstanceID = 1
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeField : Attribute
-    {
+        None
     }
 }

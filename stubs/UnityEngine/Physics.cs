@@ -5,53 +5,44 @@ using System.Linq;
 
 namespace UnityEngine
 {
+    /// <summary>Ray casts never hit triggers; the mod asks for exactly that.</summary>
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        Ignore
     }
 
-    /// <summary>The one table of layer names (32 layers).</summary>
-    [Serializable]
+    /// <summary>The one table of layer names (32 layers, one bit each in a mask).</summary>
     public struct LayerMask
     {
-        private static readonly string[] s_names = new string[32];
+        private static readonly string[] s_names = NewTable();
 
-        static LayerMask()
+        // Layer 0, where every new object starts, is "Default"; the game stand-in names the others.
+        private static string[] NewTable()
         {
-            s_names[0] = "Default";
-            s_names[1] = "TransparentFX";
-            s_names[2] = "Ignore Raycast";
-            s_names[4] = "Water";
-            s_names[5] = "UI";
+            var names = new string[32];
+            names[0] = "Default";
+            return names;
         }
 
-        private int m_Mask;
+        public int value;
 
-        public int value
-        {
-            get { return m_Mask; }
-            set { m_Mask = value; }
-        }
+        public static implicit operator LayerMask(int mask) { return new LayerMask { value = mask }; }
 
-        public static implicit operator int(LayerMask mask) { return mask.m_Mask; }
-        public static implicit operator LayerMask(int intVal) { return new LayerMask { m_Mask = intVal }; }
-
-        /// <summary>Names a layer (used by the game's stand-in to set up its layers).</summary>
         public static void SetLayerName(int layer, string layerName)
         {
-            s_names[layer] = string.IsNullOrEmpty(layerName) ? null : layerName;
+            s_names[layer] = layerName;
         }
 
+        /// <summary>The layer's number, or -1 for an unknown name.</summary>
         public static int NameToLayer(string layerName)
         {
             return Array.IndexOf(s_names, layerName);
         }
 
+        /// <summary>The layer's name, or "" for a layer without one.</summary>
         public static string LayerToName(int layer)
         {
-            return layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
+            return s_names[layer] ?? "";
         }
 
         public static int GetMask(params string[] layerNames)
@@ -75,18 +66,10 @@ namespace UnityEngine
         public Vector3 normal;
         public float distance;
         public Collider collider;
-
-        public Transform transform
-        {
-            get { return collider != null ? collider.transform : null; }
-        }
     }
 
     public static class Physics
     {
-        public const int DefaultRaycastLayers = ~(1 << 2);
-
-
         private static readonly bool[,] s_ignore = new bool[32, 32];
 
         public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
@@ -102,92 +85,38 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
         {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
+            return Raycast(origin, direction, out _, maxDistance, layerMask);
         }
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-        {
-            return Raycast(origin, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-        {
-            return Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-        }
-
+        /// <summary>Nearest hit along the ray among the colliders (not triggers) of active objects on the mask.</summary>
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
         {
-            return Raycast(origin, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        /// <summary>Nearest hit along the ray among enabled colliders of active objects on the mask.</summary>
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
-            QueryTriggerInteraction queryTriggerInteraction)
-        {
-            List<RaycastHit> hits = Cast(new Ray(origin, direction), maxDistance, layerMask, queryTriggerInteraction);
+            List<RaycastHit> hits = Cast(new Ray(origin, direction), maxDistance, layerMask);
             hitInfo = hits.Count > 0 ? hits[0] : default(RaycastHit);
             return hits.Count > 0;
         }
 
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask)
-        {
-            return RaycastNonAlloc(ray, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            return Fill(Cast(ray, maxDistance, layerMask, queryTriggerInteraction), results);
-        }
-
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
-        {
-            return RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-        }
-
+        /// <summary>Fills results with the hits, nearest first, as many as fit; returns how many it wrote.</summary>
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
         {
-            return RaycastNonAlloc(new Ray(origin, direction), results, maxDistance, layerMask, queryTriggerInteraction);
-        }
-
-        private static int Fill(List<RaycastHit> hits, RaycastHit[] results)
-        {
+            List<RaycastHit> hits = Cast(new Ray(origin, direction), maxDistance, layerMask);
             int n = Math.Min(hits.Count, results.Length);
-            for (int i = 0; i < n; i++)
-            {
-                results[i] = hits[i];
-            }
+            hits.CopyTo(0, results, 0, n);
             return n;
         }
 
-        /// <summary>All hits (one per collider) within maxDistance, nearest first.</summary>
-        private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction qti)
+        /// <summary>All hits (one per collider, triggers left out) within maxDistance, nearest first.</summary>
+        private static List<RaycastHit> Cast(Ray ray, float maxDistance, int layerMask)
         {
             var hits = new List<RaycastHit>();
-            if (ray.direction == Vector3.zero)
+            if (ray.direction.sqrMagnitude == 0f)
             {
                 return hits;
             }
-            // Triggers are hit only when asked for (the global setting is off).
-            bool triggers = qti == QueryTriggerInteraction.Collide;
             foreach (Collider c in Collider.s_all)
             {
-                if (c.m_destroyed || !c.enabled || (c.isTrigger && !triggers) || (layerMask & (1 << c.gameObject.layer)) == 0
+                if (c.m_destroyed || c.isTrigger || (layerMask & (1 << c.gameObject.layer)) == 0
                     || !c.gameObject.activeInHierarchy)
                 {
                     continue;
@@ -210,7 +139,6 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get { return transform.position; }
             set { transform.position = value; }
         }
     }
@@ -220,7 +148,6 @@ namespace UnityEngine
         // Every collider not yet destroyed, for the ray casts.
         internal static readonly List<Collider> s_all = new List<Collider>();
 
-        public bool enabled = true;
         public bool isTrigger;
 
         public Collider()
@@ -318,7 +245,7 @@ namespace UnityEngine
                 }
                 tExit = Math.Min(tExit, t2);
             }
-            // A ray starting inside hits nothing, as in the engine.
+            // A ray that starts inside the box does not hit it.
             return tEnter <= tExit && tEnter >= 0f;
         }
     }
@@ -465,7 +392,7 @@ namespace UnityEngine
                     tExit = Math.Min(tExit, t);
                 }
             }
-            // No hit from inside the hull, as in the engine.
+            // A ray that starts inside the hull does not hit it.
             if (tEnter > tExit + 1e-6f || tEnter < 0f || float.IsInfinity(tEnter))
             {
                 return false;

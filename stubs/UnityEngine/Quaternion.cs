@@ -1,11 +1,9 @@
 // Stand-in of the Unity engine for the ChurchGlass mod: Quaternion and Matrix4x4 with the engine's conventions.
 using System;
-using System.Globalization;
 
 namespace UnityEngine
 {
-    [Serializable]
-    public struct Quaternion : IEquatable<Quaternion>
+    public struct Quaternion
     {
         public float x;
         public float y;
@@ -22,7 +20,7 @@ namespace UnityEngine
 
         public static Quaternion identity { get { return new Quaternion(0f, 0f, 0f, 1f); } }
 
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
+        internal static Quaternion AngleAxis(float angle, Vector3 axis)
         {
             Vector3 n = axis.normalized;
             double half = angle * Math.PI / 360.0;
@@ -30,15 +28,10 @@ namespace UnityEngine
             return new Quaternion(n.x * s, n.y * s, n.z * s, (float)Math.Cos(half));
         }
 
-        /// <summary>Rotates about z, then x, then y (degrees), as the engine does.</summary>
+        /// <summary>Turns about z, then x, then y, by the given degrees.</summary>
         public static Quaternion Euler(float x, float y, float z)
         {
             return AngleAxis(y, Vector3.up) * AngleAxis(x, Vector3.right) * AngleAxis(z, Vector3.forward);
-        }
-
-        public static Quaternion Euler(Vector3 euler)
-        {
-            return Euler(euler.x, euler.y, euler.z);
         }
 
         /// <summary>Euler angles (degrees, each in [0,360)) with the z-x-y order of Euler.</summary>
@@ -70,10 +63,6 @@ namespace UnityEngine
                 }
                 return new Vector3(Wrap(ex), Wrap(ey), Wrap(ez));
             }
-            set
-            {
-                this = Euler(value);
-            }
         }
 
         private static float Wrap(double rad)
@@ -92,7 +81,7 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
             Vector3 z = forward.normalized;
-            if (z == Vector3.zero)
+            if (z.sqrMagnitude == 0f)
             {
                 return identity;
             }
@@ -154,7 +143,7 @@ namespace UnityEngine
             return Normalize(new Quaternion((float)qx, (float)qy, (float)qz, (float)qw));
         }
 
-        public static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
+        internal static Quaternion FromToRotation(Vector3 fromDirection, Vector3 toDirection)
         {
             Vector3 a = fromDirection.normalized;
             Vector3 b = toDirection.normalized;
@@ -186,7 +175,7 @@ namespace UnityEngine
             return new Quaternion(-q.x / n, -q.y / n, -q.z / n, q.w / n);
         }
 
-        public static float Dot(Quaternion a, Quaternion b)
+        internal static float Dot(Quaternion a, Quaternion b)
         {
             return a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
         }
@@ -194,14 +183,15 @@ namespace UnityEngine
         /// <summary>Angle in degrees between two rotations.</summary>
         public static float Angle(Quaternion a, Quaternion b)
         {
+            // Rounding can leave the dot product of two unit rotations a little above 1.
             float dot = Math.Min(Math.Abs(Dot(a, b)), 1f);
-            return dot > 0.999999f ? 0f : (float)(Math.Acos(dot) * 2.0 * 180.0 / Math.PI);
+            return (float)(Math.Acos(dot) * 2.0 * 180.0 / Math.PI);
         }
 
-        public static Quaternion Normalize(Quaternion q)
+        internal static Quaternion Normalize(Quaternion q)
         {
             float m = (float)Math.Sqrt(Dot(q, q));
-            if (m < Mathf.Epsilon)
+            if (m == 0f)
             {
                 return identity;
             }
@@ -229,71 +219,27 @@ namespace UnityEngine
                 (xz - wy) * v.x + (yz + wx) * v.y + (1f - (xx + yy)) * v.z);
         }
 
-        public static bool operator ==(Quaternion a, Quaternion b) { return Dot(a, b) > 0.999999f; }
-        public static bool operator !=(Quaternion a, Quaternion b) { return !(a == b); }
-
-        public bool Equals(Quaternion other) { return x == other.x && y == other.y && z == other.z && w == other.w; }
-        public override bool Equals(object other) { return other is Quaternion q && Equals(q); }
-        public override int GetHashCode() { return x.GetHashCode() ^ (y.GetHashCode() << 2) ^ (z.GetHashCode() >> 2) ^ (w.GetHashCode() >> 1); }
-
-        public override string ToString()
-        {
-            return string.Format(CultureInfo.InvariantCulture, "({0:F5}, {1:F5}, {2:F5}, {3:F5})", x, y, z, w);
-        }
     }
 
-    /// <summary>Column-vector 4x4 matrix; mRC is row R, column C.</summary>
-    [Serializable]
-    public struct Matrix4x4 : IEquatable<Matrix4x4>
+    /// <summary>Column-vector matrix; mRC is row R, column C. The bottom row is always (0, 0, 0, 1) and is not kept.</summary>
+    public struct Matrix4x4
     {
-        public float m00, m10, m20, m30;
-        public float m01, m11, m21, m31;
-        public float m02, m12, m22, m32;
-        public float m03, m13, m23, m33;
+        public float m00, m10, m20;
+        public float m01, m11, m21;
+        public float m02, m12, m22;
+        public float m03, m13, m23;
 
         public static Matrix4x4 identity
         {
             get
             {
                 var m = new Matrix4x4();
-                m.m00 = m.m11 = m.m22 = m.m33 = 1f;
+                m.m00 = m.m11 = m.m22 = 1f;
                 return m;
             }
         }
 
-        public float this[int row, int column]
-        {
-            get { return this[row + column * 4]; }
-            set { this[row + column * 4] = value; }
-        }
-
-        public float this[int index]
-        {
-            get
-            {
-                switch (index)
-                {
-                    case 0: return m00; case 1: return m10; case 2: return m20; case 3: return m30;
-                    case 4: return m01; case 5: return m11; case 6: return m21; case 7: return m31;
-                    case 8: return m02; case 9: return m12; case 10: return m22; case 11: return m32;
-                    case 12: return m03; case 13: return m13; case 14: return m23; case 15: return m33;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-            set
-            {
-                switch (index)
-                {
-                    case 0: m00 = value; break; case 1: m10 = value; break; case 2: m20 = value; break; case 3: m30 = value; break;
-                    case 4: m01 = value; break; case 5: m11 = value; break; case 6: m21 = value; break; case 7: m31 = value; break;
-                    case 8: m02 = value; break; case 9: m12 = value; break; case 10: m22 = value; break; case 11: m32 = value; break;
-                    case 12: m03 = value; break; case 13: m13 = value; break; case 14: m23 = value; break; case 15: m33 = value; break;
-                    default: throw new IndexOutOfRangeException("Invalid matrix index!");
-                }
-            }
-        }
-
-        public Vector3 MultiplyPoint3x4(Vector3 p)
+        internal Vector3 MultiplyPoint3x4(Vector3 p)
         {
             return new Vector3(
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
@@ -301,84 +247,13 @@ namespace UnityEngine
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
         }
 
-        public Matrix4x4 inverse
+        /// <summary>A direction turned by the 3x3 part (no translation).</summary>
+        internal Vector3 MultiplyVector(Vector3 v)
         {
-            get
-            {
-                // Gauss-Jordan elimination in doubles.
-                var a = new double[4, 8];
-                for (int i = 0; i < 4; i++)
-                {
-                    for (int j = 0; j < 4; j++)
-                    {
-                        a[i, j] = this[i, j];
-                    }
-                    a[i, i + 4] = 1.0;
-                }
-                for (int c = 0; c < 4; c++)
-                {
-                    int pivot = c;
-                    for (int r = c + 1; r < 4; r++)
-                    {
-                        if (Math.Abs(a[r, c]) > Math.Abs(a[pivot, c]))
-                        {
-                            pivot = r;
-                        }
-                    }
-                    if (Math.Abs(a[pivot, c]) < 1e-12)
-                    {
-                        return new Matrix4x4();
-                    }
-                    for (int j = 0; j < 8; j++)
-                    {
-                        double t = a[c, j];
-                        a[c, j] = a[pivot, j];
-                        a[pivot, j] = t;
-                    }
-                    double d = a[c, c];
-                    for (int j = 0; j < 8; j++)
-                    {
-                        a[c, j] /= d;
-                    }
-                    for (int r = 0; r < 4; r++)
-                    {
-                        if (r != c)
-                        {
-                            double f = a[r, c];
-                            for (int j = 0; j < 8; j++)
-                            {
-                                a[r, j] -= f * a[c, j];
-                            }
-                        }
-                    }
-                }
-                var m = new Matrix4x4();
-                for (int i = 0; i < 4; i++)
-                {
-                    for (int j = 0; j < 4; j++)
-                    {
-                        m[i, j] = (float)a[i, j + 4];
-                    }
-                }
-                return m;
-            }
+            return new Vector3(
+                m00 * v.x + m01 * v.y + m02 * v.z,
+                m10 * v.x + m11 * v.y + m12 * v.z,
+                m20 * v.x + m21 * v.y + m22 * v.z);
         }
-
-        public bool Equals(Matrix4x4 other)
-        {
-            for (int i = 0; i < 16; i++)
-            {
-                if (this[i] != other[i])
-                {
-                    return false;
-                }
-            }
-            return true;
-        }
-
-        public override bool Equals(object other) { return other is Matrix4x4 m && Equals(m); }
-        public override int GetHashCode() { return m00.GetHashCode() ^ m11.GetHashCode() ^ m22.GetHashCode() ^ m03.GetHashCode(); }
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { return a.Equals(b); }
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !a.Equals(b); }
     }
 }

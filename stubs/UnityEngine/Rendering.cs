@@ -8,16 +8,14 @@ namespace UnityEngine.Rendering
 {
     public enum ShadowCastingMode
     {
-        Off = 0,
-        On = 1,
-        TwoSided = 2,
-        ShadowsOnly = 3
+        Off,
+        ShadowsOnly
     }
 
     public enum IndexFormat
     {
-        UInt16 = 0,
-        UInt32 = 1
+        UInt16,
+        UInt32
     }
 }
 
@@ -27,13 +25,13 @@ namespace UnityEngine
     {
         internal Material[] m_materials = new Material[0];
 
-        public bool enabled = true;
-        public ShadowCastingMode shadowCastingMode = ShadowCastingMode.On;
-        public bool receiveShadows = true;
+        // Only carried: nothing is drawn.
+        public ShadowCastingMode shadowCastingMode;
+        public bool receiveShadows;
 
+        /// <summary>Sets the first material.</summary>
         public Material sharedMaterial
         {
-            get { return m_materials.Length > 0 ? m_materials[0] : null; }
             set
             {
                 if (m_materials.Length == 0)
@@ -74,7 +72,7 @@ namespace UnityEngine
         internal readonly HashSet<int> m_properties = new HashSet<int>();
 
         /// <summary>The queue materials of this shader use unless they set their own.</summary>
-        public int renderQueue = 2000;
+        internal int renderQueue = 2000;
 
         private Shader(string name)
         {
@@ -129,7 +127,6 @@ namespace UnityEngine
     {
         private Shader m_shader;
         private readonly Dictionary<int, object> m_values = new Dictionary<int, object>();
-        private readonly List<string> m_keywords = new List<string>();
         private int m_renderQueue = -1;
 
         private static readonly int s_color = Shader.PropertyToID("_Color");
@@ -155,15 +152,12 @@ namespace UnityEngine
             {
                 m_values[p.Key] = p.Value;
             }
-            m_keywords.Clear();
-            m_keywords.AddRange(mat.m_keywords);
             m_renderQueue = mat.m_renderQueue;
         }
 
         public Shader shader
         {
             get { return m_shader; }
-            set { m_shader = value; }
         }
 
         /// <summary>-1 (the default) means the shader's queue.</summary>
@@ -173,17 +167,10 @@ namespace UnityEngine
             set { m_renderQueue = value; }
         }
 
+        /// <summary>Nothing turns keywords on, so there are none.</summary>
         public string[] shaderKeywords
         {
-            get { return m_keywords.ToArray(); }
-            set
-            {
-                m_keywords.Clear();
-                if (value != null)
-                {
-                    m_keywords.AddRange(value.Distinct());
-                }
-            }
+            get { return new string[0]; }
         }
 
         public bool HasProperty(string name)
@@ -198,13 +185,18 @@ namespace UnityEngine
 
         public Color color
         {
-            get { return GetColor(s_color); }
+            get { return Get(s_color, Color.white); }
             set { SetColor(s_color, value); }
         }
 
         public Texture mainTexture
         {
-            get { return GetTexture(s_mainTex); }
+            get
+            {
+                // A destroyed texture reads as none.
+                Texture t = Get<Texture>(s_mainTex, null);
+                return t != null ? t : null;
+            }
             set { SetTexture(s_mainTex, value); }
         }
 
@@ -214,24 +206,15 @@ namespace UnityEngine
         }
 
         // Colours never set read as white (the usual shader default); floats as 0, textures as none.
-        public Color GetColor(int nameID) { return Get(nameID, Color.white); }
-        public Color GetColor(string name) { return GetColor(Shader.PropertyToID(name)); }
+        public Color GetColor(string name) { return Get(Shader.PropertyToID(name), Color.white); }
         public void SetColor(int nameID, Color value) { m_values[nameID] = value; }
         public void SetColor(string name, Color value) { SetColor(Shader.PropertyToID(name), value); }
 
-        public float GetFloat(int nameID) { return Get(nameID, 0f); }
-        public float GetFloat(string name) { return GetFloat(Shader.PropertyToID(name)); }
+        public float GetFloat(string name) { return Get(Shader.PropertyToID(name), 0f); }
         public void SetFloat(int nameID, float value) { m_values[nameID] = value; }
         public void SetFloat(string name, float value) { SetFloat(Shader.PropertyToID(name), value); }
 
-        public Texture GetTexture(int nameID)
-        {
-            Texture t = Get<Texture>(nameID, null);
-            return t != null ? t : null;
-        }
-
         public void SetTexture(int nameID, Texture value) { m_values[nameID] = value; }
-        public void SetTexture(string name, Texture value) { SetTexture(Shader.PropertyToID(name), value); }
 
         internal override Object CloneAsset()
         {
@@ -241,51 +224,43 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
-        Point = 2,
-        Area = 3
+        Spot,
+        Directional
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None,
+        Soft
     }
 
     public enum LightRenderMode
     {
-        Auto = 0,
-        ForcePixel = 1,
-        ForceVertex = 2
+        ForcePixel
     }
 
+    /// <summary>Only carries its values: the mod and the game stand-in set the type, range, angle and mode they need.</summary>
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
+        public LightType type;
         public Color color = Color.white;
         public float intensity = 1f;
-        public float range = 10f;
-        public float spotAngle = 30f;
-        public LightShadows shadows = LightShadows.None;
+        public float range;
+        public float spotAngle;
+        public LightShadows shadows;
         public Texture cookie;
-        public LightRenderMode renderMode = LightRenderMode.Auto;
+        public LightRenderMode renderMode;
     }
 
     public enum RenderingPath
     {
-        UsePlayerSettings = -1,
-        VertexLit = 0,
-        Forward = 1,
-        DeferredShading = 3
+        UsePlayerSettings,
+        Forward
     }
 
     public enum ColorSpace
     {
-        Uninitialized = -1,
-        Gamma = 0,
-        Linear = 1
+        Linear
     }
 
     public static class QualitySettings

@@ -10,16 +10,6 @@ namespace UnityEngine
         {
             return Object.s_live.OfType<T>().Where(o => !o.m_destroyed).OrderBy(o => o.GetInstanceID()).ToArray();
         }
-
-        /// <summary>The stand-in keeps no unused assets to unload.</summary>
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            return new AsyncOperation();
-        }
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
     }
 
     /// <summary>Random numbers from one seeded generator.</summary>

@@ -7,14 +7,7 @@ namespace UnityEngine
     {
         public static T CreateInstance<T>() where T : ScriptableObject
         {
-            return (T)CreateInstance(typeof(T));
-        }
-
-        public static ScriptableObject CreateInstance(Type type)
-        {
-            var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            so.name = "";
-            return so;
+            return (T)Activator.CreateInstance(typeof(T), true);
         }
 
         internal override Object CloneAsset()

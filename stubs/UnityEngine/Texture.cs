@@ -6,30 +6,26 @@ namespace UnityEngine
 {
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        Alpha8,
+        RGBA32
     }
 
     public enum FilterMode
     {
-        Point = 0,
-        Bilinear = 1,
-        Trilinear = 2
+        Point,
+        Bilinear,
+        Trilinear
     }
 
     public enum TextureWrapMode
     {
-        Repeat = 0,
-        Clamp = 1,
-        Mirror = 2,
-        MirrorOnce = 3
+        Repeat,
+        Clamp
     }
 
     public enum RenderTextureFormat
     {
-        ARGB32 = 0
+        ARGB32
     }
 
     public class Texture : Object
@@ -52,24 +48,22 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Pixels kept as colours, rounded to the format's precision when set; y = 0 is the bottom row.</summary>
+    /// <summary>
+    /// Pixels kept as colours, rounded to the format's precision when set (Alpha8 keeps only alpha, on white);
+    /// y = 0 is the bottom row. No mipmaps are kept, as nothing is drawn.
+    /// </summary>
     public class Texture2D : Texture
     {
         private Color[] m_pixels;
         private TextureFormat m_format;
-        private bool m_mipChain;
 
-        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true, false)
+        public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true)
         {
         }
 
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain) : this(width, height, textureFormat, mipChain, false)
+        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-        }
-
-        public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
-        {
-            Reinitialize(width, height, textureFormat, mipChain);
+            Reinitialize(width, height, textureFormat);
         }
 
         private static Texture2D s_white;
@@ -80,33 +74,20 @@ namespace UnityEngine
             {
                 if (s_white == null)
                 {
-                    s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "UnityWhite" };
+                    s_white = new Texture2D(4, 4, TextureFormat.RGBA32, false) { name = "white" };
                 }
                 return s_white;
-            }
-        }
-
-        private void Fill(Color c)
-        {
-            Color q = Quantize(c);
-            for (int i = 0; i < m_pixels.Length; i++)
-            {
-                m_pixels[i] = q;
             }
         }
 
         // What the format keeps of a colour.
         private Color Quantize(Color c)
         {
-            switch (m_format)
+            if (m_format == TextureFormat.Alpha8)
             {
-                case TextureFormat.Alpha8:
-                    return new Color(1f, 1f, 1f, Byte(c.a) / 255f);
-                case TextureFormat.RGB24:
-                    return new Color(Byte(c.r) / 255f, Byte(c.g) / 255f, Byte(c.b) / 255f, 1f);
-                default:
-                    return new Color(Byte(c.r) / 255f, Byte(c.g) / 255f, Byte(c.b) / 255f, Byte(c.a) / 255f);
+                return new Color(1f, 1f, 1f, Byte(c.a) / 255f);
             }
+            return new Color(Byte(c.r) / 255f, Byte(c.g) / 255f, Byte(c.b) / 255f, Byte(c.a) / 255f);
         }
 
         private static byte Byte(float f)
@@ -114,35 +95,30 @@ namespace UnityEngine
             return (byte)Math.Round(Mathf.Clamp01(f) * 255f);
         }
 
-        private void Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
+        // A new texture starts white.
+        private void Reinitialize(int width, int height, TextureFormat format)
         {
             m_width = Math.Max(1, width);
             m_height = Math.Max(1, height);
             m_format = format;
-            m_mipChain = hasMipMap;
             m_pixels = new Color[m_width * m_height];
-            // A new texture's content is undefined in the engine; the stand-in starts it white.
-            Fill(Color.white);
+            Color white = Quantize(Color.white);
+            for (int i = 0; i < m_pixels.Length; i++)
+            {
+                m_pixels[i] = white;
+            }
         }
 
         private int Wrap(int v, int size)
         {
-            switch (wrapMode)
+            if (wrapMode == TextureWrapMode.Clamp)
             {
-                case TextureWrapMode.Clamp:
-                    return Math.Min(Math.Max(v, 0), size - 1);
-                case TextureWrapMode.Mirror:
-                    {
-                        int period = size * 2;
-                        int m = ((v % period) + period) % period;
-                        return m < size ? m : period - 1 - m;
-                    }
-                default:
-                    return ((v % size) + size) % size;
+                return Math.Min(Math.Max(v, 0), size - 1);
             }
+            return ((v % size) + size) % size;
         }
 
-        public Color GetPixel(int x, int y)
+        internal Color GetPixel(int x, int y)
         {
             return m_pixels[Wrap(y, m_height) * m_width + Wrap(x, m_width)];
         }
@@ -181,11 +157,7 @@ namespace UnityEngine
 
         public void SetPixels(Color[] colors)
         {
-            if (colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("SetPixels: the array has the wrong size.");
-            }
-            for (int i = 0; i < colors.Length; i++)
+            for (int i = 0; i < m_pixels.Length; i++)
             {
                 m_pixels[i] = Quantize(colors[i]);
             }
@@ -193,11 +165,7 @@ namespace UnityEngine
 
         public void SetPixels32(Color32[] colors)
         {
-            if (colors.Length != m_pixels.Length)
-            {
-                throw new ArgumentException("SetPixels32: the array has the wrong size.");
-            }
-            for (int i = 0; i < colors.Length; i++)
+            for (int i = 0; i < m_pixels.Length; i++)
             {
                 m_pixels[i] = Quantize(colors[i]);
             }
@@ -205,10 +173,10 @@ namespace UnityEngine
 
         private int BytesPerPixel
         {
-            get { return m_format == TextureFormat.Alpha8 ? 1 : m_format == TextureFormat.RGB24 ? 3 : 4; }
+            get { return m_format == TextureFormat.Alpha8 ? 1 : 4; }
         }
 
-        /// <summary>The pixel bytes of the top mip level in the format's channel order, bottom row first.</summary>
+        /// <summary>The pixel bytes (alpha only for Alpha8, else r, g, b, a), bottom row first.</summary>
         public byte[] GetRawTextureData()
         {
             int bpp = BytesPerPixel;
@@ -217,44 +185,36 @@ namespace UnityEngine
             {
                 Color c = m_pixels[i];
                 int o = i * bpp;
-                switch (m_format)
+                if (m_format == TextureFormat.Alpha8)
                 {
-                    case TextureFormat.Alpha8: data[o] = Byte(c.a); break;
-                    case TextureFormat.RGB24: data[o] = Byte(c.r); data[o + 1] = Byte(c.g); data[o + 2] = Byte(c.b); break;
-                    case TextureFormat.RGBA32: data[o] = Byte(c.r); data[o + 1] = Byte(c.g); data[o + 2] = Byte(c.b); data[o + 3] = Byte(c.a); break;
-                    case TextureFormat.ARGB32: data[o] = Byte(c.a); data[o + 1] = Byte(c.r); data[o + 2] = Byte(c.g); data[o + 3] = Byte(c.b); break;
+                    data[o] = Byte(c.a);
+                }
+                else
+                {
+                    data[o] = Byte(c.r);
+                    data[o + 1] = Byte(c.g);
+                    data[o + 2] = Byte(c.b);
+                    data[o + 3] = Byte(c.a);
                 }
             }
             return data;
         }
 
+        /// <summary>Takes pixel bytes laid out as GetRawTextureData gives them.</summary>
         public void LoadRawTextureData(byte[] data)
         {
             int bpp = BytesPerPixel;
-            if (data.Length < m_pixels.Length * bpp)
-            {
-                throw new UnityException("LoadRawTextureData: not enough data provided (will result in overread).");
-            }
             for (int i = 0; i < m_pixels.Length; i++)
             {
                 int o = i * bpp;
-                Color c;
-                switch (m_format)
-                {
-                    case TextureFormat.Alpha8: c = new Color(1f, 1f, 1f, data[o] / 255f); break;
-                    case TextureFormat.RGB24: c = new Color(data[o] / 255f, data[o + 1] / 255f, data[o + 2] / 255f, 1f); break;
-                    case TextureFormat.ARGB32: c = new Color(data[o + 1] / 255f, data[o + 2] / 255f, data[o + 3] / 255f, data[o] / 255f); break;
-                    default: c = new Color(data[o] / 255f, data[o + 1] / 255f, data[o + 2] / 255f, data[o + 3] / 255f); break;
-                }
-                m_pixels[i] = c;
+                m_pixels[i] = m_format == TextureFormat.Alpha8
+                    ? new Color(1f, 1f, 1f, data[o] / 255f)
+                    : new Color(data[o] / 255f, data[o + 1] / 255f, data[o + 2] / 255f, data[o + 3] / 255f);
             }
         }
 
+        /// <summary>Nothing to upload, as nothing is drawn.</summary>
         public void Apply()
-        {
-        }
-
-        public void Apply(bool updateMipmaps)
         {
         }
 
@@ -275,13 +235,8 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Decodes PNG (or JPEG) bytes into the texture; rows are turned so that y = 0 is the bottom.</summary>
+        /// <summary>Decodes PNG (or JPEG) bytes into the texture, which takes the image's size; y = 0 is the image's bottom row.</summary>
         public bool LoadImage(byte[] data)
-        {
-            return LoadImage(data, false);
-        }
-
-        public bool LoadImage(byte[] data, bool markNonReadable)
         {
             ImageResult img;
             try
@@ -296,7 +251,7 @@ namespace UnityEngine
             {
                 return false;
             }
-            Reinitialize(img.Width, img.Height, TextureFormat.RGBA32, m_mipChain);
+            Reinitialize(img.Width, img.Height, TextureFormat.RGBA32);
             byte[] d = img.Data;
             for (int y = 0; y < img.Height; y++)
             {
@@ -312,7 +267,7 @@ namespace UnityEngine
 
         internal override Object CloneAsset()
         {
-            var t = new Texture2D(m_width, m_height, m_format, m_mipChain)
+            var t = new Texture2D(m_width, m_height, m_format, false)
             {
                 filterMode = filterMode,
                 wrapMode = wrapMode,
@@ -324,28 +279,17 @@ namespace UnityEngine
         }
     }
 
-    public class UnityException : Exception
-    {
-        public UnityException(string message) : base(message)
-        {
-        }
-    }
-
     public class RenderTexture : Texture
     {
         public static RenderTexture active;
 
-        public RenderTextureFormat format;
-        public int depth;
         // What was blitted into it, bottom row first; clear until then.
         private Color[] m_pixels;
 
-        public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
+        private RenderTexture(int width, int height)
         {
             m_width = width;
             m_height = height;
-            this.depth = depth;
-            this.format = format;
             m_pixels = new Color[width * height];
         }
 
@@ -359,9 +303,10 @@ namespace UnityEngine
             m_pixels[y * m_width + x] = c;
         }
 
+        /// <summary>A new render texture of the size (no depth buffer is kept; the format is always 8-bit colour).</summary>
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format)
         {
-            return new RenderTexture(width, height, depthBuffer, format);
+            return new RenderTexture(width, height);
         }
 
         public static void ReleaseTemporary(RenderTexture temp)
@@ -394,12 +339,10 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Only the texture is kept; nothing is drawn.</summary>
     public sealed class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
 
         private Sprite()
         {
@@ -410,25 +353,9 @@ namespace UnityEngine
             return Create(texture, rect, pivot, 100f);
         }
 
-        /// <summary>pivot is given relative to the rect (0..1); the sprite keeps it in pixels, as the engine does.</summary>
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit)
         {
-            if (texture == null)
-            {
-                return null;
-            }
-            if (rect.x < 0f || rect.y < 0f || rect.x + rect.width > texture.width || rect.y + rect.height > texture.height)
-            {
-                Debug.LogError("Could not create sprite: the rect lies outside the texture.");
-                return null;
-            }
-            return new Sprite
-            {
-                texture = texture,
-                rect = rect,
-                pivot = new Vector2(pivot.x * rect.width, pivot.y * rect.height),
-                pixelsPerUnit = pixelsPerUnit
-            };
+            return new Sprite { texture = texture };
         }
     }
 }

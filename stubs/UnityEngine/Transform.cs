@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public Quaternion localRotation
         {
-            get { return m_localRotation; }
             set { m_localRotation = Quaternion.Normalize(value); }
         }
 
@@ -68,14 +67,8 @@ namespace UnityEngine
             }
         }
 
-        public Vector3 eulerAngles
-        {
-            get { return rotation.eulerAngles; }
-            set { rotation = Quaternion.Euler(value); }
-        }
-
         /// <summary>World scale as the product of the local scales (exact without skew).</summary>
-        public Vector3 lossyScale
+        internal Vector3 lossyScale
         {
             get { return m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale); }
         }
@@ -118,25 +111,6 @@ namespace UnityEngine
             return new Vector3(s.x != 0f ? v.x / s.x : 0f, s.y != 0f ? v.y / s.y : 0f, s.z != 0f ? v.z / s.z : 0f);
         }
 
-        public Transform parent
-        {
-            get { return m_parent; }
-            set { SetParent(value, true); }
-        }
-
-        public Transform root
-        {
-            get
-            {
-                Transform t = this;
-                while (t.m_parent != null)
-                {
-                    t = t.m_parent;
-                }
-                return t;
-            }
-        }
-
         public int childCount
         {
             get { return m_children.Count; }
@@ -147,33 +121,11 @@ namespace UnityEngine
             return m_children[index];
         }
 
-        public bool IsChildOf(Transform parent)
-        {
-            for (Transform t = this; t != null; t = t.m_parent)
-            {
-                if (t == parent)
-                {
-                    return true;
-                }
-            }
-            return false;
-        }
-
-        public void SetParent(Transform parent)
-        {
-            SetParent(parent, true);
-        }
-
         /// <summary>Moves the transform under parent (last child); keeps the world pose if worldPositionStays.</summary>
         public void SetParent(Transform parent, bool worldPositionStays)
         {
             if (parent == m_parent)
             {
-                return;
-            }
-            if (parent != null && parent.IsChildOf(this))
-            {
-                Debug.LogError("Cannot make a transform a child of itself or of its descendants.");
                 return;
             }
             Vector3 pos = position;

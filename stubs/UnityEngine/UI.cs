@@ -61,28 +61,18 @@ namespace UnityEngine
 
     public enum RenderMode
     {
-        ScreenSpaceOverlay = 0,
-        ScreenSpaceCamera = 1,
-        WorldSpace = 2
+        ScreenSpaceOverlay
     }
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode;
         public int sortingOrder;
     }
 
     public enum TextAnchor
     {
-        UpperLeft = 0,
-        UpperCenter = 1,
-        UpperRight = 2,
-        MiddleLeft = 3,
-        MiddleCenter = 4,
-        MiddleRight = 5,
-        LowerLeft = 6,
-        LowerCenter = 7,
-        LowerRight = 8
+        MiddleCenter
     }
 
     public class Font : Object
@@ -98,16 +88,16 @@ namespace UnityEngine.UI
 {
     public class Graphic : MonoBehaviour
     {
-        public Color color = Color.white;
-        public bool raycastTarget = true;
+        public Color color;
+        public bool raycastTarget;
     }
 
     public class Text : Graphic
     {
         public string text = "";
         public Font font;
-        public int fontSize = 14;
-        public TextAnchor alignment = TextAnchor.UpperLeft;
+        public int fontSize;
+        public TextAnchor alignment;
     }
 
     public class Image : Graphic
@@ -116,19 +106,17 @@ namespace UnityEngine.UI
 
     public class Outline : MonoBehaviour
     {
-        public Color effectColor = new Color(0f, 0f, 0f, 0.5f);
+        public Color effectColor;
     }
 
     public class ContentSizeFitter : MonoBehaviour
     {
         public enum FitMode
         {
-            Unconstrained = 0,
-            MinSize = 1,
-            PreferredSize = 2
+            PreferredSize
         }
 
-        public FitMode horizontalFit = FitMode.Unconstrained;
-        public FitMode verticalFit = FitMode.Unconstrained;
+        public FitMode horizontalFit;
+        public FitMode verticalFit;
     }
 }
