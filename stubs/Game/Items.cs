@@ -21,8 +21,6 @@ public class ItemDrop : MonoBehaviour
         {
             /// <summary>What the inventory counts the item by.</summary>
             public string m_name = "";
-            /// <summary>Set by the Jotunn stand-in from the mod's item config; nothing here shows it.</summary>
-            public string m_description;
             public int m_maxStackSize = 1;
             /// <summary>The pieces a tool builds (the hammer's table), or null.</summary>
             public PieceTable m_buildPieces;

@@ -23,8 +23,6 @@ public class Piece : MonoBehaviour
         public int m_amount;
         /// <summary>Given back when the piece is taken down.</summary>
         public bool m_recover;
-        /// <summary>Set by the Jotunn stand-in from the mod's requirement config; nothing here upgrades.</summary>
-        public int m_amountPerLevel;
     }
 
     /// <summary>Placed pieces of the world (not prefabs, not the placement ghost).</summary>

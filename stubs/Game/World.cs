@@ -114,7 +114,6 @@ public class EnvMan : MonoBehaviour
             m_dirLight.transform.rotation = Quaternion.LookRotation(-toLight);
             m_dirLight.intensity = intensity;
             m_dirLight.color = color;
-            RenderSettings.sun = m_dirLight;
         }
         RenderSettings.ambientLight = ambient;
     }

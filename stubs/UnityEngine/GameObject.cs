@@ -102,7 +102,7 @@ namespace UnityEngine
 
         private static bool NeedsRectTransform(Type t)
         {
-            return typeof(UI.Graphic).IsAssignableFrom(t) || typeof(Canvas).IsAssignableFrom(t);
+            return typeof(UI.Graphic).IsAssignableFrom(t);
         }
 
         public T AddComponent<T>() where T : Component

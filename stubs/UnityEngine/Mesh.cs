@@ -27,6 +27,7 @@ namespace UnityEngine
 
         public Vector3[] vertices
         {
+            get { return (Vector3[])m_vertices.Clone(); }
             set
             {
                 m_vertices = value == null ? new Vector3[0] : (Vector3[])value.Clone();
@@ -105,6 +106,7 @@ namespace UnityEngine
         /// <summary>Makes a single sub-mesh with these triangles.</summary>
         public int[] triangles
         {
+            get { return AllTriangles(); }
             set
             {
                 m_subMeshes.Clear();

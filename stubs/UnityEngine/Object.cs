@@ -137,11 +137,6 @@ namespace UnityEngine
             return (T)Cloner.Clone(original, null, true, position, rotation);
         }
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            return (T)Cloner.Clone(original, parent, true, position, rotation);
-        }
-
         /// <summary>Live objects of the type, oldest first; components and game objects only while active (and enabled).</summary>
         public static T[] FindObjectsOfType<T>() where T : Object
         {

@@ -70,17 +70,10 @@ namespace UnityEngine
 
     public static class Physics
     {
-        private static readonly bool[,] s_ignore = new bool[32, 32];
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            s_ignore[layer1, layer2] = ignore;
-            s_ignore[layer2, layer1] = ignore;
-        }
-
+        /// <summary>Every layer collides with every other here.</summary>
         public static bool GetIgnoreLayerCollision(int layer1, int layer2)
         {
-            return s_ignore[layer1, layer2];
+            return false;
         }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)

@@ -230,8 +230,7 @@ namespace UnityEngine
 
     public enum LightShadows
     {
-        None,
-        Soft
+        None
     }
 
     public enum LightRenderMode
@@ -300,6 +299,5 @@ namespace UnityEngine
     public static class RenderSettings
     {
         public static Color ambientLight = new Color(0.2f, 0.2f, 0.2f, 1f);
-        public static Light sun;
     }
 }

@@ -52,24 +52,6 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The simulated screen size in pixels.</summary>
-    public static class Screen
-    {
-        public static int width = 1920;
-        public static int height = 1080;
-    }
-
-    public enum RenderMode
-    {
-        ScreenSpaceOverlay
-    }
-
-    public sealed class Canvas : Behaviour
-    {
-        public RenderMode renderMode;
-        public int sortingOrder;
-    }
-
     public enum TextAnchor
     {
         MiddleCenter
@@ -95,28 +77,10 @@ namespace UnityEngine.UI
     public class Text : Graphic
     {
         public string text = "";
-        public Font font;
-        public int fontSize;
         public TextAnchor alignment;
     }
 
     public class Image : Graphic
     {
-    }
-
-    public class Outline : MonoBehaviour
-    {
-        public Color effectColor;
-    }
-
-    public class ContentSizeFitter : MonoBehaviour
-    {
-        public enum FitMode
-        {
-            PreferredSize
-        }
-
-        public FitMode horizontalFit;
-        public FitMode verticalFit;
     }
 }

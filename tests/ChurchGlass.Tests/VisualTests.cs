@@ -22,15 +22,14 @@ namespace ChurchGlass.Tests
             Assert.Single(PaneMesh.Colliders(Outline.Rect(1, 1)));
         }
 
-        // The area of a prism's front cap: its triangles that face forward.
+        // The area of a prism's front cap: its triangles that lie in front of the pane's plane.
         static double FrontArea(UnityEngine.Mesh m)
         {
+            var (v, t) = (m.vertices, m.triangles);
             double area = 0;
-            for (int t = 0; t < m.triangles.Length; t += 3)
-            {
-                var (a, b, c) = (m.vertices[m.triangles[t]], m.vertices[m.triangles[t + 1]], m.vertices[m.triangles[t + 2]]);
-                if (m.normals[m.triangles[t]].z > 0.5f) area += UnityEngine.Vector3.Cross(b - a, c - a).magnitude / 2;
-            }
+            for (int i = 0; i < t.Length; i += 3)
+                if (v[t[i]].z > 0 && v[t[i + 1]].z > 0 && v[t[i + 2]].z > 0)
+                    area += UnityEngine.Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]).magnitude / 2;
             return area;
         }
 
