@@ -151,13 +151,7 @@ public static class GameHost
         {
             return "missing requirements";
         }
-        foreach (Piece.Requirement req in recipe.m_resources)
-        {
-            if (req.m_resItem != null)
-            {
-                inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
-            }
-        }
+        p.ConsumeResources(recipe.m_resources);
         p.GiveItem(recipe.m_item.gameObject, recipe.m_amount);
         return null;
     }

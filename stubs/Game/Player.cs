@@ -381,6 +381,18 @@ public class Player : Humanoid
         return true;
     }
 
+    /// <summary>Takes the requirements (for one build or craft) out of the inventory.</summary>
+    public void ConsumeResources(Piece.Requirement[] requirements)
+    {
+        foreach (Piece.Requirement req in requirements)
+        {
+            if (req.m_resItem != null && req.m_amount > 0)
+            {
+                m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
+            }
+        }
+    }
+
     /// <summary>Puts items into the inventory as far as there is room; the rest is dropped in front.</summary>
     public void GiveItem(GameObject prefab, int amount)
     {
@@ -721,13 +733,7 @@ public class Player : Humanoid
         }
         else
         {
-            foreach (Piece.Requirement req in piece.m_resources)
-            {
-                if (req.m_resItem != null && req.m_amount > 0)
-                {
-                    m_inventory.RemoveItem(req.m_resItem.m_itemData.m_shared.m_name, req.m_amount);
-                }
-            }
+            ConsumeResources(piece.m_resources);
         }
         WearNTear wear = go.GetComponent<WearNTear>();
         if (wear != null)

@@ -320,7 +320,7 @@ namespace UnityEngine
 
     public static class Graphics
     {
-        /// <summary>Copies a texture into a render texture, scaled to its size by the nearest pixel.</summary>
+        /// <summary>Copies a texture (the mod blits only Texture2Ds) into a render texture, scaled to its size by the nearest pixel.</summary>
         public static void Blit(Texture source, RenderTexture dest)
         {
             if (dest == null)
@@ -333,7 +333,7 @@ namespace UnityEngine
                 {
                     int sx = x * source.width / dest.width;
                     int sy = y * source.height / dest.height;
-                    dest.Set(x, y, source is RenderTexture r ? r.Pixel(sx, sy) : ((Texture2D)source).GetPixel(sx, sy));
+                    dest.Set(x, y, ((Texture2D)source).GetPixel(sx, sy));
                 }
             }
         }
