@@ -376,9 +376,10 @@ namespace ChurchGlass.Core
                         if (prev >= 0 && v != prev)
                         {
                             // Outline pieces are always kept. A cut piece is kept only when its
-                            // midpoint is inside the outline and more than 2 × MergeEps from its
-                            // edges, which drops parts outside the pane and parts lying on the
-                            // outline.
+                            // midpoint is inside the outline and it or one of its ends lies off
+                            // the outline (midpoint more than 2 × MergeEps from its edges, or an
+                            // end more than MergeEps), which drops parts outside the pane and
+                            // parts lying on the outline.
                             if (boundary)
                             {
                                 AddEdge(prev, v);
@@ -386,7 +387,9 @@ namespace ChurchGlass.Core
                                 _boundaryVerts.Add(prev); _boundaryVerts.Add(v);
                             }
                             else if (Poly.Contains(_outline, (prevP + q) * 0.5) &&
-                                     Poly.EdgeDistance(_outline, (prevP + q) * 0.5) > MergeEps * 2)
+                                     (Poly.EdgeDistance(_outline, (prevP + q) * 0.5) > MergeEps * 2 ||
+                                      Poly.EdgeDistance(_outline, prevP) > MergeEps ||
+                                      Poly.EdgeDistance(_outline, q) > MergeEps))
                             {
                                 AddEdge(prev, v);
                             }

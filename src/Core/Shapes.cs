@@ -436,6 +436,15 @@ namespace ChurchGlass.Core
                     apex = i;
                 }
             }
+            // No vertex sees every other one: a fan would fold back over the outside, so the
+            // ear-clipped triangles are the parts.
+            if (best < -1e-9)
+            {
+                var tris = Poly.Triangulate(outline);
+                for (var t = 0; t < tris.Count; t += 3)
+                    parts.Add(new List<V2> { outline[tris[t]], outline[tris[t + 1]], outline[tris[t + 2]] });
+                return parts;
+            }
 
             var origin = outline[apex];
             List<V2> current = null;

@@ -166,7 +166,7 @@ namespace ChurchGlass.Dev
         IEnumerator EnterWorld()
         {
             var fejd = FejdStartup.instance;
-            if (fejd == null) { _report.Add("world: no FejdStartup"); yield break; }
+            if (fejd == null) { _report.Add("world: no FejdStartup"); _fail++; yield break; }
             var profile = new PlayerProfile("glasstester", FileHelpers.FileSource.Legacy);
             profile.SetName("Glazier");
             profile.m_firstSpawn = false;
@@ -188,7 +188,7 @@ namespace ChurchGlass.Dev
             var t = Time.realtimeSinceStartup + 300f;
             while ((Player.m_localPlayer == null || ZNetScene.instance == null ||
                     Player.m_localPlayer.IsTeleporting()) && Time.realtimeSinceStartup < t) yield return null;
-            if (Player.m_localPlayer == null) { _report.Add("world: player never spawned"); yield break; }
+            if (Player.m_localPlayer == null) { _report.Add("world: player never spawned"); _fail++; yield break; }
             yield return new WaitForSecondsRealtime(6f); // terrain, grass and ocean finish around the player
             _report.Add("world: spawned at " + Player.m_localPlayer.transform.position);
         }
@@ -405,10 +405,10 @@ namespace ChurchGlass.Dev
             p.m_manualSnapPoint = 0;
             // One frame for the selection code to update the name it reports.
             yield return null;
-            Check("Q/E names the snap point", Selection.SnapPointName(p), "bottom left corner");
+            Check("Q/E names the snap point", Selection.SnapPointName(p), Lang.T("sg_snap_bl"));
             p.m_manualSnapPoint = 1;
             yield return null;
-            Check("next snap point (E)", Selection.SnapPointName(p), "bottom right corner");
+            Check("next snap point (E)", Selection.SnapPointName(p), Lang.T("sg_snap_br"));
             p.m_manualSnapPoint = 0;
             var good = 0;
             // Two 2 m panes along the bottom row, each onto the corner before it.
@@ -422,7 +422,7 @@ namespace ChurchGlass.Dev
             yield return null;
             // Changing both glass and size must leave snap point 0 selected.
             Check("switching glass keeps the snap point", $"{p.m_manualSnapPoint} {Selection.SnapPointName(p)}",
-                "0 bottom left corner");
+                "0 " + Lang.T("sg_snap_bl"));
             _report.Add($"hud: {UI.GlassHud.Shown}");
             good = 0;
             // Four 1 m panes stood along the top of the 2 m panes.
@@ -696,6 +696,9 @@ namespace ChurchGlass.Dev
             EnvMan.instance.m_debugEnv = "Clear";
             if (ClutterSystem.instance != null) ClutterSystem.instance.m_amountScale = 0f;
             ClutterSystem.instance?.ClearAll();
+            // The light checks need the coloured light on; the setting is put back at the end.
+            var sunBefore = Cfg.SunLight.Value;
+            Cfg.SunLight.Value = true;
 
             var palette = Palette.All.Count(c => ZNetScene.instance.GetPrefab(Pieces.PanePrefabName(c)) != null);
             Check("one glass pane per colour registered", palette.ToString(), "20");
@@ -833,6 +836,7 @@ namespace ChurchGlass.Dev
             Flush();
             yield return StartCoroutine(Safe(PictureCheck()));
             Flush();
+            Cfg.SunLight.Value = sunBefore;
         }
 
         // A stone chapel of 1 m blocks, 8 by 8 with walls 6 high, with openings in the front wall
@@ -1460,6 +1464,7 @@ namespace ChurchGlass.Dev
 
             // Looking away from the glass, which then stands behind the player: with the option
             // the camera looks through it, without it the glass stops the camera as vanilla does.
+            var throughBefore = Cfg.CameraThroughGlass.Value;
             foreach (var through in new[] { true, false })
             {
                 Cfg.CameraThroughGlass.Value = through;
@@ -1481,8 +1486,8 @@ namespace ChurchGlass.Dev
                 if (through) Check("the camera looks through the glass behind the player", (the.Min() > 2.5f).ToString(), "True");
                 else Check("without the option the glass stops the camera (as vanilla)", (the.Max() < 2f).ToString(), "True");
             }
-            // The option is left on after this, whatever it was before.
-            Cfg.CameraThroughGlass.Value = true;
+            // The option is put back as it was before.
+            Cfg.CameraThroughGlass.Value = throughBefore;
 
             // A new pane regroups only its own window.
             var buildsBefore = SunGlass.WindowBuilds;
@@ -1516,7 +1521,7 @@ namespace ChurchGlass.Dev
             var registered = PictureSpec.All.Count(sp => ZNetScene.instance.GetPrefab(sp.Prefab) != null);
             _report.Add($"pictures registered: {registered}");
             var prefab = ZNetScene.instance.GetPrefab("sg_picture_odin");
-            if (prefab == null) { _report.Add("picture test skipped: no odin picture"); yield break; }
+            if (prefab == null) { _report.Add("picture test skipped: no odin picture"); _fail++; yield break; }
             EnvMan.instance.m_debugTime = 0.5f;
             // At x -7.5, outside the chapel's left wall, so it is a window on its own.
             var go = UnityEngine.Object.Instantiate(prefab, Room(-7.5f, 2f, Z0), Quaternion.LookRotation(_fwd));

@@ -148,6 +148,8 @@ namespace ChurchGlass.Gameplay
             // Something the ray actually hits. Nothing else may count, or the outline follows the
             // cursor into the middle of a window after the ray has moved on.
             GlassPane pane = Selection.Aimed(player, out RaycastHit hit);
+            // A pane a cut has just replaced keeps its collider until the end of the frame.
+            if (pane != null && pane.Gone) pane = null;
             Vector3 at;
             if (pane != null)
             {

@@ -26,6 +26,10 @@ namespace ChurchGlass.Tests
             Assert.Equal(3, ring.Count);
             Assert.Contains(ring, p => Math.Abs(Math.Abs(Poly.SignedArea(p)) - Math.PI / 16) < 0.01);
             Assert.Equal(1.0, ring.Sum(p => Math.Abs(Poly.SignedArea(p))), 6);
+            // A circle that touches a side from a few micrometres inside, as float transforms
+            // leave it, still comes apart.
+            Assert.Equal(Cutter.Outcome.Split, Cutter.Split(Square(2), new[] { CutPath.Circle(new V2(-0.25 + 2.5e-6, 0), 0.75) }, out var touching));
+            Assert.Equal(3, touching.Count);
 
             Assert.Equal(Cutter.Outcome.Untouched, Cutter.Split(pane, new[] { CutPath.Line(new V2(0, 3), 0, 2) }, out var none));
             Assert.Null(none);

@@ -200,6 +200,7 @@ namespace ChurchGlass.Tests
             Assert.Contains("message: Center: The cut runs through no glass.", s[0]);
             Assert.Equal(new[] { ("sg_pane_ruby", "ruby", 16) }, Panes(s[0]));
             Assert.Contains("message: TopLeft: Cut: 3 pieces from 1 panes", s[1]);
+            Assert.DoesNotContain("cut: Compass", s[1]);   // no preview left on the pane just cut
             var pieces = Panes(s[1]);
             Assert.Equal(3, pieces.Count);
             Assert.All(pieces, p => Assert.Equal("ruby", p.colour));

@@ -13,9 +13,16 @@ namespace ChurchGlass.Tests
             var report = Play.Dir();
             var env = new Dictionary<string, string> { ["CHURCHGLASS_SELFTEST"] = report };
             foreach (var part in new[] { "WORLD", "RESEARCH", "LIGHTLAB", "PANES" }) env["CHURCHGLASS_SELFTEST_" + part] = "1";
-            Play.Script("", env: env, args: new[] { "-savedir", Play.Dir() });
+            // A player who turned the coloured light and the camera through glass off: the run
+            // still passes, and both settings stay off.
+            var work = Play.Dir();
+            var cfg = Path.Combine(Directory.CreateDirectory(Path.Combine(work, "BepInEx", "config")).FullName, "zap.churchglass.cfg");
+            File.WriteAllText(cfg, "[4 - Client]\nSunLight = False\nCameraThroughGlass = False\n");
+            Play.Script("", work, env: env, args: new[] { "-savedir", Play.Dir() });
             var text = File.ReadAllText(Path.Combine(report, "report.txt"));
             Assert.Matches(@"RESULT pass [1-9]\d* fail 0", text);
+            Assert.Contains("SunLight = False", File.ReadAllText(cfg));
+            Assert.Contains("CameraThroughGlass = False", File.ReadAllText(cfg));
             // The ruby pane's icon, as the self test saved it: ruby glass in the middle, clear corners.
             var icon = ImageResult.FromMemory(File.ReadAllBytes(Path.Combine(report, "icon_sg_pane_ruby.png")), ColorComponents.RedGreenBlueAlpha);
             int Px(int x, int y, int channel) => icon.Data[(y * icon.Width + x) * 4 + channel];

@@ -20,6 +20,9 @@ namespace ChurchGlass.Tests
             Assert.All(cols, m => Assert.Equal(PaneMesh.ColliderHalf * 2, m.bounds.size.z, 4));
             Assert.Equal(0.75, cols.Sum(FrontArea), 4);
             Assert.Single(PaneMesh.Colliders(Outline.Rect(1, 1)));
+            // A circle round the middle of the top edge leaves a U that no corner sees whole.
+            Cutter.Split(Outline.Rect(1, 1), new[] { CutPath.Circle(new V2(0, 0.5), 0.5) }, out var parts);
+            Assert.All(parts, q => Assert.Equal(System.Math.Abs(Poly.SignedArea(q)), PaneMesh.Colliders(q).Sum(FrontArea), 0.02));
         }
 
         // The area of a prism's front cap: its triangles that lie in front of the pane's plane.
