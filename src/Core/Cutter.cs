@@ -167,8 +167,8 @@ namespace ChurchGlass.Core
         {
             // parts stays null unless the result is Split.
             parts = null;
-            var outline2 = Clean(outline);
-            if (outline2.Count < 3) return Outcome.Failed;
+            var cleaned = Clean(outline);
+            if (cleaned.Count < 3) return Outcome.Failed;
 
             // A copy, so the joining chords added below never reach the caller's list.
             var cuts = new List<CutPath>(paths);
@@ -176,7 +176,7 @@ namespace ChurchGlass.Core
             // enclosed on the fourth pass fails the cut.
             for (int pass = 0; pass < 4; pass++)
             {
-                var g = new Graph(outline2);
+                var g = new Graph(cleaned);
                 foreach (var p in cuts) g.AddCut(p);
                 g.Resolve();
 
@@ -191,7 +191,7 @@ namespace ChurchGlass.Core
                     if (pass == 3) return Outcome.Failed;
                     // Chords from the leftmost and rightmost point of each loop out past the
                     // outline join the loop to the edge.
-                    double span = Span(outline2) * 2 + 1.0;
+                    double span = Span(cleaned) * 2 + 1.0;
                     foreach (var loop in inner)
                     {
                         // Rays go right from the rightmost point and left from the leftmost, so
@@ -512,8 +512,8 @@ namespace ChurchGlass.Core
                         var pts = loop.Select(i => _verts[i]).ToList();
                         if (Poly.SignedArea(pts) <= 1e-12) continue;   // the outer rim runs clockwise
                         // A loop that passes a vertex twice is split there; clockwise pieces are holes.
-                        bool sharp = loop.Distinct().Count() != loop.Count;
-                        if (!sharp) { faces.Add(pts); continue; }
+                        bool pinched = loop.Distinct().Count() != loop.Count;
+                        if (!pinched) { faces.Add(pts); continue; }
                         foreach (var f in SplitPinched(loop))
                         {
                             var fp = f.Select(i => _verts[i]).ToList();

@@ -191,22 +191,22 @@ namespace ChurchGlass.Core
         {
             // Known rectangle formats keep their named snaps, so they match the snaps of
             // RectSnapPoints.
-            int i = Formats.Of(shape);
-            if (i >= 0) return RectSnapPoints(Formats.Get(i).W, Formats.Get(i).H);
+            int format = Formats.Of(shape);
+            if (format >= 0) return RectSnapPoints(Formats.Get(format).W, Formats.Get(format).H);
             var ecken = Corners(shape);
             var snapPoints = new List<SnapPoint>();
             if (ecken.Count == 0) return snapPoints;
             // Selects the corner with the lowest Y; Y values within 1e-6 count as equal and the
             // smaller X wins.
-            int top = 0;
+            int lowest = 0;
             for (int k = 1; k < ecken.Count; k++)
-                if (ecken[k].Y < ecken[top].Y - 1e-6 ||
-                    (Math.Abs(ecken[k].Y - ecken[top].Y) <= 1e-6 && ecken[k].X < ecken[top].X)) top = k;
-            for (int i2 = 0; i2 < ecken.Count; i2++)
+                if (ecken[k].Y < ecken[lowest].Y - 1e-6 ||
+                    (Math.Abs(ecken[k].Y - ecken[lowest].Y) <= 1e-6 && ecken[k].X < ecken[lowest].X)) lowest = k;
+            for (int i = 0; i < ecken.Count; i++)
             {
                 // Numbering then follows outline order from that corner and starts at 1.
-                var point = ecken[(top + i2) % ecken.Count];
-                snapPoints.Add(new SnapPoint(point.X, point.Y, "$sg_snap_corner " + (i2 + 1)));
+                var point = ecken[(lowest + i) % ecken.Count];
+                snapPoints.Add(new SnapPoint(point.X, point.Y, "$sg_snap_corner " + (i + 1)));
             }
             return snapPoints;
         }

@@ -104,11 +104,11 @@ namespace ChurchGlass.Core
         /// Fuegt Rezepte der Form "Item:Anzahl,..." zusammen; mehrfach genannte
         /// Bestandteile addieren sich.
         /// </summary>
-        public static List<System.ValueTuple<string, int>> Merge(params string[] recipes)
+        public static List<(string, int)> Merge(params string[] recipes)
         {
             // Entries keep the order they first appear in. Merge("Raspberry:3,Dandelion:3",
             // "Raspberry:2") gives Raspberry 5, Dandelion 3.
-            var result = new List<System.ValueTuple<string, int>>();
+            var result = new List<(string, int)>();
             foreach (var recipe in recipes)
             {
                 if (string.IsNullOrWhiteSpace(recipe)) continue;
@@ -123,8 +123,8 @@ namespace ChurchGlass.Core
                     string item = kv[0].Trim();
                     // Item names are trimmed and compared case-sensitively.
                     int idx = result.FindIndex(x => x.Item1 == item);
-                    if (idx >= 0) result[idx] = new System.ValueTuple<string, int>(item, result[idx].Item2 + n);
-                    else result.Add(new System.ValueTuple<string, int>(item, n));
+                    if (idx >= 0) result[idx] = (item, result[idx].Item2 + n);
+                    else result.Add((item, n));
                 }
             }
             return result;

@@ -76,7 +76,7 @@ namespace ChurchGlass.Core
                         // The angle at which the arcs meet: cos 0.6 and sin 0.8, about 53.13
                         // degrees. The right arc, centred at (-0.25w, pfeil), reaches (w/2, h)
                         // there.
-                        double halb = Math.Atan2(w, 0.75 * w);
+                        double apexAngle = Math.Atan2(w, 0.75 * w);
                         int bs = arcSegments / 2;
                         o.Add(new V2(0, 0));
                         o.Add(new V2(w, 0));
@@ -84,7 +84,7 @@ namespace ChurchGlass.Core
                         // rechter Bogen bis zur Spitze
                         for (int k = 1; k <= bs; k++)
                         {
-                            double a = halb * k / bs;
+                            double a = apexAngle * k / bs;
                             o.Add(new V2(-0.25 * w + R * Math.Cos(a), pfeil + R * Math.Sin(a)));
                         }
                         // linker Bogen von der Spitze
@@ -92,7 +92,7 @@ namespace ChurchGlass.Core
                         {
                             // The mirror arc is centred at (1.25w, pfeil). Starting at k = 1 skips
                             // the apex, which the right arc already added.
-                            double a = Math.PI - halb + halb * k / bs;
+                            double a = Math.PI - apexAngle + apexAngle * k / bs;
                             o.Add(new V2(1.25 * w + R * Math.Cos(a), pfeil + R * Math.Sin(a)));
                         }
                         o.Add(new V2(0, pfeil));

@@ -92,10 +92,10 @@ namespace ChurchGlass.Core
                         int i1 = Math.Min(g.W - 1, (int)Math.Floor((xs[i + 1] - minU) / cell - 0.5));
                         for (int ii = i0; ii <= i1; ii++)
                         {
-                            int o2 = j * g.W + ii;
+                            int idx = j * g.W + ii;
                             // Where panes overlap, the later pane in the list owns the cell.
-                            owner[o2] = k;
-                            g.R[o2] = (float)panes[k].R; g.G[o2] = (float)panes[k].G; g.B[o2] = (float)panes[k].B;
+                            owner[idx] = k;
+                            g.R[idx] = (float)panes[k].R; g.G[idx] = (float)panes[k].G; g.B[idx] = (float)panes[k].B;
                         }
                     }
                 }

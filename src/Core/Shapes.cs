@@ -241,7 +241,7 @@ namespace ChurchGlass.Core
         {
             // Cost is area in quarter-units, with a minimum of 1. A Large square of area 1.0 costs
             // 4. A Small square of area 0.0625 rounds to 0 and is raised to 1.
-            return System.Math.Max(1, (int)System.Math.Round(Get(k, size).Area / SnapStep));
+            return System.Math.Max(1, (int)System.Math.Round(Get(k, size).Area / Outline.UnitArea));
         }
 
         private static ShapeGeom Build(ShapeKind k, PaneSize size)
@@ -257,60 +257,60 @@ namespace ChurchGlass.Core
             switch (k)
             {
                 case ShapeKind.Square:
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit, unit);
-                    bld.til(0, unit);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit, unit);
+                    bld.add(0, unit);
                     break;
                 case ShapeKind.Strip:
                     height = unit / 2;
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit, height);
-                    bld.til(0, height);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit, height);
+                    bld.add(0, height);
                     break;
                 case ShapeKind.Lath:
                     height = unit / 4;
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit, height);
-                    bld.til(0, height);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit, height);
+                    bld.add(0, height);
                     break;
                 case ShapeKind.Triangle:
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(0, unit);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(0, unit);
                     break;
                 case ShapeKind.Gable:
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit / 2, unit);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit / 2, unit);
                     break;
                 case ShapeKind.LowGable:
                     height = unit / 2;
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit / 2, height);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit / 2, height);
                     break;
                 case ShapeKind.Wedge:
                     width = unit / 2;
-                    bld.til(0, 0);
-                    bld.til(width, unit);
-                    bld.til(0, unit);
+                    bld.add(0, 0);
+                    bld.add(width, unit);
+                    bld.add(0, unit);
                     break;
                 case ShapeKind.Diamond:
-                    bld.til(unit / 2, 0);
-                    bld.til(unit, unit / 2);
-                    bld.til(unit / 2, unit);
-                    bld.til(0, unit / 2);
+                    bld.add(unit / 2, 0);
+                    bld.add(unit, unit / 2);
+                    bld.add(unit / 2, unit);
+                    bld.add(0, unit / 2);
                     break;
                 case ShapeKind.Circle:
-                    bld.til(unit, unit / 2);
+                    bld.add(unit, unit / 2);
                     bld.arc(unit / 2, unit / 2, unit / 2, 0, 2 * System.Math.PI, bld.seg);
                     // The full-turn arc ends back on the starting point (unit, unit/2), so the
                     // duplicate closing vertex is dropped.
                     bld.pts.RemoveAt(bld.pts.Count - 1);
-                    // The right-hand point is already a key from til, so only the other three
+                    // The right-hand point is already a key from add, so only the other three
                     // compass points are added here.
                     bld.key.Add(new V2(unit / 2, unit));
                     bld.key.Add(new V2(0, unit / 2));
@@ -318,8 +318,8 @@ namespace ChurchGlass.Core
                     break;
                 case ShapeKind.HalfCircle:
                     height = unit / 2;
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
                     bld.arc(unit / 2, 0, unit / 2, 0, System.Math.PI, bld.seg / 2);
                     // The arc ends at angle pi on (0, 0), which repeats the first vertex, so that
                     // last point is removed.
@@ -327,22 +327,22 @@ namespace ChurchGlass.Core
                     bld.key.Add(new V2(unit / 2, height));
                     break;
                 case ShapeKind.Quarter:
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
                     bld.arc(0, 0, unit, 0, System.Math.PI / 2, bld.quarterSegments());
                     break;
                 case ShapeKind.Spandrel:
-                    bld.til(unit, 0);
-                    bld.til(unit, unit);
-                    bld.til(0, unit);
+                    bld.add(unit, 0);
+                    bld.add(unit, unit);
+                    bld.add(0, unit);
                     bld.arc(0, 0, unit, System.Math.PI / 2, 0, bld.quarterSegments());
                     // The arc ends at angle 0 on (unit, 0), which repeats the first vertex.
                     bld.pts.RemoveAt(bld.pts.Count - 1);
                     break;
                 case ShapeKind.RoundArch:
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
-                    bld.til(unit, unit / 2);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
+                    bld.add(unit, unit / 2);
                     // The arc ends at (0, unit/2), which differs from (0, 0), so nothing is
                     // removed here.
                     bld.arc(unit / 2, unit / 2, unit / 2, 0, System.Math.PI, bld.seg / 2);
@@ -355,8 +355,8 @@ namespace ChurchGlass.Core
                     // This is a quarter of the circle's segments, with at least 4, so Large gives
                     // 12 and Small gives 6.
                     var lancetN = System.Math.Max(4, bld.seg / 4);
-                    bld.til(0, 0);
-                    bld.til(unit, 0);
+                    bld.add(0, 0);
+                    bld.add(unit, 0);
                     bld.arc(-0.25 * unit, 0, lancetR, 0, lancetA, lancetN);
                     bld.arc(1.25 * unit, 0, lancetR, System.Math.PI - lancetA, System.Math.PI, lancetN);
                     // The second arc ends at angle pi on (0, 0), which repeats the first vertex.
@@ -367,11 +367,11 @@ namespace ChurchGlass.Core
                     var archA = System.Math.Atan2(unit, 0.75 * unit);
                     var archN = System.Math.Max(4, bld.seg / 4);
                     width = unit / 2;
-                    bld.til(0, 0);
+                    bld.add(0, 0);
                     // The arc runs from (0, 0) to the apex (0.5u, u), which is the left half of
                     // the lancet's right arc.
                     bld.arc(1.25 * unit, 0, archR, System.Math.PI, System.Math.PI - archA, archN);
-                    bld.til(0, unit);
+                    bld.add(0, unit);
                     break;
             }
 
@@ -479,7 +479,7 @@ namespace ChurchGlass.Core
             public V2 c;
             public List<V2> snaps;
 
-            public void til(double x, double y, bool isKey = true)
+            public void add(double x, double y, bool isKey = true)
             {
                 this.pts.Add(new V2(x, y));
                 if (isKey)
@@ -493,7 +493,7 @@ namespace ChurchGlass.Core
                     var a = a0 + (a1 - a0) * i / n;
                     // Only the final point of each arc becomes a snap key, and the intermediate
                     // arc points are not.
-                    this.til(cx + r * System.Math.Cos(a), cy + r * System.Math.Sin(a), i == n);
+                    this.add(cx + r * System.Math.Cos(a), cy + r * System.Math.Sin(a), i == n);
                 }
             }
 
