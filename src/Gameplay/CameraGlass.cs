@@ -23,8 +23,8 @@ namespace ChurchGlass.Gameplay
         /// <summary>
         /// -1 marks a layer not looked up yet. NameToLayer also returns -1 for an unknown name.
         /// </summary>
-        private static int _piece = -1;
-        private static int _through = -1;
+        private static int _pieceLayer = -1;
+        private static int _throughLayer = -1;
 
         /// <summary>
         /// Before the camera update, panes near the line from the player's eye back to the camera
@@ -39,16 +39,16 @@ namespace ChurchGlass.Gameplay
                 Moved.Clear();
                 if (!Cfg.CameraThroughGlass.Value || __instance == null) return;
 
-                if (_piece < 0)
+                if (_pieceLayer < 0)
                 {
-                    _piece = LayerMask.NameToLayer("piece");
-                    _through = LayerMask.NameToLayer("piece_nonsolid");
+                    _pieceLayer = LayerMask.NameToLayer("piece");
+                    _throughLayer = LayerMask.NameToLayer("piece_nonsolid");
                 }
-                if (_piece < 0 || _through < 0) return;
+                if (_pieceLayer < 0 || _throughLayer < 0) return;
 
                 // If the camera already collides with the see-through layer, moving panes onto it
                 // would change nothing.
-                if ((__instance.m_blockCameraMask.value & (1 << _through)) != 0) return;
+                if ((__instance.m_blockCameraMask.value & (1 << _throughLayer)) != 0) return;
 
                 Player player = Player.m_localPlayer;
                 Vector3 anchor = player != null ? player.m_eye.position : __instance.transform.position;
@@ -60,7 +60,7 @@ namespace ChurchGlass.Gameplay
                 {
                     if (pane == null) continue;
                     GameObject go = pane.gameObject;
-                    if (go.layer != _piece) continue;
+                    if (go.layer != _pieceLayer) continue;
 
                     Vector3 at = go.transform.position;
                     if ((at - anchor).sqrMagnitude > Range * Range) continue;
@@ -72,7 +72,7 @@ namespace ChurchGlass.Gameplay
                     float reach = pane.Reach + 1.2f;
                     if ((anchor + toward * along - at).sqrMagnitude > reach * reach) continue;
 
-                    go.layer = _through;
+                    go.layer = _throughLayer;
                     Moved.Add(go);
                 }
             }
@@ -84,7 +84,7 @@ namespace ChurchGlass.Gameplay
             private static void Finalizer()
             {
                 foreach (GameObject go in Moved)
-                    if (go != null) go.layer = _piece;
+                    if (go != null) go.layer = _pieceLayer;
                 Moved.Clear();
             }
         }

@@ -67,7 +67,7 @@ namespace ChurchGlass.Gameplay
         public static void SetRadius(int steps)
         {
             // Radius steps stay within 1 to 32.
-            RadiusSteps = Mathf.Clamp(steps, 1, 32);
+            RadiusSteps = Mathf.Clamp(steps, 1, Core.Glazing.MaxRadiusSteps);
             Invalidate();
         }
         public static void SetTemplate(WindowTemplate t)
@@ -124,12 +124,12 @@ namespace ChurchGlass.Gameplay
             // it was built from is still the same window.
             string aim = cutter.Tool == CutTool.Template ? "" : plan.Point.ToString();
             Vector3 at = plan.Aimed.transform.position;
-            long id = 0;
-            foreach (var p in plan.Window) id += p.GetInstanceID();
+            long idSum = 0;
+            foreach (var p in plan.Window) idSum += p.GetInstanceID();
             // The key holds everything a plan depends on. The template leaves the aim out, so
             // moving the cursor over the same window keeps its plan. Summing instance IDs together
             // with the count makes the key change when panes join or leave the window.
-            string key = $"{FreeHand()}|{cutter.Tool}|{AngleIndex}|{RadiusSteps}|{Template}|{WholeWindow}|{at.x:0.000},{at.y:0.000},{at.z:0.000}|{aim}|{plan.Window.Count}|{id}";
+            string key = $"{FreeHand()}|{cutter.Tool}|{AngleIndex}|{RadiusSteps}|{Template}|{WholeWindow}|{at.x:0.000},{at.y:0.000},{at.z:0.000}|{aim}|{plan.Window.Count}|{idSum}";
             if (key == _planKey && Current != null) return Current;
 
             Fill(plan);
@@ -219,11 +219,10 @@ namespace ChurchGlass.Gameplay
             Bounds2(plan, plan.Window, out double x0, out double y0, out double x1, out double y1);
             // Only when the aim is well away from every window can it be about to hit another
             // one; miss by a couple of units and it is a window in the making.
-            const double run = 3.0;
-            // With run at 3, an aim 2 units past the window's edge still plans; one 4 units past
+            // With KeepWindow at 3, an aim 2 units past the window's edge still plans; one 4 units past
             // returns null.
-            if (flat.X < x0 - run || flat.X > x1 + run ||
-                flat.Y < y0 - run || flat.Y > y1 + run) return null;
+            if (flat.X < x0 - KeepWindow || flat.X > x1 + KeepWindow ||
+                flat.Y < y0 - KeepWindow || flat.Y > y1 + KeepWindow) return null;
 
             // Snap to the square of the window being cut, not the one aimed at, otherwise the
             // grids fight each other and the centre never lines up.
@@ -439,7 +438,7 @@ namespace ChurchGlass.Gameplay
             foreach (var p in parts) data.Write(Core.Outline.Encode(p));
             // Sent through the pane's network view, so the pieces are made where the RPC is
             // handled rather than here.
-            z.InvokeRPC("sg_Cut", data);
+            z.InvokeRPC(Keys.RpcCut, data);
             return parts.Count;
         }
 
@@ -458,7 +457,7 @@ namespace ChurchGlass.Gameplay
             var zdo = z.GetZDO();
             // Creator and cheat flag are read before the pane is destroyed, since its ZDO goes
             // with it.
-            long owner = zdo.GetLong(ZDOVars.s_creator, 0L);
+            long creator = zdo.GetLong(ZDOVars.s_creator, 0L);
             int userIndex = zdo.GetInt(ZDOVars.s_creatorIndex, -1);
             bool cheated = CheatUtils.IsCheated(zdo);
 
@@ -489,15 +488,15 @@ namespace ChurchGlass.Gameplay
 
                 var nz = go.GetComponent<ZNetView>();
                 var piece = go.GetComponent<Piece>();
-                // An owner of 0 means no creator was recorded, so the new piece keeps its
+                // A creator of 0 means no creator was recorded, so the new piece keeps its
                 // defaults.
-                if (nz != null && nz.GetZDO() != null && owner != 0)
+                if (nz != null && nz.GetZDO() != null && creator != 0)
                 {
-                    nz.GetZDO().Set(ZDOVars.s_creator, owner);
+                    nz.GetZDO().Set(ZDOVars.s_creator, creator);
                     nz.GetZDO().Set(ZDOVars.s_creatorIndex, userIndex, saveZdo: false);
                     // The component's fields are set too, so the piece reports its creator without
                     // rereading the ZDO.
-                    if (piece != null) { piece.m_creator = owner; piece.m_creatorPlatformUserIDIndex = userIndex; }
+                    if (piece != null) { piece.m_creator = creator; piece.m_creatorPlatformUserIDIndex = userIndex; }
                 }
                 if (cheated && nz != null && nz.GetZDO() != null)
                     CheatUtils.SetCheated(nz.GetZDO(), true);
@@ -557,9 +556,9 @@ namespace ChurchGlass.Gameplay
 
             int n = Apply(plan);
             FaceAndSwing(player, tool);
-            var fall = plan.Cuts[0].pane.GetComponent<Piece>();
-            if (fall != null)
-                fall.m_placeEffect.Create(plan.World(plan.Point),
+            var firstPiece = plan.Cuts[0].pane.GetComponent<Piece>();
+            if (firstPiece != null)
+                firstPiece.m_placeEffect.Create(plan.World(plan.Point),
                     Quaternion.LookRotation(plan.Normal), null, 1f, -1, player.GetZDOID());
             player.Message(MessageHud.MessageType.TopLeft, Lang.T("sg_msg_cut", n, plan.Cuts.Count));
 

@@ -101,7 +101,7 @@ namespace ChurchGlass.Gameplay
         }
 
         /// <summary>The glass ghost's flat tilt as a rotation.</summary>
-        public static Quaternion Extra()
+        public static Quaternion TiltRotation()
         {
             return Quaternion.Euler(Orient.TiltDegrees(Tilt), 0f, 0f);
         }
@@ -122,7 +122,7 @@ namespace ChurchGlass.Gameplay
                 }
                 if (ghost.GetComponent<GlassPane>() != null || ghost.GetComponent<GlassPicture>() != null)
                 {
-                    return yaw * Extra();
+                    return yaw * TiltRotation();
                 }
             }
             catch (Exception)
@@ -219,16 +219,16 @@ namespace ChurchGlass.Gameplay
             if (!free && units > 0)
             {
                 Inventory inv = player.GetInventory();
-                string haveName = wanted.m_itemData.m_shared.m_name;
+                string wantedName = wanted.m_itemData.m_shared.m_name;
                 // The count is checked before removal, so a short player loses nothing.
-                if (inv.CountItems(haveName, -1, true) < units)
+                if (inv.CountItems(wantedName, -1, true) < units)
                 {
                     player.Message(MessageHud.MessageType.Center,
-                        Lang.T("sg_msg_noglass", units + " × " + Lang.L(haveName)));
+                        Lang.T("sg_msg_noglass", units + " × " + Lang.L(wantedName)));
                     return false;
                 }
                 // The new glass is removed first, which can free the room the refund needs.
-                inv.RemoveItem(haveName, units, -1, true);
+                inv.RemoveItem(wantedName, units, -1, true);
                 // Give it back; if there is no room, drop the pile in front of the player.
                 if (inv.CanAddItem(returned.gameObject, units))
                 {
@@ -312,7 +312,7 @@ namespace ChurchGlass.Gameplay
                     Quaternion flat = Quaternion.Euler(Orient.TiltDegrees(t), 0f, 0f) *
                                       Quaternion.Euler(0f, 0f, Orient.RollDegrees(r));
                     // This removes the flat part from the right, the reverse of how AddTurn builds
-                    // yaw * Extra(). For example, rot = Euler(0, 90, 0) * flat(t, 0) gives yawOnly
+                    // yaw * TiltRotation(). For example, rot = Euler(0, 90, 0) * flat(t, 0) gives yawOnly
                     // = Euler(0, 90, 0), an angle of 0 and a yaw of 90.
                     Quaternion yawOnly = rot * Quaternion.Inverse(flat);
                     float angle = Vector3.Angle(yawOnly * Vector3.up, Vector3.up);

@@ -92,13 +92,13 @@ namespace ChurchGlass.Gameplay
         public static void Ensure()
         {
             // A headless server renders nothing, so no instance is created.
-            if (_instance != null || GUIManager_IsHeadless()) return;
+            if (_instance != null || IsHeadless()) return;
             var go = new GameObject("SG_SunGlass");
             DontDestroyOnLoad(go);
             _instance = go.AddComponent<SunGlass>();
         }
 
-        static bool GUIManager_IsHeadless() => global::Jotunn.Managers.GUIManager.IsHeadless();
+        static bool IsHeadless() => global::Jotunn.Managers.GUIManager.IsHeadless();
 
         void Update()
         {
@@ -266,7 +266,7 @@ namespace ChurchGlass.Gameplay
             foreach (var w in _windows)
                 if (w.Signature != null && !old.ContainsKey(w.Signature)) old[w.Signature] = w;
 
-            var reuse = new List<Window>();
+            var next = new List<Window>();
             var fresh = new List<Window>();
             foreach (var w in merged.Values)
             {
@@ -276,14 +276,14 @@ namespace ChurchGlass.Gameplay
                 if (old.TryGetValue(w.Signature, out var was) && was.Valid)
                 {
                     old.Remove(w.Signature);
-                    reuse.Add(was);
+                    next.Add(was);
                 }
                 else
                 {
                     fresh.Add(w);
-                    // reuse becomes the complete new window list, so fresh windows are added to it
+                    // next is the complete new window list, so fresh windows are added to it
                     // as well.
-                    reuse.Add(w);
+                    next.Add(w);
                 }
             }
 
@@ -296,13 +296,13 @@ namespace ChurchGlass.Gameplay
                 if (old.TryGetValue(sig, out var was) && was.Valid)
                 {
                     old.Remove(sig);
-                    reuse.Add(was);
+                    next.Add(was);
                 }
                 else
                 {
                     var w = new Window { Picture = p, Signature = sig };
                     fresh.Add(w);
-                    reuse.Add(w);
+                    next.Add(w);
                 }
             }
 
@@ -323,7 +323,7 @@ namespace ChurchGlass.Gameplay
             }
 
             _windows.Clear();
-            _windows.AddRange(reuse);
+            _windows.AddRange(next);
         }
 
         /// <summary>
@@ -374,13 +374,13 @@ namespace ChurchGlass.Gameplay
             w.U = right;
             w.V = up;
 
-            var planes = new List<PlaneGrid.Pane>();
+            var gridPanes = new List<PlaneGrid.Pane>();
             var pts = new List<Vector3>();
             foreach (var p in w.Panes)
             {
                 p.WorldOutline(pts);
                 var c = Palette.Get(p.ColorId);
-                planes.Add(new PlaneGrid.Pane
+                gridPanes.Add(new PlaneGrid.Pane
                 {
                     Outline = pts.Select(q =>
                         new V2(Vector3.Dot(q - center, right), Vector3.Dot(q - center, up))).ToList(),
@@ -388,7 +388,7 @@ namespace ChurchGlass.Gameplay
                 });
             }
 
-            w.Grid = PlaneGrid.Build(planes, 0.009f, 160);
+            w.Grid = PlaneGrid.Build(gridPanes, PaneMesh.LeadHalf, 160);
             // Half the diagonal of the grid. For example, 100 x 60 cells of 0.01 m gives 0.5 *
             // sqrt(13600) * 0.01, about 0.58 m.
             w.Radius = 0.5f * Mathf.Sqrt(w.Grid.W * w.Grid.W + w.Grid.H * w.Grid.H) * (float)w.Grid.Cell;
