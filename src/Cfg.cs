@@ -58,12 +58,12 @@ namespace ChurchGlass
             StationPictures = c.Bind("1 - Building", "StationPictures", "piece_stonecutter",
                 new ConfigDescription(
                     "Crafting station that has to be near to build the picture windows (prefab name, empty for none).", null, _admin));
-            MeltBase = c.Bind("1 - Building", "MeltBase", "Crystal:1,Tin:1",
+            MeltBase = c.Bind("1 - Building", "MeltBase", Palette.BaseRecipe,
                 new ConfigDescription("What every melt of coloured glass takes besides its dye, \"Item:amount,Item:amount\".",
                     null, _admin));
             // The upper bound of 100 equals the item's StackSize, so one melt always fits in a
             // single stack.
-            MeltYield = c.Bind("1 - Building", "MeltYield", 20,
+            MeltYield = c.Bind("1 - Building", "MeltYield", Palette.MeltYield,
                 new ConfigDescription(
                     "Pieces of glass one melt yields. A 1 m pane takes 4, a 2 m pane 16, a 50 cm or 25 cm pane 1.",
                     new AcceptableValueRange<int>(1, 100), _admin));

@@ -92,8 +92,8 @@ namespace ChurchGlass
                 Icon = icon
             };
             // Arguments are item, amount, amount per level 0, recover true.
-            foreach (var step in MeltRecipe(c.Id))
-                ic.AddRequirement(new RequirementConfig(step.Item1, step.Item2, 0, true));
+            foreach (var ingredient in MeltRecipe(c.Id))
+                ic.AddRequirement(new RequirementConfig(ingredient.Item1, ingredient.Item2, 0, true));
 
             CustomItem custom = new CustomItem(c.ItemPrefab, BasePrefab, ic);
             // When cloning fails the unused model is destroyed so it doesn't linger in the scene.
@@ -121,10 +121,10 @@ namespace ChurchGlass
         {
             ConfigEntry<string> dye;
             // If Bind has not added an entry for this colour, the palette's default dye is used.
-            string text = Cfg.Dyes.TryGetValue(colorId, out dye) ? dye.Value : Palette.Get(colorId).Dye;
+            string dyeRecipe = Cfg.Dyes.TryGetValue(colorId, out dye) ? dye.Value : Palette.Get(colorId).Dye;
             // The base comes first and the dye second, and Palette.Merge turns both texts into one
             // list.
-            return Palette.Merge(new[] { Cfg.MeltBase.Value, text });
+            return Palette.Merge(new[] { Cfg.MeltBase.Value, dyeRecipe });
         }
 
         /// <summary>Re-applies the melt recipes from the config.</summary>
@@ -143,17 +143,17 @@ namespace ChurchGlass
                     Recipe recipe = e.Value.Recipe?.Recipe;
                     if (recipe == null) continue;
                     List<Piece.Requirement> reqs = new List<Piece.Requirement>();
-                    foreach (var step in MeltRecipe(e.Key))
+                    foreach (var ingredient in MeltRecipe(e.Key))
                     {
-                        ItemDrop drop = ObjectDB.instance.GetItemPrefab(step.Item1)?.GetComponent<ItemDrop>();
+                        ItemDrop drop = ObjectDB.instance.GetItemPrefab(ingredient.Item1)?.GetComponent<ItemDrop>();
                         // Unknown item names are skipped with a warning, and the rest of the
                         // recipe still applies.
                         if (drop == null)
                         {
-                            ChurchGlassPlugin.Log.LogWarning(e.Value.ItemPrefab.name + " melt: unknown item '" + step.Item1 + "'.");
+                            ChurchGlassPlugin.Log.LogWarning(e.Value.ItemPrefab.name + " melt: unknown item '" + ingredient.Item1 + "'.");
                             continue;
                         }
-                        reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = step.Item2, m_recover = true });
+                        reqs.Add(new Piece.Requirement { m_resItem = drop, m_amount = ingredient.Item2, m_recover = true });
                     }
                     // If no item resolved, the previous resources are kept, so the recipe never
                     // becomes free.

@@ -125,7 +125,7 @@ namespace ChurchGlass
                 Name = "$" + spec.Prefab,
                 Description = "$" + spec.Prefab + "_desc",
                 PieceTable = "Hammer",
-                Category = "ChurchGlassPictures",
+                Category = Pieces.PictureCategory,
                 CraftingStation = (Cfg.StationPictures.Value ?? "").Trim(),
                 Icon = icon
             };
@@ -284,12 +284,12 @@ namespace ChurchGlass
                     // This is the sideways offset: the strip is 2 × 0.011 = 0.022 wide, the same
                     // width as the rim below.
                     V2 nm = side.Left * LeadHalf;
-                    V2 p = a - nm, q = a + nm, rr = c - nm, ss = c + nm;
-                    b.Quad(PaneMesh.V(p, depth), PaneMesh.V(rr, depth), PaneMesh.V(ss, depth), PaneMesh.V(q, depth), Vector3.forward);
-                    b.Quad(PaneMesh.V(p, -depth), PaneMesh.V(rr, -depth), PaneMesh.V(ss, -depth), PaneMesh.V(q, -depth), Vector3.back);
+                    V2 p = a - nm, q = a + nm, r = c - nm, s = c + nm;
+                    b.Quad(PaneMesh.V(p, depth), PaneMesh.V(r, depth), PaneMesh.V(s, depth), PaneMesh.V(q, depth), Vector3.forward);
+                    b.Quad(PaneMesh.V(p, -depth), PaneMesh.V(r, -depth), PaneMesh.V(s, -depth), PaneMesh.V(q, -depth), Vector3.back);
                     Vector3 edge = PaneMesh.V(side.Left, 0);
-                    b.Quad(PaneMesh.V(q, depth), PaneMesh.V(ss, depth), PaneMesh.V(ss, -depth), PaneMesh.V(q, -depth), edge);
-                    b.Quad(PaneMesh.V(p, depth), PaneMesh.V(rr, depth), PaneMesh.V(rr, -depth), PaneMesh.V(p, -depth), -edge);
+                    b.Quad(PaneMesh.V(q, depth), PaneMesh.V(s, depth), PaneMesh.V(s, -depth), PaneMesh.V(q, -depth), edge);
+                    b.Quad(PaneMesh.V(p, depth), PaneMesh.V(r, depth), PaneMesh.V(r, -depth), PaneMesh.V(p, -depth), -edge);
                 }
             Mesh lattice = b.ToMesh(name);
             Mesh rim = PaneMesh.BuildLead(outline, 0.022f, depth, name + "_rim");
@@ -365,7 +365,7 @@ namespace ChurchGlass
             int tw = d.Texture.width, th = d.Texture.height;
 
             // Every cell the lead crosses comes out first, so the light does not spill under it.
-            bool[] lit = new bool[g.W * g.H];
+            bool[] underLead = new bool[g.W * g.H];
             foreach (List<V2> line in d.Lead)
                 for (int i = 0; i + 1 < line.Count; i++)
                 {
@@ -374,13 +374,13 @@ namespace ChurchGlass
                     // Sampling every half cell means no crossed cell is skipped. A 0.1 segment
                     // with cell 0.015 takes ceil(13.3) = 14 steps, so 15 samples.
                     int steps = Math.Max(1, (int)Math.Ceiling(len / (cell * 0.5)));
-                    for (int s2 = 0; s2 <= steps; s2++)
+                    for (int sample = 0; sample <= steps; sample++)
                     {
-                        V2 at = a + (b - a) * ((double)s2 / steps);
+                        V2 at = a + (b - a) * ((double)sample / steps);
                         int cu = (int)((at.X - g.MinU) / cell), cv = (int)((at.Y - g.MinV) / cell);
                         // Points of the trace outside the grid are ignored.
                         if (cu < 0 || cv < 0 || cu >= g.W || cv >= g.H) continue;
-                        lit[cv * g.W + cu] = true;
+                        underLead[cv * g.W + cu] = true;
                     }
                 }
 
@@ -392,7 +392,7 @@ namespace ChurchGlass
                     int k = v * g.W + u;
                     // Cells under lead or outside the glass outline keep zero colour, so they pass
                     // no light.
-                    if (lit[k] || !Poly.Contains(outline, c)) continue;
+                    if (underLead[k] || !Poly.Contains(outline, c)) continue;
                     if (px == null) { g.R[k] = g.G[k] = g.B[k] = 0.5f; continue; }
                     // This uses the same mapping as the mesh UVs, clamped so edge cells never
                     // index past the texture.

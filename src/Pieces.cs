@@ -222,7 +222,7 @@ namespace ChurchGlass
             var prefabName = PanePrefabName(c);
             // The visual exists before cloning, so it is destroyed if the clone fails.
             var visual = PaneModel(Outline.Rect(1, 1), c.Id);
-            var piece = new PieceConfig
+            var cfg = new PieceConfig
             {
                 Name = "$" + c.ItemPrefab,    // the item's name, not the colour
                 Description = "$sg_pane_desc",
@@ -233,9 +233,9 @@ namespace ChurchGlass
             };
             // The cost at registration uses the first format's units; ApplyPaneCosts replaces it
             // with the selection's units once a world is loaded.
-            piece.AddRequirement(new RequirementConfig(c.ItemPrefab, Formats.Get(0).Units, 0, true));
+            cfg.AddRequirement(new RequirementConfig(c.ItemPrefab, Formats.Get(0).Units, 0, true));
 
-            var cp = new CustomPiece(prefabName, BasePrefab, piece);
+            var cp = new CustomPiece(prefabName, BasePrefab, cfg);
             if (cp.PiecePrefab == null)
             {
                 ChurchGlassPlugin.Log.LogError($"Cloning {BasePrefab} failed; no {prefabName}.");
@@ -278,7 +278,7 @@ namespace ChurchGlass
 
         /// Strips the clone, then wires the pane machinery: visual, colliders, snap points,
         /// wear and build permissions (ApplyConfig re-applies health and station).
-        private static void SetupPane(GameObject prefab, GameObject visual, System.Collections.Generic.List<V2> outline,
+        private static void SetupPane(GameObject prefab, GameObject visual, List<V2> outline,
                                       IEnumerable<SnapPoint> snaps)
         {
             // Stripping first keeps the base prefab's children and colliders from doubling up with
@@ -320,10 +320,10 @@ namespace ChurchGlass
             root.SetActive(false);                      // prefabs stay inactive; clones switch on
 
             // the glass itself neither casts nor receives shadows
-            var glow = AddMesh(root, "glass", PaneMesh.Glass(outline, colorId), Mats.Shine, Mats.Glow, Mats.Multiply);
-            var glowRenderer = glow.GetComponent<MeshRenderer>();
-            glowRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-            glowRenderer.receiveShadows = false;
+            var glass = AddMesh(root, "glass", PaneMesh.Glass(outline, colorId), Mats.Shine, Mats.Glow, Mats.Multiply);
+            var glassRenderer = glass.GetComponent<MeshRenderer>();
+            glassRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+            glassRenderer.receiveShadows = false;
             AddMesh(root, "lead", PaneMesh.Lead(outline), Mats.Lead);
             var shadow = AddMesh(root, "shadow", PaneMesh.Shadow(outline), Mats.Lead);
             var shadowRenderer = shadow.GetComponent<MeshRenderer>();
