@@ -580,21 +580,21 @@ namespace ChurchGlass.Dev
                 var l = new GameObject("lab_spot_" + c);
                 l.transform.position = winC - toWindow * 15f;
                 l.transform.rotation = Quaternion.LookRotation(toWindow, room.transform.up);
-                var spot2 = l.AddComponent<Light>();
-                spot2.type = LightType.Spot;
+                var spotLight = l.AddComponent<Light>();
+                spotLight.type = LightType.Spot;
                 // Light c shows channel c of each quadrant's colour: the red light reads .r, the
                 // green .g and the blue .b.
-                spot2.color = c == 0 ? Color.red : c == 1 ? Color.green : Color.blue;
-                spot2.intensity = 2.5f;
-                spot2.range = 40f;
+                spotLight.color = c == 0 ? Color.red : c == 1 ? Color.green : Color.blue;
+                spotLight.intensity = 2.5f;
+                spotLight.range = 40f;
                 // The full cone has a half-angle whose tangent is 0.1, so it is 3 m across at 15
                 // m. The cookie's lit square is its middle two thirds, so it is 2 m wide there,
                 // the width of the window.
-                spot2.spotAngle = 2f * Mathf.Atan(0.1f) * Mathf.Rad2Deg;
-                spot2.cookie = QuadCookie(c, colours);
+                spotLight.spotAngle = 2f * Mathf.Atan(0.1f) * Mathf.Rad2Deg;
+                spotLight.cookie = QuadCookie(c, colours);
                 // Without shadows nothing blocks the light, including the stone; only the cookie
                 // limits where it falls.
-                spot2.shadows = LightShadows.None;
+                spotLight.shadows = LightShadows.None;
             }
             yield return new WaitForSecondsRealtime(2f);
 
@@ -700,8 +700,8 @@ namespace ChurchGlass.Dev
             var sunBefore = Cfg.SunLight.Value;
             Cfg.SunLight.Value = true;
 
-            var palette = Palette.All.Count(c => ZNetScene.instance.GetPrefab(Pieces.PanePrefabName(c)) != null);
-            Check("one glass pane per colour registered", palette.ToString(), "20");
+            var panes = Palette.All.Count(c => ZNetScene.instance.GetPrefab(Pieces.PanePrefabName(c)) != null);
+            Check("one glass pane per colour registered", panes.ToString(), "20");
             var cutters = ((CutTool[])Enum.GetValues(typeof(CutTool))).Count(t => ZNetScene.instance.GetPrefab(Pieces.CutterPrefabName(t)) != null);
             Check("three glass cutters registered", cutters.ToString(), "3");
             var shapes = Shapes.Sizes.Sum(s => Shapes.All.Count(k => ZNetScene.instance.GetPrefab(Shapes.PrefabName(k, s)) != null));
@@ -756,17 +756,17 @@ namespace ChurchGlass.Dev
             yield return StartCoroutine(Safe(Rose()));
             yield return new WaitForSecondsRealtime(1.5f);
             var hole = 0; var count = 0;
-            foreach (var g2 in GlassPane.Live)
+            foreach (var pane in GlassPane.Live)
             {
-                if (g2 == null || g2.Gone) continue;
+                if (pane == null || pane.Gone) continue;
                 count++;
-                var vitro = g2.transform.Find("visual/glass")?.GetComponent<MeshFilter>()?.sharedMesh;
-                Outline.Bounds(g2.Shape, out var l, out var b, out var r, out var t);
+                var glassMesh = pane.transform.Find("visual/glass")?.GetComponent<MeshFilter>()?.sharedMesh;
+                Outline.Bounds(pane.Shape, out var l, out var b, out var r, out var t);
                 // A missing glass mesh, or one whose bounds miss the outline's by more than 2 mm
                 // on any side, counts as a hole.
-                if (vitro == null ||
-                    Mathf.Abs(vitro.bounds.min.x - (float)l) > 0.002f || Mathf.Abs(vitro.bounds.max.x - (float)r) > 0.002f ||
-                    Mathf.Abs(vitro.bounds.min.y - (float)b) > 0.002f || Mathf.Abs(vitro.bounds.max.y - (float)t) > 0.002f) hole++;
+                if (glassMesh == null ||
+                    Mathf.Abs(glassMesh.bounds.min.x - (float)l) > 0.002f || Mathf.Abs(glassMesh.bounds.max.x - (float)r) > 0.002f ||
+                    Mathf.Abs(glassMesh.bounds.min.y - (float)b) > 0.002f || Mathf.Abs(glassMesh.bounds.max.y - (float)t) > 0.002f) hole++;
             }
             Check($"every piece shows its own outline ({count} pieces)", hole.ToString(), "0");
             Flush();
@@ -775,11 +775,11 @@ namespace ChurchGlass.Dev
             Vector3 inside = Room(0f, 2.2f, -2.4f);
             // Split by side of the origin: the lancet is at x -2 and the rose at x 2. Picture
             // windows are left out.
-            var win = SunGlass.Windows.FirstOrDefault(w => w.Picture == null && Vector3.Dot(w.Center - _origin, _right) < 0f);
+            var lancetW = SunGlass.Windows.FirstOrDefault(w => w.Picture == null && Vector3.Dot(w.Center - _origin, _right) < 0f);
             var roseW = SunGlass.Windows.FirstOrDefault(w => w.Picture == null && Vector3.Dot(w.Center - _origin, _right) > 0f);
-            Check("two windows: lancet and rose", $"{SunGlass.Windows.Count(w => w.Picture == null)} {win != null} {roseW != null}", "2 True True");
+            Check("two windows: lancet and rose", $"{SunGlass.Windows.Count(w => w.Picture == null)} {lancetW != null} {roseW != null}", "2 True True");
             Check("noon: both windows sunlit, three lights each",
-                $"{win?.Lights?.Count(l => l != null && l.enabled) ?? 0} {roseW?.Lights?.Count(l => l != null && l.enabled) ?? 0}", "3 3");
+                $"{lancetW?.Lights?.Count(l => l != null && l.enabled) ?? 0} {roseW?.Lights?.Count(l => l != null && l.enabled) ?? 0}", "3 3");
 
             if (roseW?.Cookies != null)
             {
@@ -892,7 +892,6 @@ namespace ChurchGlass.Dev
             p.PlacePiece(cobalt, Room(-2f, 4f, Z0), rot, false, false);
             yield return new WaitForSecondsRealtime(5f);
             var lower = PieceAt(-2f, 2f);
-            PieceAt(-2f, 4f);
             Check("placed in the chosen size: 4 m², 16 glass, outline stored",
                 lower == null ? "none" : $"{Poly.SignedArea(lower.Shape):0.00} {lower.Units} {lower.GetComponent<ZNetView>().GetZDO().GetByteArray(Keys.Outline) != null} {lower.ColorId}", "4.00 16 True 16");
 
@@ -1030,14 +1029,14 @@ namespace ChurchGlass.Dev
             var owner = float.IsNaN(ax) ? PieceAt(x, y) : PieceAt(ax, ay);
             if (owner == null) owner = PieceNear(x, y);
             if (owner == null) { _report.Add($"cut {tool} at ({x}, {y}): no glass"); return null; }
-            var a = Cutting.Prepare(owner, Room(x, y, Z0), tool, false);
-            if (a == null) { _report.Add($"cut {tool} at ({x}, {y}): out of the window"); return null; }
-            Cutting.Fill(a);
-            var n = Cutting.Apply(a);
-            _report.Add($"cut {tool} at ({x}, {y}): {n} pieces from {a.Cuts.Count} panes{(a.Failed ? " (FAILED somewhere)" : "")}");
+            var plan = Cutting.Prepare(owner, Room(x, y, Z0), tool, false);
+            if (plan == null) { _report.Add($"cut {tool} at ({x}, {y}): out of the window"); return null; }
+            Cutting.Fill(plan);
+            var n = Cutting.Apply(plan);
+            _report.Add($"cut {tool} at ({x}, {y}): {n} pieces from {plan.Cuts.Count} panes{(plan.Failed ? " (FAILED somewhere)" : "")}");
             // A failed cut adds a failure with no check line of its own; the report line marks it.
-            if (a.Failed) _fail++;
-            return a;
+            if (plan.Failed) _fail++;
+            return plan;
         }
 
         GlassPane PieceAt(float x, float y)
@@ -1472,7 +1471,7 @@ namespace ChurchGlass.Dev
                 // 1.2 m from the lancet glass, facing away from it. More than 2.5 m means the
                 // camera went past the glass; under 2 m means the glass stopped it.
                 p.transform.position = Room(-2f, 0.05f, 2.3f);
-                var the = new List<float>();
+                var distBehind = new List<float>();
                 for (var s = 0; s < 90; s++)
                 {
                     p.SetLookDir(-_fwd);
@@ -1480,11 +1479,11 @@ namespace ChurchGlass.Dev
                     p.UpdateEyeRotation();
                     yield return null;
                     // The first 31 frames are skipped while the camera settles.
-                    if (s > 30) the.Add(Vector3.Distance(gc.transform.position, p.m_eye.position));
+                    if (s > 30) distBehind.Add(Vector3.Distance(gc.transform.position, p.m_eye.position));
                 }
-                _report.Add($"WOBBLE camera behind the player, glass behind: {(through ? "through glass" : "vanilla")} {the.Min():0.00}..{the.Max():0.00} m");
-                if (through) Check("the camera looks through the glass behind the player", (the.Min() > 2.5f).ToString(), "True");
-                else Check("without the option the glass stops the camera (as vanilla)", (the.Max() < 2f).ToString(), "True");
+                _report.Add($"WOBBLE camera behind the player, glass behind: {(through ? "through glass" : "vanilla")} {distBehind.Min():0.00}..{distBehind.Max():0.00} m");
+                if (through) Check("the camera looks through the glass behind the player", (distBehind.Min() > 2.5f).ToString(), "True");
+                else Check("without the option the glass stops the camera (as vanilla)", (distBehind.Max() < 2f).ToString(), "True");
             }
             // The option is put back as it was before.
             Cfg.CameraThroughGlass.Value = throughBefore;
@@ -1493,8 +1492,8 @@ namespace ChurchGlass.Dev
             var buildsBefore = SunGlass.WindowBuilds;
             p.PlacePiece(ruby, Room(-2f, 4.5f, -2.95f), Quaternion.LookRotation(_fwd), false, false);
             // Waits up to 3 s for a rebuild to finish, then one more frame.
-            var until = Time.realtimeSinceStartup + 3f; var done = SunGlass.RebuildCount;
-            while (SunGlass.RebuildCount == done && Time.realtimeSinceStartup < until) yield return null;
+            var until = Time.realtimeSinceStartup + 3f; var rebuildsBefore = SunGlass.RebuildCount;
+            while (SunGlass.RebuildCount == rebuildsBefore && Time.realtimeSinceStartup < until) yield return null;
             yield return null;
             Check("a new pane builds only its own window", (SunGlass.WindowBuilds - buildsBefore).ToString(), "1");
             _report.Add($"WOBBLE regrouping took {SunGlass.LastRebuildMs:0.0} ms with {GlassPane.Live.Count} pieces");
