@@ -180,7 +180,7 @@ namespace ChurchGlass.UI
                         step = Lang.T("sg_hud_angle", Glazing.Angles[Cutting.AngleIndex].ToString("0.#"));
                         break;
                     case CutTool.Compass:
-                        step = Lang.T("sg_hud_radius", Format(Glazing.Radius(Cutting.RadiusSteps)));
+                        step = Lang.T("sg_hud_radius", FormatLength(Glazing.Radius(Cutting.RadiusSteps)));
                         break;
                     default:
                         step = Lang.T("sg_template_" + Cutting.Template.ToString().ToLowerInvariant());
@@ -215,7 +215,7 @@ namespace ChurchGlass.UI
                 name = Lang.L(selected.m_name) + "  ·  " + fmt.Label + "  ·  " + Tilt() +
                        "  ·  " + Lang.T("sg_hud_snap", Selection.SnapPointName(Player.m_localPlayer));
                 keys = Lang.T("sg_hud_keys_pane", Cfg.KeySize.Value, Cfg.KeyTilt.Value,
-                    QE(), Cfg.KeyRecolor.Value);
+                    TabKeys(), Cfg.KeyRecolor.Value);
                 return;
             }
 
@@ -228,12 +228,12 @@ namespace ChurchGlass.UI
         /// <summary>
         /// The previous and next tab keys as the game names them, joined with "/".
         /// </summary>
-        private static string QE() => Lang.L("$KEY_TabLeft") + "/" + Lang.L("$KEY_TabRight");
+        private static string TabKeys() => Lang.L("$KEY_TabLeft") + "/" + Lang.L("$KEY_TabRight");
 
         /// <summary>
         /// Values under 1 m show in centimetres, so 0.255 gives "25.5 cm" and 1.25 gives "1.25 m".
         /// A NaN also takes the centimetre branch.
         /// </summary>
-        private static string Format(double m) => !(m >= 1.0) ? (m * 100.0).ToString("0.#") + " cm" : m.ToString("0.###") + " m";
+        private static string FormatLength(double m) => !(m >= 1.0) ? (m * 100.0).ToString("0.#") + " cm" : m.ToString("0.###") + " m";
     }
 }

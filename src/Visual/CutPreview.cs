@@ -181,11 +181,11 @@ namespace ChurchGlass.Visual
         {
             // Endpoints are snapped to a 0.0001 grid, so 0.25 becomes 2500 and points within about
             // 0.00005 of each other share a key.
-            long a1 = (long)Math.Round(a.X * 10000), b1 = (long)Math.Round(a.Y * 10000);
-            long a2 = (long)Math.Round(b.X * 10000), b2 = (long)Math.Round(b.Y * 10000);
+            long ax = (long)Math.Round(a.X * 10000), ay = (long)Math.Round(a.Y * 10000);
+            long bx = (long)Math.Round(b.X * 10000), by = (long)Math.Round(b.Y * 10000);
             // The smaller endpoint comes first, comparing X and then Y, which makes the key the
             // same for both directions.
-            return a1 < a2 || (a1 == a2 && b1 <= b2) ? (a1, b1, a2, b2) : (a2, b2, a1, b1);
+            return ax < bx || (ax == bx && ay <= by) ? (ax, ay, bx, by) : (bx, by, ax, ay);
         }
 
         /// <summary>Clips a segment in the plan's flat coordinates to the window's bounds,

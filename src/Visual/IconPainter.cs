@@ -107,8 +107,8 @@ namespace ChurchGlass.Visual
                         {
                             // Subsamples sit at a quarter and three quarters of each pixel, mapped
                             // to -0.5..0.5. For x=0 and ox=0 that is 0.25/64 − 0.5 ≈ -0.496.
-                            var p = new ChurchGlass.Core.V2((x + (ox + .5) / 2) / (double)Size - .5,
-                                                  (y + (oy + .5) / 2) / (double)Size - .5);
+                            var p = new ChurchGlass.Core.V2((x + (ox + .5) / 2) / Size - .5,
+                                                  (y + (oy + .5) / 2) / Size - .5);
                             double dist = double.MaxValue;
                             foreach (var (a, b) in segments)
                                 dist = Math.Min(dist, ChurchGlass.Core.Poly.SegmentDistance(a, b, p));
@@ -167,8 +167,8 @@ namespace ChurchGlass.Visual
                     for (int oy = 0; oy < 2; oy++)
                         for (int ox = 0; ox < 2; ox++)
                         {
-                            var p = new ChurchGlass.Core.V2((x + (ox + .5) / 2) / (double)Size - .5,
-                                                  (y + (oy + .5) / 2) / (double)Size - .5) * span;
+                            var p = new ChurchGlass.Core.V2((x + (ox + .5) / 2) / Size - .5,
+                                                  (y + (oy + .5) / 2) / Size - .5) * span;
                             acc += Sample(shapes, p, lead, frame);
                         }
                     px[y * Size + x] = acc / 4f;
@@ -192,11 +192,11 @@ namespace ChurchGlass.Visual
                 // does not widen it.
                 if (ChurchGlass.Core.Poly.EdgeDistance(shape.Outline, p) < lead) return LeadColor;
                 // A flat face light, brighter toward the upper left.
-                float heightFrac = 0.88f + 0.22f * (float)Math.Max(-0.5, Math.Min(0.5, (p.Y - p.X) * 0.6));
+                float faceLight = 0.88f + 0.22f * (float)Math.Max(-0.5, Math.Min(0.5, (p.Y - p.X) * 0.6));
                 return new Color(
-                    Mathf.Clamp01(shape.Color.r * heightFrac),
-                    Mathf.Clamp01(shape.Color.g * heightFrac),
-                    Mathf.Clamp01(shape.Color.b * heightFrac), 1f);
+                    Mathf.Clamp01(shape.Color.r * faceLight),
+                    Mathf.Clamp01(shape.Color.g * faceLight),
+                    Mathf.Clamp01(shape.Color.b * faceLight), 1f);
             }
             // The frame glint shows only where no shape covers the point, in a band 0.012 either
             // side of the frame outline.
@@ -216,12 +216,12 @@ namespace ChurchGlass.Visual
             // about 2% margin on each side.
             double span = Math.Max(spec.Width, spec.Height) * 1.04;
             var px = new Color[Size * Size];
-            var lead = new Color(0.6f, 0.6f, 0.62f, 1f);
+            var frameColor = new Color(0.6f, 0.6f, 0.62f, 1f);
             for (int y = 0; y < Size; y++)
             for (int x = 0; x < Size; x++)
             {
                 // One sample per pixel here, with no supersampling, unlike the other icons.
-                var p = new ChurchGlass.Core.V2(((x + 0.5) / 64.0 - 0.5) * span, ((y + 0.5) / 64.0 - 0.5) * span);
+                var p = new ChurchGlass.Core.V2(((x + 0.5) / Size - 0.5) * span, ((y + 0.5) / Size - 0.5) * span);
                 if (ChurchGlass.Core.Poly.Contains(outline, p))
                 {
                     // Map the point into the art's 0..1 across the glass area.
@@ -233,7 +233,7 @@ namespace ChurchGlass.Visual
                 }
                 else if (ChurchGlass.Core.Poly.Contains(frameOutline, p))
                 {
-                    px[y * Size + x] = lead;
+                    px[y * Size + x] = frameColor;
                 }
                 else px[y * Size + x] = Color.clear;
             }

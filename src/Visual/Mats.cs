@@ -221,8 +221,8 @@ namespace ChurchGlass.Visual
                         // Pixels within 0.6 of the radius form a darker ring and those inside it
                         // are white. For rr = 1.5, d = 0 gives 1.0, d = 1 and d = 2 give 0.82, and
                         // d = 2.24 is skipped.
-                        double add = Math.Abs(d - rr) < 0.6 ? 0.82 : 1.0;
-                        px[idx] = Gray(add);
+                        double shade = Math.Abs(d - rr) < 0.6 ? 0.82 : 1.0;
+                        px[idx] = Gray(shade);
                     }
             }
             var t = new Texture2D(S, S, TextureFormat.RGBA32, true) { name = "SG_AntiqueGlass" };

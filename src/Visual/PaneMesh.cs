@@ -83,7 +83,7 @@ namespace ChurchGlass.Visual
             float[] sink = { 0, GlassHalf, -GlassHalf };
             // Default tiling: (0.5, 0.25) maps to (0.8, 0.4), so the texture repeats every 0.625
             // units.
-            System.Func<V2, Vector2> tileUv = uv ?? new System.Func<V2, Vector2>(p => new Vector2((float)p.X * 1.6f, (float)p.Y * 1.6f));
+            System.Func<V2, Vector2> tileUv = uv ?? (p => new Vector2((float)p.X * 1.6f, (float)p.Y * 1.6f));
             var normals = new List<Vector3>(n * 3);
             // Vertex blocks follow sink order: 0..n-1 at z = 0, n..2n-1 front, 2n..3n-1 back. The
             // index offsets below depend on it.
@@ -97,7 +97,7 @@ namespace ChurchGlass.Visual
                 }
 
             var main = new List<int>();
-            var bevel = new List<int>();
+            var leadPlane = new List<int>();
             for (int t = 0; t < tris.Count; t += 3)                  // triangles made counter-clockwise facing +z
             {
                 int a = tris[t], b = tris[t + 1], cIdx = tris[t + 2];
@@ -107,7 +107,7 @@ namespace ChurchGlass.Visual
                 // does not matter.
                 if (Vector3.Dot(cross, Vector3.forward) < 0)
                     (b, cIdx) = (cIdx, b);
-                bevel.Add(a); bevel.Add(b); bevel.Add(cIdx);
+                leadPlane.Add(a); leadPlane.Add(b); leadPlane.Add(cIdx);
                 main.Add(n + a); main.Add(n + b); main.Add(n + cIdx);
                 // The back layer takes the reverse order so it faces the other way from the front
                 // layer.
@@ -123,7 +123,7 @@ namespace ChurchGlass.Visual
             // follow that order.
             mesh.subMeshCount = 2;
             mesh.SetTriangles(main, 0);
-            mesh.SetTriangles(bevel, 1);
+            mesh.SetTriangles(leadPlane, 1);
             // Normals were set above, so only the bounds are recomputed.
             mesh.RecalculateBounds();
             return mesh;
@@ -154,12 +154,12 @@ namespace ChurchGlass.Visual
                 var c = o[(i + 1) % n];
                 var e = (c - a).Normalized;
                 if (e.Length < 0.5) continue;          // skip degenerate edges
-                var outward = e.Left;
-                var ia = a + outward * width;
-                var ic = c + outward * width;
+                var left = e.Left;
+                var ia = a + left * width;
+                var ic = c + left * width;
                 b.Quad(V(a, depth), V(c, depth), V(ic, depth), V(ia, depth), Vector3.forward);
                 b.Quad(V(a, -depth), V(c, -depth), V(ic, -depth), V(ia, -depth), Vector3.back);
-                var side = V(outward * -1d).normalized;
+                var side = V(left * -1d).normalized;
                 b.Quad(V(a, depth), V(c, depth), V(c, -depth), V(a, -depth), side);
                 b.Quad(V(ia, depth), V(ic, depth), V(ic, -depth), V(ia, -depth), -side);
 
@@ -244,8 +244,8 @@ namespace ChurchGlass.Visual
             {
                 var a = poly[i];
                 var c = poly[(i + 1) % n];
-                var outward = (c - a).Normalized.Left;
-                var side = V(outward * -1d);
+                var left = (c - a).Normalized.Left;
+                var side = V(left * -1d);
                 b.Quad(V(a, half), V(c, half), V(c, -half), V(a, -half), side);
             }
             return b.ToMesh(name);
