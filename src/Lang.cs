@@ -109,10 +109,9 @@ namespace ChurchGlass
                 en[s.Prefab + "_desc"] = s.DescEn; de[s.Prefab + "_desc"] = s.DescDe;
             }
 
-            // AddTranslation takes the language by ref, so it needs a variable, which is reused
-            // for German. The names are the game's language names.
-            string name = "English"; loc.AddTranslation(ref name, en);
-            name = "German"; loc.AddTranslation(ref name, de);
+            // The names are the game's language names.
+            loc.AddTranslation("English", en);
+            loc.AddTranslation("German", de);
         }
 
         /// <summary>A token with parameters, formatted if the text allows it.</summary>

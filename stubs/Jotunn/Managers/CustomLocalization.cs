@@ -11,7 +11,7 @@ namespace Jotunn.Managers
             new Dictionary<string, Dictionary<string, string>>();
 
         /// <summary>Adds or replaces texts of one language and hands them to the game's Localization.</summary>
-        public void AddTranslation(ref string language, Dictionary<string, string> tokenValue)
+        public void AddTranslation(in string language, Dictionary<string, string> tokenValue)
         {
             if (!Translations.TryGetValue(language, out Dictionary<string, string> words))
             {
