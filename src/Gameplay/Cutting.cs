@@ -219,8 +219,8 @@ namespace ChurchGlass.Gameplay
             Bounds2(plan, plan.Window, out double x0, out double y0, out double x1, out double y1);
             // Only when the aim is well away from every window can it be about to hit another
             // one; miss by a couple of units and it is a window in the making.
-            // With KeepWindow at 3, an aim 2 units past the window's edge still plans; one 4 units past
-            // returns null.
+            // With KeepWindow at 3, an aim 2 units past the window's edge still plans; one 4 units
+            // past returns null.
             if (flat.X < x0 - KeepWindow || flat.X > x1 + KeepWindow ||
                 flat.Y < y0 - KeepWindow || flat.Y > y1 + KeepWindow) return null;
 
